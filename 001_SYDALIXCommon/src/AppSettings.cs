@@ -1,6 +1,5 @@
 namespace SYDALIX.Common
 {
-    using SYDALIX.Common.Properties;
     using SYDALIX.Framework.Common;
     using SYDALIX.Framework.Constant;
     using System;

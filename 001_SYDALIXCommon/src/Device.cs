@@ -99,8 +99,7 @@ namespace SYDALIX.Common
                 }
                 if (model.ZDLRegionLevels != null)
                 {
-                    _property.ZDLRegionLvl = new byte[model.ZDLRegionLevels.Length];
-                    Buffer.BlockCopy(model.ZDLRegionLevels, 0, _property.ZDLRegionLvl, 0, _property.ZDLRegionLvl.Length);
+                    _property.ZDLRegionLvl = model.ZDLRegionLevels.Select(x => (byte) x).ToArray();
                 }
                 int? zDLMaxNumOfUnit = model.ZDLMaxNumOfUnit;
                 if (zDLMaxNumOfUnit.HasValue)

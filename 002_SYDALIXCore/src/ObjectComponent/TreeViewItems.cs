@@ -39,7 +39,9 @@ namespace SYDALIX.Core.ObjectComponent
             /// <summary>
             /// Item was removed
             /// </summary>
-            Removed = 3
+            Removed = 3,
+            // The effect tree's names for the same states
+            Normal = Loaded, Nothing = None, Disable = Removed
         }
 
         public enum Warning

@@ -1,5 +1,3 @@
-using SYDALIX.Core.Entity;
-
 namespace SYDALIX.Core.Message.Zoom
 {
     /// <summary>

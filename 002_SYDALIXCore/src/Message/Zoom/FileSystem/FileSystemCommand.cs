@@ -1,4 +1,3 @@
-using SYDALIX.Core.Entity;
 using System;
 
 namespace SYDALIX.Core.Message.Zoom.FileSystem

@@ -1,0 +1,48 @@
+namespace SYDALIX.Framework.Constant
+{
+    /// <summary>
+    /// Severity of a log line. The spellings used across the parts are aliases of one level.
+    /// </summary>
+    public enum LogLevels
+    {
+        DEBUG = 0,
+        INFO = 1,
+        logINFOR = INFO,
+        Warning = 2,
+        ERROR = 3,
+        Error = ERROR,
+        LogLevelError = ERROR,
+        logERROR = ERROR
+    }
+
+    public enum LogModules
+    {
+        UNKNOWN = 0
+    }
+
+    /// <summary>
+    /// Drop marker shown on a row or tree item while dragging.
+    /// </summary>
+    public enum Highlight
+    {
+        None,
+        Up,
+        Down,
+        IDEA_Drag_Top,
+        IDEA_Drag_Bottom,
+        IDEA_Drag_Inner
+    }
+
+    /// <summary>
+    /// Result of FunctionCommons.ValidatePatchName / ValidateComment. None: the text is rejected;
+    /// PatchNamesAreValid: a usable patch name; GroupNameNotContainInvalidChar: a usable comment;
+    /// NullOrSpace: the text is empty or blank.
+    /// </summary>
+    public enum ValidationError
+    {
+        None,
+        PatchNamesAreValid,
+        GroupNameNotContainInvalidChar,
+        NullOrSpace
+    }
+}

@@ -1,0 +1,103 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using SYDALIX.Framework.Common;
+using SYDALIX.Framework.Constant;
+using SYDALIX.Framework.JsonUti;
+using Xunit;
+
+namespace SYDALIX.Tests
+{
+    public class FrameworkTests : IDisposable
+    {
+        private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "fw" + Guid.NewGuid().ToString("N"))).FullName;
+
+        public void Dispose() => Directory.Delete(_dir, true);
+
+        [Fact]
+        public void JsonUti_ReadsAllZdlListAndDownloadStatus()
+        {
+            var lst = Path.Combine(_dir, "AllZDL2.lst");
+            File.WriteAllText(lst, @"{""Models"":[{""ModelId"":""0x006E0000"",""ModelName"":""G"",""ZDLGeneration"":""0x1"",""ZDLMaxNumOfUnit"":9,
+                ""ZDLRegionLevels"":[128,0],""PtcSupportRegions"":""0x3"",""Effects"":[{""Type"":""DRIVE""},{""Type"":""DELAY""}]}]}");
+            var model = new JsonUti().JsonToObject(lst).Models[0];
+            Assert.Equal(0x6E0000, FunctionCommons.ParseModelIDStr(model.ModelId));
+            Assert.Equal(9, model.ZDLMaxNumOfUnit);
+            Assert.Null(model.PtcMaxNumOfUnit);
+            Assert.Equal(new[] { 128, 0 }, model.ZDLRegionLevels);
+            Assert.Equal(3, FunctionCommons.ParseHexString(model.PtcSupportRegions, true));
+            Assert.Equal(new[] { "DRIVE", "DELAY" }, model.Effects.ConvertAll(e => e.Type));
+
+            var download = Path.Combine(_dir, "Download.lst");
+            File.WriteAllText(download, @"{""DRIVE"":true,""DELAY"":false}");
+            var status = JsonUti.JsonToObject<DownloadStatus>(download);
+            Assert.True(status["DRIVE"]);
+            Assert.False(status["DELAY"]);
+            Assert.False(status["UNKNOWN"]);
+        }
+
+        [Fact]
+        public void ParseModelIdAndHex_AcceptHexAndRejectBadInput()
+        {
+            Assert.Equal(0x5F0201, FunctionCommons.ParseModelIDStr("005F0201"));
+            Assert.Equal(unchecked((int)0x8F000001), FunctionCommons.ParseModelIDStr("0x8F000001"));
+            foreach (var bad in new[] { "", "0x", "G5", "0x123456789", null })
+                Assert.Throws<FormatException>(() => FunctionCommons.ParseModelIDStr(bad));
+
+            Assert.Equal(0x1F, FunctionCommons.ParseHexString("0x1f", true));
+            Assert.Equal(-1, FunctionCommons.ParseHexString("FFFFFFFFFFFFFFFF", false));
+            Assert.Throws<FormatException>(() => FunctionCommons.ParseHexString("0x1f", false));
+            Assert.Throws<FormatException>(() => FunctionCommons.ParseHexString("zz", true));
+        }
+
+        [Fact]
+        public void NonDuplicateFileName_GivesFirstFreeNumberedName()
+        {
+            var path = Path.Combine(_dir, "a.zptc");
+            Assert.Equal(path, FunctionCommons.NonDuplicateFileName(path));
+            File.WriteAllText(path, "");
+            Directory.CreateDirectory(Path.Combine(_dir, "a (1).zptc"));
+            Assert.Equal(Path.Combine(_dir, "a (2).zptc"), FunctionCommons.NonDuplicateFileName(path));
+        }
+
+        [Fact]
+        public void ValidatePatchNameAndComment_Branches()
+        {
+            Assert.Equal(ValidationError.NullOrSpace, FunctionCommons.ValidatePatchName("  "));
+            Assert.Equal(ValidationError.PatchNamesAreValid, FunctionCommons.ValidatePatchName("クリーン Tone"));
+            Assert.Equal(ValidationError.None, FunctionCommons.ValidatePatchName(new string('A', 33)));
+            Assert.Equal(ValidationError.None, FunctionCommons.ValidatePatchName("Tone\U0001F600"));
+            Assert.Equal(ValidationError.None, FunctionCommons.ValidatePatchName("Tab\tName"));
+
+            Assert.Equal(ValidationError.NullOrSpace, FunctionCommons.ValidateComment(""));
+            Assert.Equal(ValidationError.GroupNameNotContainInvalidChar, FunctionCommons.ValidateComment("歪み\r\nline 2"));
+            Assert.Equal(ValidationError.None, FunctionCommons.ValidateComment(new string('あ', Configuration.CommentMaxLength / 2 + 1)));
+        }
+
+        [Fact]
+        public void Check4BytesAligned_RoundsUp()
+        {
+            Assert.Equal(0, FunctionCommons.Check4BytesAligned(0, 4));
+            Assert.Equal(8, FunctionCommons.Check4BytesAligned(5, 4));
+            Assert.Equal(8, FunctionCommons.Check4BytesAligned(8, 4));
+            Assert.Equal(16, FunctionCommons.Check4BytesAligned(9, 8));
+        }
+
+        [Fact]
+        public async Task SafeReadFile_WaitsForLockedFileAndFailsFastOnMissingFile()
+        {
+            var path = Path.Combine(_dir, "FLST_SEQ.ZT2");
+            File.WriteAllBytes(path, new byte[] { 1, 2, 3 });
+            var held = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+            var release = Task.Run(() => { Thread.Sleep(150); held.Dispose(); });
+            Assert.Equal(new byte[] { 1, 2, 3 }, FunctionCommons.SafeReadFile(path, 20, 50));
+            await release;
+
+            held = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+            Assert.ThrowsAny<IOException>(() => FunctionCommons.SafeReadFile(path, 2, 10));
+            held.Dispose();
+            Assert.Throws<FileNotFoundException>(() => FunctionCommons.SafeReadFile(Path.Combine(_dir, "none"), 100, 1000));
+        }
+    }
+}
