@@ -1191,7 +1191,8 @@ namespace SYDALIX.EffectManageAppUI
         {
             try
             {
-                return true;
+                // The simulated device reports no storage figures, so only a real device is checked.
+                return !TextConst.IsRealDevice || size <= _property.FDiskfreeFreeSize;
             }
             catch (Exception ex)
             {

@@ -24,8 +24,8 @@ using SYDALIX.Framework;
 using SYDALIX.Framework.Common;
 using SYDALIX.Framework.Constant;
 using SYDALIX.Multimedia.Midi;
+using InputDevice = SYDALIX.Multimedia.Midi.InputDevice;
 using Microsoft.Win32;
-using WpfApp2;
 using System.Windows.Media.Imaging;
 namespace SYDALIX.EffectManageAppUI
 {
@@ -320,7 +320,7 @@ namespace SYDALIX.EffectManageAppUI
                                                       // A not-supported error is reported only when the
                                                       // update list cannot be reached, here checked with 3
                                                       // as the extra argument.
-                                                      if (!service.CheckConnectToServer(Path.Combine("https://updates.example/archive/ZDLM", "AllZDL2.lst"), 3))
+                                                      if (!service.CheckConnectToServer(Path.Combine(Service.ServerAddress, "AllZDL2.lst"), 3))
 #pragma warning restore 612
                                                       {
                                                           MessageDialog.Show(String.Format(dict["NoFileFound"].ToString()), false);
@@ -710,7 +710,7 @@ namespace SYDALIX.EffectManageAppUI
             while (!_isWindowClose)
             {
 #pragma warning disable 612
-                TextConst.IsConnectedServer = service.CheckConnectToServer(Path.Combine("https://updates.example/archive/ZDLM", "AllZDL2.lst"));
+                TextConst.IsConnectedServer = service.CheckConnectToServer(Path.Combine(Service.ServerAddress, "AllZDL2.lst"));
 #pragma warning restore 612
                 Dispatcher.BeginInvoke(new Action(() =>
                                                   {

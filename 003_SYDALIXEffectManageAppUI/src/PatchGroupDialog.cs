@@ -8,6 +8,7 @@ using SYDALIX.Core;
 using SYDALIX.EffectManageAppUI.UndoRedo;
 using SYDALIX.Framework.Common;
 using SYDALIX.Framework.Constant;
+using ObjectComponent = SYDALIX.Core.ObjectComponent;
 
 // ReSharper disable once CheckNamespace
 namespace SYDALIX.EffectManageAppUI

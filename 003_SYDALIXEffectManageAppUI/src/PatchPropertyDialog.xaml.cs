@@ -12,6 +12,7 @@ using SYDALIX.Core.PatchFile;
 using SYDALIX.Framework.Common;
 using SYDALIX.Framework.Constant;
 using System.Windows.Threading;
+using ValidationError = SYDALIX.Framework.Constant.ValidationError;
 
 namespace SYDALIX.EffectManageAppUI
 {
@@ -280,7 +281,7 @@ namespace SYDALIX.EffectManageAppUI
 
                         if (_undoRedoItems.Count > 0)
                         {
-                            _undoRedo.InsertUndo(new List<ItemBackup>(_undoRedoItems), (byte)MethodParent.UndoLogFlags.PatchList);
+                            _undoRedo.InsertUndo(new List<ItemBackup>(_undoRedoItems), ActionType.ListChange);
                         }
 
                         // Despite the name, isJp is true when the current language is not
@@ -329,7 +330,7 @@ namespace SYDALIX.EffectManageAppUI
 
                         if (_undoRedoItems.Count > 0)
                         {
-                            _undoRedo.InsertUndo(new List<ItemBackup>(_undoRedoItems), (byte)MethodParent.UndoLogFlags.PatchPool);
+                            _undoRedo.InsertUndo(new List<ItemBackup>(_undoRedoItems), ActionType.PoolChangeNamePatch);
                         }
 
                         isJp = !FunctionCommons.IsJpLangCurrent();
@@ -415,7 +416,7 @@ namespace SYDALIX.EffectManageAppUI
                 comment = txtComment.Text;
                 // The comment is checked first. If it fails, the name is not checked and OK stays
                 // disabled.
-                if (FunctionCommons.ValidateComment(comment) != ValidationError.None)
+                if (FunctionCommons.ValidateComment(comment) == ValidationError.None)
                 {
                     BtnOk.IsEnabled = false;
                     return;
@@ -428,7 +429,7 @@ namespace SYDALIX.EffectManageAppUI
                 // Check patch name
                 patchName = txtPatchName.Text;
                 var nameBytes = TextConst.TextEncoding.GetByteCount(patchName);
-                if (FunctionCommons.ValidatePatchName(patchName) != ValidationError.None)
+                if (FunctionCommons.ValidatePatchName(patchName) != ValidationError.PatchNamesAreValid)
                 {
                     BtnOk.IsEnabled = false;
                     return;

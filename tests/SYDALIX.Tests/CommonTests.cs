@@ -30,7 +30,8 @@ namespace SYDALIX.Tests
             TextConst.folderServer = Path.Combine(root, "Server");
             TextConst.FolderPatchEffect = Path.Combine(root, "PatchEffect");
             TextConst.folderPatchDump = Path.Combine(root, "PatchDump");
-            TextConst.folderPatchBackup = Path.Combine(root, "PatchBackup");
+            TextConst.folderPatchPool = Path.Combine(root, "PatchPool");
+            TextConst.folderPatchBackup = Path.Combine(root, "PatchPool", "Backup");
             TextConst.folderTemp = Path.Combine(root, "Temp");
             TextConst.folderDatabackupTemp = Path.Combine(root, "DatabackupTemp");
             TextConst.fldTmpPtcList = Path.Combine(root, "TmpPtcList");

@@ -24,10 +24,11 @@ namespace SYDALIX.Framework.Constant
         /// <summary>Patches dumped from the unit, one .zptc per patch.</summary>
         public static string folderPatchDump = Path.Combine(ResourcePath, "PatchDump");
 
-        /// <summary>The local patch pool that backups go to.</summary>
-        public static string folderPatchBackup = Path.Combine(ResourcePath, "PatchPool");
+        /// <summary>The local patch pool: groups and patches.</summary>
+        public static string folderPatchPool = Path.Combine(ResourcePath, "PatchPool");
 
-        public static string folderPatchPool => folderPatchBackup;
+        /// <summary>Backups of all patches, one folder each, inside the pool.</summary>
+        public static string folderPatchBackup = Path.Combine(folderPatchPool, "Backup");
 
         public static string folderTemp = Path.Combine(ResourcePath, "Temp");
 
@@ -47,9 +48,9 @@ namespace SYDALIX.Framework.Constant
         /// <summary>Picture of the unit, looked up in folderServer.</summary>
         public static string Icon = "device.png";
 
-        public static string BGColorLight = "#FFFFFF";
+        public static string BGColorLight = "#3C3C3C";
 
-        public static string BGColorDark = "#F2F2F2";
+        public static string BGColorDark = "#333333";
 
         public static string[] ColorPatchList = { "#FF8C00", "#1E90FF", "#32CD32", "#DC143C" };
 

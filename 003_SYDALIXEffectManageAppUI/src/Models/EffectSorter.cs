@@ -1,6 +1,7 @@
 using System.Collections;
 using System.ComponentModel;
 using SYDALIX.Core;
+using ObjectComponent = SYDALIX.Core.ObjectComponent;
 
 namespace SYDALIX.EffectManageAppUI.Models
 {

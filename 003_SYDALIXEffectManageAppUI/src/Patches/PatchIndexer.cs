@@ -5,6 +5,9 @@ using System.Text;
 using SYDALIX.Framework.Constant;
 using SYDALIX.Framework.Common;
 
+// PatchIndexer and UndoRedo.LimitedStack are internal; the tests reach them.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("SYDALIX.Tests")]
+
 namespace SYDALIX.EffectManageAppUI.Patches
 {
     /// <summary>

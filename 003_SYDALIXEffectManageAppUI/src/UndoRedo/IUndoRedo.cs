@@ -1,5 +1,4 @@
 using SYDALIX.Common.InterfaceCommon;
-using SYDALIX.Core.Object;
 using SYDALIX.Core.ObjectComponent;
 using System;
 using System.Collections.Generic;
