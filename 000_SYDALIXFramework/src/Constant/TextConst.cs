@@ -63,7 +63,7 @@ namespace SYDALIX.Framework.Constant
         /// <summary>True when the unit's patch layout is mapped onto the layout below.</summary>
         public static bool IsOtherDevice;
 
-        public static bool FirstConnect;
+        public static bool FirstConnect = true;
 
         public static bool RefreshUi;
 
