@@ -1267,6 +1267,9 @@ namespace SYDALIX.EffectManageAppUI
 
         private void ListRestoreAll( List<string> paths )
         {
+            // The flags have been read into paths; cleared first so an early return leaves none
+            // for a later drag.
+            this._compatibilities = null;
             if ( NoAction ) {
                 return;
             }
@@ -1339,7 +1342,6 @@ namespace SYDALIX.EffectManageAppUI
                     foreach ( var pair in pathsDic ) {
                         FunctionCommons.SafeCopyFile( pair.Value, pair.Key, true );
                     }
-                    this._compatibilities = null;
                 }
             }
         }
@@ -1826,7 +1828,7 @@ namespace SYDALIX.EffectManageAppUI
                                 FunctionCommons.LogDebugMethod("Move file " + Path.Combine(tempDir, fi.Name) + " to " + newDataPath, 1);
                                 FunctionCommons.SafeCopyFile(Path.Combine(tempDir, fi.Name), newDataPath, true);
 
-                                ListPatch[i].Path = Path.Combine(TextConst.folderPatchDump, $@"{i} - {StaticMethod.FormatString(indices[i])}{fi.Extension}");
+                                ListPatch[i].Path = Path.Combine(TextConst.folderPatchDump, newFileName);
                             }
                             else if (!File.Exists(Path.Combine(tempDir, fi.Name)))
                             {
@@ -1892,9 +1894,9 @@ namespace SYDALIX.EffectManageAppUI
                             // before any copy has run.
                             lstBackupMove.Add(Path.Combine(tempDir, fi.Name), newDataPath);
 
-                            // The new path has the form "i - slotname.ext", for example "4 - "
-                            // followed by the formatted indices[4] and ".zptc".
-                            ListPatch[i].Path = Path.Combine(TextConst.folderPatchDump, $@"{i} - {StaticMethod.FormatString(indices[i])}{fi.Extension}");
+                            // The new path is the slot's dump file, "i - slot.zptc", the name the
+                            // device service writes the dump back under.
+                            ListPatch[i].Path = Path.Combine(TextConst.folderPatchDump, newFileName);
                         }
                     }
 
@@ -3550,7 +3552,9 @@ namespace SYDALIX.EffectManageAppUI
                     return;
                 }
                 var rows = dgPatchClient.SelectedItems.Cast<PatchRows>().OrderBy(r => dgPatchClient.Items.IndexOf(r)).ToList();
-                if (_firstIndexDrag >= 0)
+                // ListStartDrag leaves _firstIndexDrag set for a broken run when non-continuous
+                // sorting is allowed, so the run is checked here.
+                if (_firstIndexDrag >= 0 && dgPatchClient.Items.IndexOf(rows.LastOrDefault()) - _firstIndexDrag == rows.Count - 1)
                 {
                     // Dropped below its place, the run ends on the target row; dropped inside
                     // itself, it stays.
@@ -3559,7 +3563,12 @@ namespace SYDALIX.EffectManageAppUI
                         ListSort(rows.Select(r => r.Path).ToList(), _firstIndexDrag, to);
                 }
                 else if (Configuration.AllowNonContinuousSortList)
-                    ListSort(rows, Math.Min(target, ListPatch.Count - rows.Count));
+                {
+                    // The rows go where the highlight shows (below the target when it lies past
+                    // the first dragged row), counted among the rows that stay.
+                    int drop = target > _firstIndexDrag ? target + 1 : target;
+                    ListSort(rows, drop - rows.Count(r => dgPatchClient.Items.IndexOf(r) < drop));
+                }
             }
             catch (Exception ex)
             {

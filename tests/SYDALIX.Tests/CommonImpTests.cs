@@ -19,7 +19,6 @@ namespace SYDALIX.Tests
     /// on a unit without patch slots, and patch writes open the link and run the folder handler
     /// directly.
     /// </summary>
-    [Collection("Device")]
     public class CommonImpTests : IDisposable
     {
         const uint Comp = 0x01000010, Delay = 0x02000020;
@@ -64,16 +63,16 @@ namespace SYDALIX.Tests
         static object Call(CommonImp imp, string method, params object[] args) =>
             typeof(CommonImp).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(imp, args);
 
-        static Dictionary<uint, EffectContent> Records(SimulatedUnit unit) =>
-            new EffectListParser().ParserEffectList(TestFiles.Write(unit.Files["FLST_SEQ.ZT2"])).SelectMany(c => c.EffectContents)
+        Dictionary<uint, EffectContent> Records(SimulatedUnit unit) =>
+            new EffectListParser().ParserEffectList(TestFiles.Write(root, unit.Files["FLST_SEQ.ZT2"])).SelectMany(c => c.EffectContents)
                 .Where(e => BitConverter.ToUInt32(e.TypeNum, 0) != 0).ToDictionary(e => BitConverter.ToUInt32(e.TypeNum, 0));
 
         [Fact]
-        public void ConnectFillsPropertyAndMirror_EffectListJobsReachUnit_Disconnect()
+        public void ConnectFillsPropertyAndMirror_ThenDisconnects()
         {
             UnitSettings.Values["MidiUnit.Version"] = "1.23";
             UnitSettings.Values["MidiUnit.ZdlGeneration"] = "3";
-            UnitSettings.Values["MidiUnit.ZdlRegions"] = "100000001";
+            UnitSettings.Values["MidiUnit.ZdlRegions"] = "200000001";
             UnitSettings.Values["MidiUnit.ZdlRegionLevels"] = "40 20";
             UnitSettings.Values["MidiUnit.PtcRegions"] = "5";
             UnitSettings.Values["MidiUnit.GroupTexts"] = "AB,CD";
@@ -94,7 +93,7 @@ namespace SYDALIX.Tests
             Assert.Equal(0x6E, prop.ComDeviceID);
             Assert.Equal("1.23", prop.ComVersion);
             Assert.Equal(3u, prop.ZDLSupportGen);
-            Assert.Equal(0x100000001UL, prop.ZDLSupportRegion);
+            Assert.Equal(0x200000001UL, prop.ZDLSupportRegion);
             Assert.Equal(9, prop.ZDLUseUnitNum);
             Assert.Equal(new byte[] { 0x40, 0x20, 0 }, prop.ZDLRegionLvl.Take(3));
             Assert.Equal(5UL, prop.PtcSupportRegion);
@@ -106,6 +105,20 @@ namespace SYDALIX.Tests
             Assert.Equal(new[] { unit.StorageSize, unit.FreeSize }, new[] { prop.FDiskfreeTotalSize, prop.FDiskfreeFreeSize });
             Assert.Equal(unit.Files["FLST_SEQ.ZT2"], File.ReadAllBytes(list));
             Assert.Empty(Directory.GetFiles(TextConst.folderPatchDump));
+
+            imp.DisconnectDevice();
+            Assert.False(prop.IsConnected);
+            Assert.Equal(new[] { true, false }, online);
+            Assert.Equal(-1, imp.InputDeviceID);
+            Assert.False(unit.PcMode);
+        }
+
+        [Fact]
+        public void FavouriteAndAddRemoveRestoreReachTheUnitsList()
+        {
+            var unit = Plug(0);
+            var imp = new CommonImp();
+            imp.ConnectDevice(true);
 
             imp.EditFavoriteZdlOnZdlList(list, Comp, 1);
             Assert.Equal(1, Records(unit)[Comp].Favorite);
@@ -122,12 +135,7 @@ namespace SYDALIX.Tests
             Assert.Equal(new object[] { (byte)1, (byte)1, "1.10" }, new object[] { comp.IsLoaded, comp.Favorite, new string(comp.VersionStr) });
             Assert.Equal(unit.Files["FLST_SEQ.ZT2"].Length, prop.FileListSize);
             Assert.Equal(File.ReadAllBytes(list), unit.Files["FLST_SEQ.ZT2"].Take((int)new FileInfo(list).Length));
-
             imp.DisconnectDevice();
-            Assert.False(prop.IsConnected);
-            Assert.Equal(new[] { true, false }, online);
-            Assert.Equal(-1, imp.InputDeviceID);
-            Assert.False(unit.PcMode);
         }
 
         [Fact]
@@ -156,18 +164,21 @@ namespace SYDALIX.Tests
             imp.RestoreEnded += (count, total) => ended.Add(new[] { count, total });
             var dump = new DirectoryInfo(TextConst.folderPatchDump);
 
-            var temp = TestFiles.Write(TestFiles.Zptc("Old", "jp", "en", new[] { Comp }), "5.zptc");
+            var temp = TestFiles.Write(root, TestFiles.Zptc("Old", "jp", "en", new[] { Comp }, editBuffer: new byte[] { 7, 7 }), "5.zptc");
             imp.UpdatePatchName(temp, "Lead");
             imp.UpdatePatchComment(temp, "solo", true);
             imp.UpdatePatchComment(temp, "ソロ", false);
             string name = imp.GetPatchFileName(dump, 5);
             Assert.Equal("5 - 0000_0001_0001.zptc", name);
+            File.WriteAllText(Path.Combine(dump.FullName, "6 - Mine.zptc"), "");
+            Assert.Equal("6 - Mine.zptc", imp.GetPatchFileName(dump, 6));
             File.Copy(temp, Path.Combine(TextConst.FolderPatchEffect, name));
             Call(imp, "WritePatchFiles", TextConst.FolderPatchEffect);
 
-            var patch = Patch.ParserPatchFile(TestFiles.Write(unit.Patches[5]));
+            var patch = Patch.ParserPatchFile(TestFiles.Write(root, unit.Patches[5]));
             Assert.Equal(new[] { "Lead", "solo", "ソロ" }, new[] { patch.PatchNameStr, patch.TextCkEnStr, patch.TextCkJpStr });
             Assert.Equal(new[] { Comp }, patch.Type);
+            Assert.Equal(new byte[] { 7, 7 }, patch.EditBufferCk.CompressedEditBuffer);
             Assert.Equal(unit.Patches[5], File.ReadAllBytes(Path.Combine(dump.FullName, name)));
             Assert.Equal(new uint[] { 5 }, changed);
             Assert.Empty(Directory.GetFiles(TextConst.FolderPatchEffect));
@@ -181,9 +192,10 @@ namespace SYDALIX.Tests
             File.WriteAllBytes(paths[1], TestFiles.Zptc("B", "", "", new[] { Delay }));
             Call(imp, "WritePatchFiles", TextConst.FolderPatchEffect);
 
-            Assert.Equal(new[] { "A", "B" }, new[] { 0, 7 }.Select(i => Patch.ParserPatchFile(TestFiles.Write(unit.Patches[i])).PatchNameStr));
+            Assert.Equal(new[] { "A", "B" }, new[] { 0, 7 }.Select(i => Patch.ParserPatchFile(TestFiles.Write(root, unit.Patches[i])).PatchNameStr));
             Assert.Equal(new uint[] { 5, 0, 7 }, changed);
             Assert.Equal(new[] { new[] { 2, 3 } }, ended);
+            imp.DisconnectDevice();
         }
     }
 }

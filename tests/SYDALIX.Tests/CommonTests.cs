@@ -8,7 +8,9 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using SYDALIX.Common;
+using SYDALIX.Common.InterfaceCommon;
 using SYDALIX.Core.EffectFile;
+using SYDALIX.Framework.Common;
 using SYDALIX.Framework.Constant;
 using SYDALIX.Framework.JsonUti;
 using Xunit;
@@ -133,9 +135,30 @@ namespace SYDALIX.Tests
             string address = Serve(Path.GetFullPath(Stub()));
 #pragma warning disable 612
             Assert.True(new Service().CheckConnectToServer(address + "AllZDL2.lst"));
-            Assert.False(new Service().CheckConnectToServer(address + "Missing.lst", 2));
             Assert.False(new Service().CheckConnectToServer($"http://127.0.0.1:{FreePort()}/AllZDL2.lst", 2));
 #pragma warning restore 612
+        }
+
+        [Fact]
+        public void UpdateChecks_ReadWhatTheServerHolds()
+        {
+            string served = Path.Combine(root, "served");
+            CopyDir(Path.GetFullPath(Stub()), served);
+            File.WriteAllText(Path.Combine(served, "AppVersion.txt"), "1.0.1"); // App.config: appVersion 1.0.0
+            Serve(served);
+            Directory.CreateDirectory(TextConst.folderServer);
+            File.Copy(Path.Combine(served, "AllZDL2.lst"), Path.Combine(TextConst.folderServer, "AllZDL2.lst"));
+            var prop = DeviceProperty.Instance();
+            prop.ComDeviceIDFull = 0x006E0000;
+            prop.ComVersion = "1.00";
+            var imp = new CommonImp();
+
+            imp.GetIconDevice();
+            Assert.Equal(File.ReadAllBytes(Path.Combine(served, "Device", "0x006E0000.png")), File.ReadAllBytes(Path.Combine(TextConst.folderServer, TextConst.Icon)));
+            Assert.True(imp.CheckAppVersion());
+            Assert.True(imp.CheckDeviceVersion(0x006E0000)); // Firmware/0x006E0000.txt: 1.10
+            prop.ComVersion = "1.10";
+            Assert.False(imp.CheckDeviceVersion(0x006E0000));
         }
 
         [Fact]

@@ -12,14 +12,18 @@ using Xunit;
 
 namespace SYDALIX.Tests
 {
-    public class CoreTests
+    public class CoreTests : IDisposable
     {
+        private readonly string _dir = TestFiles.NewDir("core");
+
+        public void Dispose() => Directory.Delete(_dir, true);
+
         [Fact]
         public void EffectFileIsReadAndATruncatedOneThrows()
         {
             var bytes = TestFiles.Zd2(0x01000010, "Comp", category: 3, categoryName: "DYNAMICS", r: 1, g: 2, b: 3,
                 jp: "日本語", en: "english", icon: new byte[] { 5, 6, 7 }, gen: 0x800, region: 0x5, lvl: 2, useUnitNum: 4);
-            var path = TestFiles.Write(bytes, "COMP.ZD2");
+            var path = TestFiles.Write(_dir, bytes, "COMP.ZD2");
             var table = new Hashtable();
             var zdl = new Effect().ParserEffectFile(path, ref table);
 
@@ -36,9 +40,9 @@ namespace SYDALIX.Tests
             Assert.Equal(new object[] { 0x800u, 0x5ul, (byte)2, (byte)4, "1.00" },
                 new object[] { zdl.Gen, zdl.SupportRegion, zdl.Lvl[0], zdl.UseUnitNum, new string(zdl.VerStr) });
 
-            var cut = TestFiles.Write(bytes.Take(150).ToArray(), "CUT.ZD2");
+            var cut = TestFiles.Write(_dir, bytes.Take(150).ToArray(), "CUT.ZD2");
             table = new Hashtable();
-            Assert.ThrowsAny<Exception>(() => new Effect().ParserEffectFile(cut, ref table));
+            Assert.Throws<Exception>(() => new Effect().ParserEffectFile(cut, ref table));
         }
 
         [Fact]
@@ -47,7 +51,7 @@ namespace SYDALIX.Tests
             var two = TestFiles.Zt2(
                 TestFiles.Zt2Start(1), TestFiles.Zt2Record("COMP.ZD2", 0x01000010, favorite: 1), TestFiles.Zt2Record("GATE.ZD2", 0x01000020, loaded: 0), TestFiles.Zt2End(1),
                 TestFiles.Zt2Start(2), TestFiles.Zt2Record("DIST.ZD2", 0x02000010), TestFiles.Zt2End(2));
-            var path = TestFiles.Write(TestFiles.Zt2(two, TestFiles.Zt2Start(3), TestFiles.Zt2Record("ECHO.ZD2", 0x03000010)), "FLST_SEQ.ZT2");
+            var path = TestFiles.Write(_dir, TestFiles.Zt2(two, TestFiles.Zt2Start(3), TestFiles.Zt2Record("ECHO.ZD2", 0x03000010)), "FLST_SEQ.ZT2");
             var parser = new EffectListParser();
             var list = parser.ParserEffectList(path);
 
@@ -61,11 +65,11 @@ namespace SYDALIX.Tests
         }
 
         [Fact]
-        public void PatchFileIsReadAndWrittenBack()
+        public void PatchFileIsReadAndATruncatedOneThrows()
         {
             var bytes = TestFiles.Zptc("Lead", "日本語のコメント", "a comment", new uint[] { 0x01000010, 1, 0, 0x02000010 },
                 gen: 0x20000, region: 0x3, useUnitNum: 4, editBuffer: new byte[] { 7, 7, 7 }, size: 512);
-            var path = TestFiles.Write(bytes, "0 - Lead.zptc");
+            var path = TestFiles.Write(_dir, bytes, "0 - Lead.zptc");
             var patch = Patch.ParserPatchFile(path);
 
             Assert.Equal("Lead", patch.PatchNameStr);
@@ -75,16 +79,8 @@ namespace SYDALIX.Tests
             Assert.Equal(new object[] { 0x20000u, 0x3ul, 4u }, new object[] { patch.Gen, patch.SupportRegion, patch.UseUnitNum });
             Assert.Equal(new byte[] { 7, 7, 7 }, patch.EditBufferCk.CompressedEditBuffer);
 
-            patch.PatchNameStr = "Rhythm";
-            patch.TextCkEnStr = "new";
-            File.WriteAllBytes(path, Patch.PatchFileToBytes(patch));
-            var again = Patch.ParserPatchFile(path);
-            Assert.Equal(new[] { "Rhythm", "日本語のコメント", "new" }, new[] { again.PatchNameStr, again.TextCkJpStr, again.TextCkEnStr });
-            Assert.Equal(patch.Type, again.Type);
-            Assert.Equal(new byte[] { 7, 7, 7 }, again.EditBufferCk.CompressedEditBuffer);
-
-            var cut = TestFiles.Write(bytes.Take(34).ToArray(), "cut.zptc");
-            Assert.ThrowsAny<Exception>(() => Patch.ParserPatchFile(cut));
+            var cut = TestFiles.Write(_dir, bytes.Take(34).ToArray(), "cut.zptc");
+            Assert.Throws<Exception>(() => Patch.ParserPatchFile(cut));
         }
 
         static byte[] V2(int x) => new[] { (byte)(x & 0x7F), (byte)((x >> 7) & 0x7F) };

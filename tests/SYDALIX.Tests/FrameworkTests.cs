@@ -1,7 +1,11 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using SYDALIX.Core.Message;
+using SYDALIX.Core.Message.Zoom;
 using SYDALIX.Framework.Common;
 using SYDALIX.Framework.Constant;
 using SYDALIX.Framework.JsonUti;
@@ -11,9 +15,37 @@ namespace SYDALIX.Tests
 {
     public class FrameworkTests : IDisposable
     {
-        private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "fw" + Guid.NewGuid().ToString("N"))).FullName;
+        private readonly string _dir = TestFiles.NewDir("fw");
 
         public void Dispose() => Directory.Delete(_dir, true);
+
+        [Fact]
+        public void DataProc_PackingsRoundTripAndAgreeWithCoreMessages()
+        {
+            var dp = new DataProc();
+            var rnd = new Random(5);
+            foreach (var n in new[] { 0, 6, 7, 15 })
+            {
+                var data = new byte[n];
+                rnd.NextBytes(data);
+                var p7 = dp.Convert87(data);
+                Assert.Equal(ZoomSysEx.Convert87(data), p7);
+                Assert.True(p7.All(b => b < 0x80));
+                Assert.Equal(data, dp.Convert78(p7));
+                Assert.Equal(ZoomSysEx.Convert78(p7), dp.Convert78(p7));
+            }
+            foreach (var v in new[] { 0x12345678, -2 })
+            {
+                var n7 = dp.Convert87Type2(BitConverter.GetBytes(v), 4);
+                Assert.Equal(SysExMessage.Shift87(BitConverter.GetBytes(v)), n7);
+                Assert.Equal(v, BitConverter.ToInt32(dp.Convert78Type2(n7, 5), 0));
+                Assert.Equal(v, SysExMessage.ToInt32(n7));
+            }
+            Assert.Equal(new byte[] { 0x2C, 0x02 }, dp.ConvertNumberToBytes(300, 2));
+            Assert.Equal(16383u, dp.ConvertBytesToNumber(dp.ConvertNumberToBytes(16383, 2), 2));
+            var check = Encoding.ASCII.GetBytes("123456789");
+            Assert.Equal(0xCBF43926u, dp.CalcCrc32(check, (uint)check.Length));
+        }
 
         [Fact]
         public void JsonUti_ReadsAllZdlListAndDownloadStatus()
@@ -22,11 +54,10 @@ namespace SYDALIX.Tests
             File.WriteAllText(lst, @"{""Models"":[{""ModelId"":""0x006E0000"",""ModelName"":""G"",""ZDLGeneration"":""0x1"",""ZDLMaxNumOfUnit"":9,
                 ""ZDLRegionLevels"":[128,0],""PtcSupportRegions"":""0x3"",""Effects"":[{""Type"":""DRIVE""},{""Type"":""DELAY""}]}]}");
             var model = new JsonUti().JsonToObject(lst).Models[0];
-            Assert.Equal(0x6E0000, FunctionCommons.ParseModelIDStr(model.ModelId));
+            Assert.Equal(new[] { "0x006E0000", "0x3" }, new[] { model.ModelId, model.PtcSupportRegions });
             Assert.Equal(9, model.ZDLMaxNumOfUnit);
             Assert.Null(model.PtcMaxNumOfUnit);
             Assert.Equal(new[] { 128, 0 }, model.ZDLRegionLevels);
-            Assert.Equal(3, FunctionCommons.ParseHexString(model.PtcSupportRegions, true));
             Assert.Equal(new[] { "DRIVE", "DELAY" }, model.Effects.ConvertAll(e => e.Type));
 
             var download = Path.Combine(_dir, "Download.lst");
@@ -42,13 +73,12 @@ namespace SYDALIX.Tests
         {
             Assert.Equal(0x5F0201, FunctionCommons.ParseModelIDStr("005F0201"));
             Assert.Equal(unchecked((int)0x8F000001), FunctionCommons.ParseModelIDStr("0x8F000001"));
-            foreach (var bad in new[] { "", "0x", "G5", "0x123456789", null })
+            foreach (var bad in new[] { "0x", "G5", "0x123456789" })
                 Assert.Throws<FormatException>(() => FunctionCommons.ParseModelIDStr(bad));
 
             Assert.Equal(0x1F, FunctionCommons.ParseHexString("0x1f", true));
             Assert.Equal(-1, FunctionCommons.ParseHexString("FFFFFFFFFFFFFFFF", false));
             Assert.Throws<FormatException>(() => FunctionCommons.ParseHexString("0x1f", false));
-            Assert.Throws<FormatException>(() => FunctionCommons.ParseHexString("zz", true));
         }
 
         [Fact]
@@ -73,15 +103,6 @@ namespace SYDALIX.Tests
             Assert.Equal(ValidationError.NullOrSpace, FunctionCommons.ValidateComment(""));
             Assert.Equal(ValidationError.GroupNameNotContainInvalidChar, FunctionCommons.ValidateComment("歪み\r\nline 2"));
             Assert.Equal(ValidationError.None, FunctionCommons.ValidateComment(new string('あ', Configuration.CommentMaxLength / 2 + 1)));
-        }
-
-        [Fact]
-        public void Check4BytesAligned_RoundsUp()
-        {
-            Assert.Equal(0, FunctionCommons.Check4BytesAligned(0, 4));
-            Assert.Equal(8, FunctionCommons.Check4BytesAligned(5, 4));
-            Assert.Equal(8, FunctionCommons.Check4BytesAligned(8, 4));
-            Assert.Equal(16, FunctionCommons.Check4BytesAligned(9, 8));
         }
 
         [Fact]

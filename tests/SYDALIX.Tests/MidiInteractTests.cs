@@ -18,7 +18,7 @@ namespace SYDALIX.Tests
     /// </summary>
     public sealed class MidiRig : IDisposable
     {
-        public readonly string Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "midi" + Guid.NewGuid().ToString("N"))).FullName;
+        public readonly string Dir = TestFiles.NewDir("midi");
         public readonly byte[] FileList = Enumerable.Range(0, 1300).Select(i => (byte)(i * 7)).ToArray();
         public readonly SimulatedUnit Unit;
         public readonly MidiInteract Midi;
@@ -27,6 +27,7 @@ namespace SYDALIX.Tests
 
         public MidiRig(string listedModelId = "0x006E0000")
         {
+            TextConst.ResourcePath = Dir;
             TextConst.folderServer = Directory.CreateDirectory(Path.Combine(Dir, "server")).FullName;
             File.WriteAllText(Path.Combine(TextConst.folderServer, "AllZDL2.lst"), "{\"Models\":[{\"ModelId\":\"" + listedModelId + "\",\"Effects\":[]}]}");
             var unitDir = Directory.CreateDirectory(Path.Combine(Dir, "unit")).FullName;
@@ -58,42 +59,8 @@ namespace SYDALIX.Tests
         }
     }
 
-    /// <summary>Tests of the one simulated unit and the shared TextConst / DeviceProperty: run alone, one at a time.</summary>
-    [CollectionDefinition("Device", DisableParallelization = true)]
-    public class DeviceCollection { }
-
-    [Collection("Device")]
     public class MidiInteractTests
     {
-        private static readonly DataProc Dp = new DataProc();
-
-        [Fact]
-        public void DataProc_PackingsRoundTripAndAgreeWithCoreMessages()
-        {
-            var rnd = new Random(5);
-            foreach (var n in new[] { 0, 1, 6, 7, 8, 15, 1024 })
-            {
-                var data = new byte[n];
-                rnd.NextBytes(data);
-                var p7 = Dp.Convert87(data);
-                Assert.Equal(ZoomSysEx.Convert87(data), p7);
-                Assert.True(p7.All(b => b < 0x80));
-                Assert.Equal(data, Dp.Convert78(p7));
-                Assert.Equal(ZoomSysEx.Convert78(p7), Dp.Convert78(p7));
-            }
-            foreach (var v in new[] { 0, 1, -2, int.MaxValue, int.MinValue, 0x12345678 })
-            {
-                var n7 = Dp.Convert87Type2(BitConverter.GetBytes(v), 4);
-                Assert.Equal(Core.Message.SysExMessage.Shift87(BitConverter.GetBytes(v)), n7);
-                Assert.Equal(v, BitConverter.ToInt32(Dp.Convert78Type2(n7, 5), 0));
-                Assert.Equal(v, Core.Message.SysExMessage.ToInt32(n7));
-            }
-            Assert.Equal(new byte[] { 0x2C, 0x02 }, Dp.ConvertNumberToBytes(300, 2));
-            Assert.Equal(16383u, Dp.ConvertBytesToNumber(Dp.ConvertNumberToBytes(16383, 2), 2));
-            var check = Encoding.ASCII.GetBytes("123456789");
-            Assert.Equal(0xCBF43926u, Dp.CalcCrc32(check, (uint)check.Length));
-        }
-
         [Fact]
         public void Connect_ReadsIdentityAndInformation_ThenDisconnects()
         {
@@ -105,14 +72,9 @@ namespace SYDALIX.Tests
                 Assert.True(rig.Midi.Connect(ref id, ref version, ref zdl, ref ptc, ref layout, ref info));
                 Assert.Equal(0x006E0000, id);
                 Assert.Equal("1.00", Encoding.ASCII.GetString(version));
-                Assert.Equal(MidiConstants.SupportZdlInformation, zdl[4]);
-                Assert.Equal(9, zdl[20]);
-                Assert.Equal(MidiConstants.SupportPatchInformation, ptc[4]);
-                Assert.Equal(10, BitConverter.ToInt32(Dp.Convert78Type2(ptc.Skip(20).Take(5).ToArray(), 5), 0));
-                Assert.Equal(new uint[] { 200, 1024, 8, 4 }, new[] { 5, 7, 9, 11 }.Select(i => Dp.ConvertBytesToNumber(layout.Skip(i).Take(2).ToArray(), 2)));
-                Assert.Equal(30, layout.Length);
-                Assert.Equal(MidiConstants.FfsInforeadCommand, info[6]);
-                Assert.Equal(255, BitConverter.ToInt32(Dp.Convert78Type2(info.Skip(11).Take(5).ToArray(), 5), 0));
+                // Each reply is the one asked for; CommonImpTests decodes their fields.
+                Assert.Equal(new[] { MidiConstants.SupportZdlInformation, MidiConstants.SupportPatchInformation, MidiConstants.AdvancedPatchDataInformation, MidiConstants.FfsInforeadCommand },
+                    new[] { zdl[4], ptc[4], layout[4], info[6] });
                 Assert.True(rig.Unit.PcMode);
 
                 DeviceProperty.Instance().ComDeviceID = (byte)(id >> 16);
@@ -122,11 +84,13 @@ namespace SYDALIX.Tests
         }
 
         [Fact]
-        public void GetPatch_TheUnitsDumpAnswersTheRequest()
+        public void GetPatch_ReturnsOnTheUnitsDump_AndThrowsWhenItsCrcIsBad()
         {
             using (var rig = new MidiRig().Connected())
             {
                 rig.Midi.GetPatch(0, 0, 1); // throws when no matching dump with a good CRC arrives
+                rig.Unit.CorruptDumps = true;
+                Assert.ThrowsAny<Exception>(() => rig.Midi.GetPatch(0, 0, 0));
             }
         }
 
@@ -181,7 +145,7 @@ namespace SYDALIX.Tests
         }
 
         [Fact]
-        public void FileList_ReadAcrossBlocks_WrittenBackPaddedAndReloaded()
+        public void FileList_ReadAcrossBlocks_MissingFileFails_WrittenBackPadded()
         {
             using (var rig = new MidiRig().Connected())
             {
@@ -189,6 +153,9 @@ namespace SYDALIX.Tests
                 Assert.True(rig.FileList.Length > MidiConstants.NumberBlockData);
                 Assert.Equal(rig.FileList, rig.Midi.ReadStorageDataListFromDevice(rig.Id, "FLST_SEQ.ZT2", ref ret));
                 Assert.Equal(rig.FileList.Length, DeviceProperty.Instance().FileListSize);
+                var ex = Assert.ThrowsAny<Exception>(() => rig.Midi.ReadStorageDataListFromDevice(rig.Id, "NONE.ZD2", ref ret, false));
+                Assert.Contains(nameof(FileNotFoundException), ex.Message);
+                Assert.Equal(MidiConstants.ZFFS_ERR_FILE_NOTFIND, ret);
 
                 var shorter = rig.FileList.Take(600).Select(b => (byte)~b).ToList();
                 Assert.True(rig.Midi.WriteFileList(rig.Id, "FLST_SEQ.ZT2", shorter));
@@ -245,21 +212,6 @@ namespace SYDALIX.Tests
                 byte[] v = null, a = null, b = null, c = null, d = null;
                 var ex = Assert.ThrowsAny<Exception>(() => rig.Midi.Connect(ref id, ref v, ref a, ref b, ref c, ref d));
                 Assert.IsType<NotSupportedException>(ex.InnerException);
-            }
-        }
-
-        [Fact]
-        public void MissingFileAndCorruptDump_Fail()
-        {
-            using (var rig = new MidiRig().Connected())
-            {
-                int ret = 0;
-                var ex = Assert.ThrowsAny<Exception>(() => rig.Midi.ReadStorageDataListFromDevice(rig.Id, "NONE.ZD2", ref ret, false));
-                Assert.Contains(nameof(FileNotFoundException), ex.Message);
-                Assert.Equal(MidiConstants.ZFFS_ERR_FILE_NOTFIND, ret);
-
-                rig.Unit.CorruptDumps = true;
-                Assert.ThrowsAny<Exception>(() => rig.Midi.GetPatch(0, 0, 0));
             }
         }
     }

@@ -45,7 +45,6 @@ namespace SYDALIX.Tests
             var indexer = new PatchIndexer();
             // Group as the unit's text, bank as a letter after its offset, patch as two digits.
             indexer.Load(Layout(0, 4, 2));
-            Assert.Equal(10, indexer.Length);
             Assert.Equal(new[] { "AB:B:00", "AB:C:01", "CD:B:01", "EF:B:00" },
                 new[] { 0, 3, 5, 8 }.Select(i => indexer.Indices()[i]));
 

@@ -12,7 +12,7 @@ namespace SYDALIX.Tests
     public static class TestFiles
     {
         /// <summary>Text in exactly n bytes, zero-padded or cut.</summary>
-        public static byte[] Fixed(string s, int n)
+        static byte[] Fixed(string s, int n)
         {
             var b = new byte[n];
             var t = TextConst.TextEncoding.GetBytes(s ?? "");
@@ -30,7 +30,7 @@ namespace SYDALIX.Tests
         /// <summary>An effect file as Effect.ParserEffectFile reads it; lvl is Lvl[0] of the 64 levels.</summary>
         public static byte[] Zd2(uint id, string name, byte category = 1, string categoryName = "DRIVE",
             byte r = 0x10, byte g = 0x20, byte b = 0x30, string jp = "jp", string en = "en", byte[] icon = null,
-            uint gen = 1, ulong region = 1, byte lvl = 0, byte useUnitNum = 1, string version = "1.00", byte[] package = null)
+            uint gen = 1, ulong region = 1, byte lvl = 0, byte useUnitNum = 1, string version = "1.00")
         {
             var ms = new MemoryStream();
             var w = new BinaryWriter(ms);
@@ -44,7 +44,7 @@ namespace SYDALIX.Tests
             Chunk(w, "TXJ1", TextConst.TextEncoding.GetBytes(jp));
             Chunk(w, "TXE1", TextConst.TextEncoding.GetBytes(en));
             Chunk(w, "INFO", new byte[4].Concat(Fixed(categoryName, 3)).Concat(Fixed(categoryName, 6)).Concat(new byte[3]).Concat(BitConverter.GetBytes(1.5f)).ToArray());
-            Chunk(w, "DATA", package ?? new byte[] { 9, 8, 7 });
+            Chunk(w, "DATA", new byte[] { 9, 8, 7 });
             return ms.ToArray();
         }
 
@@ -61,9 +61,9 @@ namespace SYDALIX.Tests
         }
 
         /// <summary>One 26-byte effect record: file name (13), version (4), favourite, loaded, type (4), reserve (3).</summary>
-        public static byte[] Zt2Record(string fileName, uint type, byte favorite = 0, byte loaded = 1, string version = "1.00")
+        public static byte[] Zt2Record(string fileName, uint type, byte favorite = 0, byte loaded = 1)
         {
-            return Fixed(fileName, 13).Concat(Fixed(version, 4)).Concat(new[] { favorite, loaded })
+            return Fixed(fileName, 13).Concat(Fixed("1.00", 4)).Concat(new[] { favorite, loaded })
                 .Concat(BitConverter.GetBytes(type)).Concat(new byte[3]).ToArray();
         }
 
@@ -90,11 +90,13 @@ namespace SYDALIX.Tests
             return ms.ToArray();
         }
 
-        /// <summary>Writes bytes to a new file in a new temporary folder and returns its path.</summary>
-        public static string Write(byte[] bytes, string fileName = "file.bin")
+        /// <summary>A new temporary folder; the test deletes it.</summary>
+        public static string NewDir(string prefix) =>
+            Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), prefix + Guid.NewGuid().ToString("N"))).FullName;
+
+        /// <summary>Writes bytes to dir/fileName and returns the path.</summary>
+        public static string Write(string dir, byte[] bytes, string fileName = "file.bin")
         {
-            var dir = Path.Combine(Path.GetTempPath(), "sydalix_" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
             var path = Path.Combine(dir, fileName);
             File.WriteAllBytes(path, bytes);
             return path;

@@ -85,8 +85,8 @@ namespace SYDALIX.Common.InterfaceCommon
                     {
                         EffectRows effectRows = new EffectRows();
                         uint id = BitConverter.ToUInt32(effectContent.TypeNum, 0);
-                        // Remove invalid effects
-                        if (id == 0) continue;
+                        // Remove invalid effects (indexEffect still moves past them)
+                        if (id == 0) { indexEffect++; continue; }
 
                         EffectPool effectPool = GetAnEffectPool(id);
                         // An id not found in any server model comes back as the dummy effect; the
@@ -102,9 +102,8 @@ namespace SYDALIX.Common.InterfaceCommon
                         effectRows.category = effectPool.type;
                         effectRows.EffectName = effectPool.Effectname;
                         effectRows.id = id;
-                        // indexEffect tracks the position of effectContent in EffectContents; it
-                        // is incremented only after a row is added, so it must not be skipped by a
-                        // continue placed after this point.
+                        // indexEffect tracks the position of effectContent in EffectContents, so
+                        // every record it passes, added or skipped, must increment it.
                         string version = new string(category.EffectContents[indexEffect].VersionStr);
                         effectRows.version = version;
                         // A version field that is still zero filled holds consecutive nulls and is

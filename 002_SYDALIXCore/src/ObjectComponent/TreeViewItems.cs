@@ -370,7 +370,7 @@ namespace SYDALIX.Core.ObjectComponent
             {
                 // imagePath is a file name under Resource in the application package.
                 Image image =
-                        new Image() { Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(@"pack://application:,,/Resource/" + imagePath)) };
+                        new Image() { Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(@"pack://application:,,,/Resource/" + imagePath)) };
                 image.Width = 20;
                 image.Height = 20;
                 Stack.Children.Add(image);

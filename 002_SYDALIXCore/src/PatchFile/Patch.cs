@@ -35,7 +35,6 @@ namespace SYDALIX.Core.PatchFile
                     switch (new string(dllChunkHdr.CkID))
                     {
                         case "PTCF":
-                            parserResult.DllChunkHdr = dllChunkHdr;
                             parserResult.Gen = BitConverter.ToUInt32(body, 0);
                             parserResult.UseUnitNum = BitConverter.ToUInt32(body, 4);
                             parserResult.SupportRegion = BitConverter.ToUInt64(body, 8);
@@ -44,10 +43,10 @@ namespace SYDALIX.Core.PatchFile
                             parserResult.PatchNameStr = TextConst.TextEncoding.GetString(body).Split('\0')[0];
                             break;
                         case "TXJ1":
-                            parserResult.TextCkJapanesePatch = new TextCkJapanesePatch { DllChunkHdr = dllChunkHdr, Str = TextConst.TextEncoding.GetString(body).ToCharArray() };
+                            parserResult.TextCkJapanesePatch = new TextCkJapanesePatch { Str = TextConst.TextEncoding.GetString(body).ToCharArray() };
                             break;
                         case "TXE1":
-                            parserResult.TextCkEnglishPatch = new TextCkEnglishPatch { DllChunkHdr = dllChunkHdr, Str = TextConst.TextEncoding.GetString(body).ToCharArray() };
+                            parserResult.TextCkEnglishPatch = new TextCkEnglishPatch { Str = TextConst.TextEncoding.GetString(body).ToCharArray() };
                             break;
                         case "TYPE":
                             for (int i = 0; i + 4 <= body.Length; i += 4)

@@ -8,8 +8,6 @@ namespace SYDALIX.Core.PatchFile
     /// </summary>
     public class PatchDataHdr
     {
-        public DllChunkHdrPatch DllChunkHdr { get; set; }
-
         /// <summary>
         /// Generation bits, compared with DeviceProperty.PtcSupportGen.
         /// </summary>

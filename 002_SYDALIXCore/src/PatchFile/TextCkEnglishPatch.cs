@@ -5,8 +5,6 @@ namespace SYDALIX.Core.PatchFile
     /// </summary>
     public class TextCkEnglishPatch
     {
-        public DllChunkHdrPatch DllChunkHdr { get; set; }
-
         public char[] Str { get; set; }
     }
 }

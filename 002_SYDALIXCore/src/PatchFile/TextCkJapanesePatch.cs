@@ -5,8 +5,6 @@ namespace SYDALIX.Core.PatchFile
     /// </summary>
     public class TextCkJapanesePatch
     {
-        public DllChunkHdrPatch DllChunkHdr { get; set; }
-
         public char[] Str { get; set; }
     }
 }
