@@ -641,7 +641,8 @@ namespace SYDALIX.EffectManageAppUI
             try
             {
                 int undoType = _undoRedo.Undo(ref ListPatch, _interactSys, this);
-                // The row an undo selects has been sent by the undo itself (SelectRow skips it).
+                // The row an undo selects has been sent by the undo itself (Dg_RowSelected sends no row
+                // that code selects).
                 if (undoType == (int)ActionType.ListSelect)
                     BackupSendBuffer(dgPatchClient.SelectedItem as PatchRows);
                 // Undo types 1 and 2 change the device list, so the list is reordered. Other types
@@ -889,6 +890,12 @@ namespace SYDALIX.EffectManageAppUI
             // Another row chosen while a cell is edited ends the edit, as Tab does.
             if ( IsTextChange )
                 ListEndChangeText( _cellIndex, true, true );
+            // Only a press on a row sends it: the rows that a move, a copy or an undo selects are
+            // not sent (IsDragPatchRow is set from the press on a row until its release or drag).
+            if ( !IsDragPatchRow || Mouse.LeftButton != MouseButtonState.Pressed )
+            {
+                return;
+            }
             // Sent once the grid has settled its selection, so a click that replaces a selection
             // counts one row.
             var row = ( sender as DataGridRow )?.Item as PatchRows;
@@ -1780,9 +1787,9 @@ namespace SYDALIX.EffectManageAppUI
             }
         }
         /// <summary>
-        /// Moves every non-empty patch's file to the file name for its current list position. It
-        /// goes through a TempData copy so that files which swap places are not overwritten before
-        /// they have been read.
+        /// Moves every row's patch file, named or nameless, to the file name for its current list
+        /// position. It goes through a TempData copy so that files which swap places are not
+        /// overwritten before they have been read.
         /// </summary>
         public void ListReOrder()
         {
@@ -1806,36 +1813,33 @@ namespace SYDALIX.EffectManageAppUI
                     var dirPatch = Directory.CreateDirectory(TextConst.folderPatchDump);
                     for (int i = 0; i < ListPatch.Count; i++)
                     {
-                        if(!ListPatch[i].IsEmpty)
+                        fi = new FileInfo(ListPatch[i].Path);
+                        int dataFileIndex = -1;
+                        // Files from outside the dump folder, or with no leading number, get
+                        // index -1. They are copied into temp so they are always written to
+                        // their slot.
+                        if (!fi.FullName.Contains(TextConst.folderPatchDump) || !int.TryParse(fi.Name.Split()[0].Trim(), out dataFileIndex))
                         {
-                            fi = new FileInfo(ListPatch[i].Path);
-                            int dataFileIndex = -1;
-                            // Files from outside the dump folder, or with no leading number, get
-                            // index -1. They are copied into temp so they are always written to
-                            // their slot.
-                            if (!fi.FullName.Contains(TextConst.folderPatchDump) || !int.TryParse(fi.Name.Split()[0].Trim(), out dataFileIndex))
-                            {
-                                dataFileIndex = -1;
-                                FunctionCommons.SafeCopyFile(fi.FullName, Path.Combine(tempDir, fi.Name), false);
-                            }
-                            // A file is only rewritten when its number differs from its new
-                            // position. Split() with no arguments splits on whitespace, so "3 -
-                            // A.zptc" gives 3.
-                            if (File.Exists(Path.Combine(tempDir, fi.Name)) && dataFileIndex != i)
-                            {
-                                var newFileName = _interactSys.GetPatchFileName(dirPatch, Convert.ToUInt32(i));
-                                var newDataPath = Path.Combine(TextConst.FolderPatchEffect, newFileName);
-                                FunctionCommons.LogDebugMethod("Move file " + Path.Combine(tempDir, fi.Name) + " to " + newDataPath, 1);
-                                FunctionCommons.SafeCopyFile(Path.Combine(tempDir, fi.Name), newDataPath, true);
+                            dataFileIndex = -1;
+                            FunctionCommons.SafeCopyFile(fi.FullName, Path.Combine(tempDir, fi.Name), false);
+                        }
+                        // A file is only rewritten when its number differs from its new
+                        // position. Split() with no arguments splits on whitespace, so "3 -
+                        // A.zptc" gives 3.
+                        if (File.Exists(Path.Combine(tempDir, fi.Name)) && dataFileIndex != i)
+                        {
+                            var newFileName = _interactSys.GetPatchFileName(dirPatch, Convert.ToUInt32(i));
+                            var newDataPath = Path.Combine(TextConst.FolderPatchEffect, newFileName);
+                            FunctionCommons.LogDebugMethod("Move file " + Path.Combine(tempDir, fi.Name) + " to " + newDataPath, 1);
+                            FunctionCommons.SafeCopyFile(Path.Combine(tempDir, fi.Name), newDataPath, true);
 
-                                ListPatch[i].Path = Path.Combine(TextConst.folderPatchDump, newFileName);
-                            }
-                            else if (!File.Exists(Path.Combine(tempDir, fi.Name)))
-                            {
-                                // A non-empty row whose file is in neither location stops the
-                                // reorder. Rows before it have already been moved.
-                                throw new FileNotFoundException();
-                            }
+                            ListPatch[i].Path = Path.Combine(TextConst.folderPatchDump, newFileName);
+                        }
+                        else if (!File.Exists(Path.Combine(tempDir, fi.Name)))
+                        {
+                            // A row whose file is in neither location stops the reorder.
+                            // Rows before it have already been moved.
+                            throw new FileNotFoundException();
                         }
                     }
 
@@ -1881,23 +1885,20 @@ namespace SYDALIX.EffectManageAppUI
                     // nothing is moved.
                     for (int i = fromIndex; i <= toIndex; i++)
                     {
-                        if(!ListPatch[i].IsEmpty)
-                        {
-                            fi = new FileInfo(ListPatch[i].Path);
-                            //Backup Patch to temp folder
-                            FunctionCommons.SafeCopyFile(fi.FullName, Path.Combine(tempDir, fi.Name), false);
-                            var newFileName = _interactSys.GetPatchFileName(dirPatch, Convert.ToUInt32(i));
-                            var newDataPath = Path.Combine(TextConst.FolderPatchEffect, newFileName);
-                            FunctionCommons.LogDebugMethod("Move file " + Path.Combine(tempDir, fi.Name) + " to " + newDataPath, 1);
+                        fi = new FileInfo(ListPatch[i].Path);
+                        //Backup Patch to temp folder
+                        FunctionCommons.SafeCopyFile(fi.FullName, Path.Combine(tempDir, fi.Name), false);
+                        var newFileName = _interactSys.GetPatchFileName(dirPatch, Convert.ToUInt32(i));
+                        var newDataPath = Path.Combine(TextConst.FolderPatchEffect, newFileName);
+                        FunctionCommons.LogDebugMethod("Move file " + Path.Combine(tempDir, fi.Name) + " to " + newDataPath, 1);
 
-                            // Add throws if two rows share a file name, which ends the reorder
-                            // before any copy has run.
-                            lstBackupMove.Add(Path.Combine(tempDir, fi.Name), newDataPath);
+                        // Add throws if two rows share a file name, which ends the reorder
+                        // before any copy has run.
+                        lstBackupMove.Add(Path.Combine(tempDir, fi.Name), newDataPath);
 
-                            // The new path is the slot's dump file, "i - slot.zptc", the name the
-                            // device service writes the dump back under.
-                            ListPatch[i].Path = Path.Combine(TextConst.folderPatchDump, newFileName);
-                        }
+                        // The new path is the slot's dump file, "i - slot.zptc", the name the
+                        // device service writes the dump back under.
+                        ListPatch[i].Path = Path.Combine(TextConst.folderPatchDump, newFileName);
                     }
 
                     //Process all step to setup dump data from device list
