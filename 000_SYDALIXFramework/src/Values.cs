@@ -29,13 +29,15 @@ namespace SYDALIX.Framework
 
         public int Value
         {
-            get => _value;
+            get { return _value; }
             set
             {
                 var last = _value;
                 _value = value;
                 if (last != value)
+                {
                     ValueChanged?.Invoke(this, new ValueChangedEventArgs(last, value));
+                }
             }
         }
     }

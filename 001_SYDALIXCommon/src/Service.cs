@@ -28,7 +28,19 @@ namespace SYDALIX.Common
 
         public void CreateFolderSYDALIX()
         {
-            foreach (string folder in new[] { TextConst.ResourcePath, TextConst.folderServer, TextConst.FolderPatchEffect, TextConst.folderPatchDump, TextConst.folderPatchBackup, TextConst.folderPatchPool, TextConst.folderTemp, TextConst.folderDatabackupTemp, TextConst.fldTmpPtcList, TextConst.fldTmpPtcPool })
+            foreach (string folder in new[]
+            {
+                TextConst.ResourcePath,
+                TextConst.folderServer,
+                TextConst.FolderPatchEffect,
+                TextConst.folderPatchDump,
+                TextConst.folderPatchBackup,
+                TextConst.folderPatchPool,
+                TextConst.folderTemp,
+                TextConst.folderDatabackupTemp,
+                TextConst.fldTmpPtcList,
+                TextConst.fldTmpPtcPool
+            })
             {
                 Directory.CreateDirectory(folder);
             }
@@ -79,8 +91,10 @@ namespace SYDALIX.Common
         }
 
         [Obsolete]
-        public bool CheckConnectToServer(string url) =>
-            this.CheckConnectToServer(url, 1);
+        public bool CheckConnectToServer(string url)
+        {
+            return this.CheckConnectToServer(url, 1);
+        }
 
         /// <summary>
         /// Sends up to n HEAD requests and answers whether one of them succeeded.

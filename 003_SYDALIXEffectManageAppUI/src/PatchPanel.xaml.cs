@@ -506,7 +506,9 @@ namespace SYDALIX.EffectManageAppUI
         {
             // The pool does not depend on the unit, so it is shown as soon as the panel is.
             if (!poolLoaded)
+            {
                 PoolReload();
+            }
         }
 
         private void UserControl_SizeChanged(object sender, SizeChangedEventArgs e)
@@ -644,7 +646,9 @@ namespace SYDALIX.EffectManageAppUI
                 // The row an undo selects has been sent by the undo itself (Dg_RowSelected sends no row
                 // that code selects).
                 if (undoType == (int)ActionType.ListSelect)
+                {
                     BackupSendBuffer(dgPatchClient.SelectedItem as PatchRows);
+                }
                 // Undo types 1 and 2 change the device list, so the list is reordered. Other types
                 // touch the pool, so its saved sort order is rewritten.
                 if (undoType != 1 && undoType != 2)
@@ -911,7 +915,9 @@ namespace SYDALIX.EffectManageAppUI
             }
             var row = ( sender as DataGridRow )?.Item as PatchRows;
             if ( row == null || row.IsEmpty || NoAction || !_property.IsConnected )
+            {
                 return;
+            }
             // The first click of the double-click may have started an inline edit; the dialog
             // takes over from it.
             ListEndChangeText( _cellIndex, false, true );
@@ -3179,7 +3185,9 @@ namespace SYDALIX.EffectManageAppUI
                     {
                         int files = Directory.GetFiles(TextConst.folderPatchDump, TextConst.PatchFilePattern).Length;
                         if (files > 0)
+                        {
                             _property.PtcTotalNumberOfPatches = (uint)files;
+                        }
                     }
                     indexer.Load(_property);
                     _totalPatch = _property.PtcTotalNumberOfPatches;
@@ -3225,9 +3233,13 @@ namespace SYDALIX.EffectManageAppUI
             try
             {
                 if (LoadDataPatchList != null || !_property.IsConnected)
+                {
                     return;
+                }
                 if (!indexer.IsLoaded)
+                {
                     LoadDevice();
+                }
                 LoadDataPatchList = new Thread(ListLoad) { IsBackground = true };
                 LoadDataPatchList.Start();
             }
@@ -3246,7 +3258,9 @@ namespace SYDALIX.EffectManageAppUI
         {
             FunctionCommons.LogError(ex);
             if (disconnect && _interactSys != null)
+            {
                 _interactSys.DisconnectDevice();
+            }
         }
 
         /// <summary>
@@ -3278,8 +3292,11 @@ namespace SYDALIX.EffectManageAppUI
         {
             var patch = StaticMethod.GetPatchInformation(path);
             if (patch == null)
+            {
                 return null;
-            string target = Path.Combine(folder, string.Format(TextConst.PatchFileFormat, index, FunctionCommons.RemoveIllegalFilenameChars(patch.PatchNameStr)));
+            }
+            string target = Path.Combine(folder, string.Format(TextConst.PatchFileFormat, index,
+                FunctionCommons.RemoveIllegalFilenameChars(patch.PatchNameStr)));
             FunctionCommons.SafeCopyFile(path, target, true);
             var item = new TreeViewItems(EffectPanel.ListEffect, indexer.Indices());
             item.SetDetail(patch.PatchNameStr, target, IsIncompatible(patch));
@@ -3300,7 +3317,9 @@ namespace SYDALIX.EffectManageAppUI
         {
             var device = _deviceCompatibility;
             if (device == null)
+            {
                 return false;
+            }
             return patch == null || (patch.Gen & device.Gen) == 0 || (patch.SupportRegion & device.SupportRegion) == 0
                    || patch.UseUnitNum > device.UseUnitNum;
         }
@@ -3344,7 +3363,9 @@ namespace SYDALIX.EffectManageAppUI
         {
             var item = _poolSelectedItems.LastOrDefault();
             if (item != null && item.Child.Count == 0)
+            {
                 item = item.Parent as TreeViewItems;
+            }
             _restoreAllowed = item != null && item.IsBackup && item.Child.Count > 0;
             EnableBackupRestore(true);
         }
@@ -3363,11 +3384,15 @@ namespace SYDALIX.EffectManageAppUI
             var item = grid.SelectedItems.Cast<object>().OrderBy(i => grid.Items.IndexOf(i)).FirstOrDefault();
             var column = grid.CurrentColumn ?? grid.Columns.FirstOrDefault();
             if (item == null || column == null)
+            {
                 return;
+            }
             grid.CurrentCell = new DataGridCellInfo(item, column);
             grid.ScrollIntoView(item);
             if (!focus)
+            {
                 return;
+            }
             grid.UpdateLayout();
             (grid.ItemContainerGenerator.ContainerFromItem(item) as DataGridRow)?.Focus();
         }
@@ -3381,7 +3406,9 @@ namespace SYDALIX.EffectManageAppUI
             var control = sender as FrameworkElement;
             var scroll = control?.GetChild<ScrollViewer>();
             if (scroll == null)
+            {
                 return;
+            }
             long now = stopwatch.ElapsedMilliseconds;
             double y = e.GetPosition(control).Y;
             if (y >= Distance && y <= control.ActualHeight - Distance)
@@ -3392,9 +3419,13 @@ namespace SYDALIX.EffectManageAppUI
             for (int i = now - dragStartTime >= dragToScrollTime ? 3 : 1; i > 0; i--)
             {
                 if (y < Distance)
+                {
                     scroll.LineUp();
+                }
                 else
+                {
                     scroll.LineDown();
+                }
             }
         }
 
@@ -3410,8 +3441,11 @@ namespace SYDALIX.EffectManageAppUI
         {
             if (row == null || row.IsEmpty || NoAction || !_property.IsConnected
                 || dgPatchClient.SelectedItems.Count != 1 || ListPatch.IndexOf(row) == _rowIndexRowBuffer)
+            {
                 return;
+            }
             if (IsSendBufferBackup && _rowIndexRowBuffer >= 0 && _rowIndexRowBuffer < ListPatch.Count)
+            {
                 _undoRedo.InsertUndo(new List<ItemBackup>
                 {
                     new UndoRedoSelectPatch
@@ -3421,6 +3455,7 @@ namespace SYDALIX.EffectManageAppUI
                         Client = dgPatchClient
                     }
                 }, ActionType.ListSelect);
+            }
             BackupSendBuffer(row);
             string path = row.Path;
             SendBuffer = new Thread(() =>
@@ -3450,7 +3485,9 @@ namespace SYDALIX.EffectManageAppUI
             willDeselect = _dataGridRow != null && _dataGridRow.IsSelected && e.ClickCount == 1
                            && !IsTextChange && !CtrlPressed && !ShiftPressed;
             if (willDeselect)
+            {
                 e.Handled = true;
+            }
         }
 
         private void Dg_RowPreviewMouseUp(object sender, MouseButtonEventArgs e)
@@ -3458,7 +3495,9 @@ namespace SYDALIX.EffectManageAppUI
             IsDragPatchRow = false;
             var row = (sender as DataGridRow)?.Item as PatchRows;
             if (!willDeselect || row == null || dgPatchClient.SelectedItems.Count <= 1)
+            {
                 return;
+            }
             // No drag followed the press, so the click selects just this row.
             willDeselect = false;
             dgPatchClient.SelectedItem = row;
@@ -3472,7 +3511,9 @@ namespace SYDALIX.EffectManageAppUI
                 || NoAction || !_property.IsConnected
                 || (Math.Abs(diff.X) <= SystemParameters.MinimumHorizontalDragDistance
                     && Math.Abs(diff.Y) <= SystemParameters.MinimumVerticalDragDistance))
+            {
                 return;
+            }
             IsDragPatchRow = willDeselect = false;
             try
             {
@@ -3500,11 +3541,15 @@ namespace SYDALIX.EffectManageAppUI
         private void CellClick(object sender, MouseButtonEventArgs e, int index)
         {
             if (!willDeselect || dgPatchClient.SelectedItems.Count != 1)
+            {
                 return;
+            }
             willDeselect = false;
             var cell = sender as DataGridCell;
             if (cell != null)
+            {
                 dgPatchClient.CurrentCell = new DataGridCellInfo(cell);
+            }
             ChangePatchnameOrComment(sender, index);
             e.Handled = IsTextChange;
         }
@@ -3545,7 +3590,9 @@ namespace SYDALIX.EffectManageAppUI
                 var data = e.Data.GetData(DataFormats.FileDrop) as string[];
                 var files = DragGetFiles(data, TextConst.PatchFilePattern, DragDestination.PatchList);
                 if (row == null || files.Count == 0 || NoAction || !_property.IsConnected)
+                {
                     return;
+                }
                 int target = dgPatchClient.Items.IndexOf(row);
                 if (DragGetSource(data, TextConst.PatchFilePattern, DragDestination.PatchList) != DragSource.PatchList)
                 {
@@ -3561,7 +3608,9 @@ namespace SYDALIX.EffectManageAppUI
                     // itself, it stays.
                     int to = target > _firstIndexDrag ? Math.Max(_firstIndexDrag, target - rows.Count + 1) : target;
                     if (to != _firstIndexDrag)
+                    {
                         ListSort(rows.Select(r => r.Path).ToList(), _firstIndexDrag, to);
+                    }
                 }
                 else if (Configuration.AllowNonContinuousSortList)
                 {
@@ -3608,7 +3657,9 @@ namespace SYDALIX.EffectManageAppUI
             if (item != null && e.ChangedButton == MouseButton.Right)
             {
                 if (!_poolSelectedItems.Contains(item))
+                {
                     item.IsSelected = true;
+                }
                 _currentItemRightClick = lastPoolItem = item;
             }
         }
@@ -3624,7 +3675,9 @@ namespace SYDALIX.EffectManageAppUI
             willChangeText = false;
             _patchPoolChangeText = null;
             if (change && pending && item != null)
+            {
                 ShowDialog(item);
+            }
         }
 
         private void ShowDialog(TreeViewItems item)
@@ -3662,7 +3715,9 @@ namespace SYDALIX.EffectManageAppUI
                 {
                     var parent = item.Parent as TreeViewItems;
                     if (parent != null && (parent.IsBackup || _poolSelectedItems.Contains(parent)))
+                    {
                         continue;
+                    }
                     entries.Add(new UndoRedoItemPatchPool
                     {
                         ItemBackup = item,
@@ -3672,7 +3727,9 @@ namespace SYDALIX.EffectManageAppUI
                     });
                 }
                 if (entries.Count == 0)
+                {
                     return;
+                }
                 Directory.CreateDirectory(TextConst.folderDatabackupTemp);
                 StaticMethod.UnselectAll(tvPatchBackup);
                 foreach (var entry in entries)
@@ -3680,12 +3737,18 @@ namespace SYDALIX.EffectManageAppUI
                     var item = entry.ItemBackup;
                     entry.NewPath = FunctionCommons.NonDuplicateFileName(Path.Combine(TextConst.folderDatabackupTemp, Path.GetFileName(item.Path)));
                     if (Directory.Exists(item.Path))
+                    {
                         Directory.Move(item.Path, entry.NewPath);
+                    }
                     else
+                    {
                         File.Move(item.Path, entry.NewPath);
+                    }
                     var parent = entry.ParentContentBackup as TreeViewItems;
                     if (parent == null)
+                    {
                         tvPatchBackup.Items.Remove(item);
+                    }
                     else
                     {
                         parent.Child.Remove(item);
@@ -3693,7 +3756,9 @@ namespace SYDALIX.EffectManageAppUI
                     }
                 }
                 foreach (var parent in entries.Select(x => x.ParentContentBackup).OfType<TreeViewItems>().Distinct())
+                {
                     parent.Refresh();
+                }
                 // Undo inserts in list order, so each lower place comes first.
                 _undoRedo.InsertUndo(entries.OrderBy(x => x.Index).Cast<ItemBackup>().ToList(), ActionType.PoolDelete);
                 CreateSortJson();
@@ -3713,9 +3778,13 @@ namespace SYDALIX.EffectManageAppUI
         private bool IsDropAllow(int count, DragSource source, TreeViewItems parent, bool isOneItem, bool isFolderOneItem, bool isContinuous)
         {
             if (count <= 0)
+            {
                 return false;
+            }
             if (source != DragSource.PatchPool)
+            {
                 return parent == null || !parent.IsBackup;
+            }
             bool backup = (parent != null && parent.IsBackup) || (_dragParent != null && _dragParent.IsBackup);
             return isContinuous && _firstIndexDrag >= 0
                    && !(parent != null && (isFolderOneItem || _poolSelectedItems.Any(i => i.IsFolder)))
@@ -3757,7 +3826,9 @@ namespace SYDALIX.EffectManageAppUI
             try
             {
                 if (files.Count == 0)
+                {
                     return;
+                }
                 var created = new List<ItemBackup>();
                 string groupDir = Path.GetDirectoryName(files[0]);
                 if (parent == null && files.Count > 1 && Path.GetFileName(groupDir).StartsWith("New Patch Group")
@@ -3768,7 +3839,9 @@ namespace SYDALIX.EffectManageAppUI
                     var group = new TreeViewItems(EffectPanel.ListEffect, indexer.Indices());
                     group.SetDetail(Path.GetFileName(folder), folder, false);
                     foreach (var file in files.OrderBy(GetFileIndex))
+                    {
                         group.AddItemChild(PoolCopy(file, folder));
+                    }
                     group.Refresh();
                     tvPatchBackup.Items.Insert(index < 0 ? tvPatchBackup.Items.Count : Math.Min(index, tvPatchBackup.Items.Count), group);
                     created.Add(new UndoRedoItemPatchPool { ItemBackup = group, ParentContentBackup = tvPatchBackup });
@@ -3779,9 +3852,13 @@ namespace SYDALIX.EffectManageAppUI
                     {
                         var item = PoolCopy(file, parent?.Path ?? TextConst.folderPatchPool);
                         if (parent != null)
+                        {
                             parent.InsertItemChildAt(index < 0 ? parent.Child.Count : Math.Min(index++, parent.Child.Count), item);
+                        }
                         else
+                        {
                             tvPatchBackup.Items.Insert(index < 0 ? tvPatchBackup.Items.Count : Math.Min(index++, tvPatchBackup.Items.Count), item);
+                        }
                         created.Add(new UndoRedoItemPatchPool { ItemBackup = item, ParentContentBackup = (object)parent ?? tvPatchBackup });
                     }
                     parent?.Refresh();
@@ -3821,7 +3898,9 @@ namespace SYDALIX.EffectManageAppUI
             {
                 IList from = fromParent == null ? (IList)tvPatchBackup.Items : fromParent.Child;
                 if (count <= 0 || fromIndex < 0 || fromIndex + count > from.Count)
+                {
                     return;
+                }
                 bool same = Equals(fromParent, toParent);
                 var root = tvPatchBackup.Items.Cast<TreeViewItems>().ToList();
                 var fromBefore = fromParent?.Child.ToList();
@@ -3830,7 +3909,9 @@ namespace SYDALIX.EffectManageAppUI
                 foreach (var item in moved)
                 {
                     if (fromParent == null)
+                    {
                         tvPatchBackup.Items.Remove(item);
+                    }
                     else
                     {
                         fromParent.Child.Remove(item);
@@ -3839,40 +3920,58 @@ namespace SYDALIX.EffectManageAppUI
                 }
                 int size = toParent == null ? tvPatchBackup.Items.Count : toParent.Child.Count;
                 if (toIndex < 0 || toIndex > size)
+                {
                     toIndex = size;
+                }
                 for (int i = 0; i < moved.Count; i++)
                 {
                     var item = moved[i];
                     if (!same && File.Exists(item.Path))
                     {
-                        string target = FunctionCommons.NonDuplicateFileName(Path.Combine(toParent?.Path ?? TextConst.folderPatchPool, Path.GetFileName(item.Path)));
+                        string target = FunctionCommons.NonDuplicateFileName(
+                            Path.Combine(toParent?.Path ?? TextConst.folderPatchPool, Path.GetFileName(item.Path)));
                         FunctionCommons.SafeCopyFile(item.Path, target, false);
                         File.Delete(item.Path);
                         item.Path = target;
                     }
                     if (toParent == null)
+                    {
                         tvPatchBackup.Items.Insert(toIndex + i, item);
+                    }
                     else
+                    {
                         toParent.InsertItemChildAt(toIndex + i, item);
+                    }
                 }
                 fromParent?.Refresh();
                 if (!same)
+                {
                     toParent?.Refresh();
+                }
                 if (same)
+                {
                     _undoRedo.InsertUndo(new List<ItemBackup>
                     {
                         new UndoRedoItemPatchPool { ParentContentBackup = (object)fromParent ?? tvPatchBackup, ListSort = fromBefore ?? root }
                     }, fromParent == null ? ActionType.PoolSortRoot : ActionType.PoolSortGroup);
+                }
                 else
+                {
                     _undoRedo.InsertUndo(new List<ItemBackup>
                     {
                         new UndoRedoSortPatchPool
                         {
-                            FromParentContentBackup = fromParent, ToParentContentBackup = toParent,
-                            Count = count, FromIndex = fromIndex, ToIndex = toIndex,
-                            ListSortTree = root, FromParentListSort = fromBefore, ToParentListSort = toBefore
+                            FromParentContentBackup = fromParent,
+                            ToParentContentBackup = toParent,
+                            Count = count,
+                            FromIndex = fromIndex,
+                            ToIndex = toIndex,
+                            ListSortTree = root,
+                            FromParentListSort = fromBefore,
+                            ToParentListSort = toBefore
                         }
                     }, ActionType.PoolSort);
+                }
                 CreateSortJson();
                 SwitchBackupRestore();
             }
@@ -3908,7 +4007,13 @@ namespace SYDALIX.EffectManageAppUI
 
         private static SortObject ToSortObject(TreeViewItems item)
         {
-            return new SortObject { Path = item.Path, Model = item.Model, IsFolder = item.IsFolder, SubItem = item.Child.Select(ToSortObject).ToList() };
+            return new SortObject
+            {
+                Path = item.Path,
+                Model = item.Model,
+                IsFolder = item.IsFolder,
+                SubItem = item.Child.Select(ToSortObject).ToList()
+            };
         }
 
         /// <summary>
@@ -3930,7 +4035,9 @@ namespace SYDALIX.EffectManageAppUI
                 try
                 {
                     if (File.Exists(SortFilePath))
+                    {
                         sorts = _javaScriptConverter.Deserialize<SortJson>(File.ReadAllText(SortFilePath))?.Sorts;
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -3970,7 +4077,9 @@ namespace SYDALIX.EffectManageAppUI
             item.SetDetail(Path.GetFileName(path), path, false);
             item.Model = sort?.Model;
             foreach (var file in SortPaths(Directory.GetFiles(path, TextConst.PatchFilePattern), sort?.SubItem))
+            {
                 item.Child.Add(PoolItem(file, null));
+            }
             item.Refresh();
             return item;
         }

@@ -10,7 +10,10 @@ namespace SYDALIX.Multimedia
 {
     public class ErrorEventArgs : EventArgs
     {
-        public ErrorEventArgs(Exception error) => Error = error;
+        public ErrorEventArgs(Exception error)
+        {
+            Error = error;
+        }
 
         public Exception Error { get; }
     }
@@ -26,16 +29,24 @@ namespace SYDALIX.Multimedia.Midi
         public SysExMessage(byte[] bytes)
         {
             if (bytes == null || bytes.Length < 2 || bytes[0] != 0xF0 || bytes[bytes.Length - 1] != 0xF7)
+            {
                 throw new ArgumentException("Not a system-exclusive message");
+            }
             _bytes = (byte[])bytes.Clone();
         }
 
-        public byte[] GetBytes() => (byte[])_bytes.Clone();
+        public byte[] GetBytes()
+        {
+            return (byte[])_bytes.Clone();
+        }
     }
 
     public class SysExMessageEventArgs : EventArgs
     {
-        public SysExMessageEventArgs(SysExMessage message) => Message = message;
+        public SysExMessageEventArgs(SysExMessage message)
+        {
+            Message = message;
+        }
 
         public SysExMessage Message { get; }
     }
@@ -54,10 +65,15 @@ namespace SYDALIX.Multimedia.Midi
         protected MidiPort(int deviceID)
         {
             if (deviceID < 0 || deviceID >= InputDevice.DeviceCount)
+            {
                 throw new OutputDeviceException("MMSYSERR_BADDEVICEID: no MIDI device " + deviceID);
+            }
             DeviceID = deviceID;
             Handle = (IntPtr)System.Threading.Interlocked.Increment(ref _lastHandle);
-            lock (OpenPorts) OpenPorts.Add(this);
+            lock (OpenPorts)
+            {
+                OpenPorts.Add(this);
+            }
         }
 
         public int DeviceID { get; }
@@ -69,20 +85,32 @@ namespace SYDALIX.Multimedia.Midi
         public virtual void Close()
         {
             IsClosed = true;
-            lock (OpenPorts) OpenPorts.Remove(this);
+            lock (OpenPorts)
+            {
+                OpenPorts.Remove(this);
+            }
         }
 
         protected static void Close<T>(IntPtr handle) where T : MidiPort
         {
             MidiPort port;
-            lock (OpenPorts) port = OpenPorts.OfType<T>().FirstOrDefault(p => p.Handle == handle);
-            if (port == null) throw new OutputDeviceException("MMSYSERR_INVALHANDLE");
+            lock (OpenPorts)
+            {
+                port = OpenPorts.OfType<T>().FirstOrDefault(p => p.Handle == handle);
+            }
+            if (port == null)
+            {
+                throw new OutputDeviceException("MMSYSERR_INVALHANDLE");
+            }
             port.Close();
         }
 
         protected static List<T> Ports<T>() where T : MidiPort
         {
-            lock (OpenPorts) return OpenPorts.OfType<T>().ToList();
+            lock (OpenPorts)
+            {
+                return OpenPorts.OfType<T>().ToList();
+            }
         }
     }
 
@@ -91,7 +119,10 @@ namespace SYDALIX.Multimedia.Midi
         public InputDevice(int deviceID) : base(deviceID) { }
 
         /// <summary>1 while the simulated unit is plugged in, else 0.</summary>
-        public static int DeviceCount => SimulatedUnit.Current != null ? 1 : 0;
+        public static int DeviceCount
+        {
+            get { return SimulatedUnit.Current != null ? 1 : 0; }
+        }
 
         public bool IsRecording { get; private set; }
 
@@ -99,11 +130,20 @@ namespace SYDALIX.Multimedia.Midi
 
         public event EventHandler<ErrorEventArgs> Error;
 
-        public static void Close(IntPtr handle) => Close<InputDevice>(handle);
+        public static void Close(IntPtr handle)
+        {
+            Close<InputDevice>(handle);
+        }
 
-        public void StartRecording() => IsRecording = !IsClosed;
+        public void StartRecording()
+        {
+            IsRecording = !IsClosed;
+        }
 
-        public void StopRecording() => IsRecording = false;
+        public void StopRecording()
+        {
+            IsRecording = false;
+        }
 
         public override void Close()
         {
@@ -115,14 +155,18 @@ namespace SYDALIX.Multimedia.Midi
         internal static void Deliver(byte[] message)
         {
             foreach (var port in Ports<InputDevice>().Where(p => p.IsRecording))
+            {
                 port.SysExMessageReceived?.Invoke(port, new SysExMessageEventArgs(new SysExMessage(message)));
+            }
         }
 
         /// <summary>The cable is pulled: every open port reports an error.</summary>
         internal static void Unplugged()
         {
             foreach (var port in Ports<InputDevice>())
+            {
                 port.Error?.Invoke(port, new ErrorEventArgs(new InvalidOperationException("MIDI device removed")));
+            }
         }
     }
 
@@ -130,13 +174,19 @@ namespace SYDALIX.Multimedia.Midi
     {
         public OutputDevice(int deviceID) : base(deviceID) { }
 
-        public static void Close(IntPtr handle) => Close<OutputDevice>(handle);
+        public static void Close(IntPtr handle)
+        {
+            Close<OutputDevice>(handle);
+        }
 
         /// <summary>Hands the message to the unit; the reply, if any, comes later on another thread.</summary>
         public void Send(SysExMessage message)
         {
             var unit = SimulatedUnit.Current;
-            if (IsClosed || unit == null) throw new OutputDeviceException("MMSYSERR_NODRIVER: the MIDI device is not open");
+            if (IsClosed || unit == null)
+            {
+                throw new OutputDeviceException("MMSYSERR_NODRIVER: the MIDI device is not open");
+            }
             unit.Receive(message.GetBytes());
         }
     }

@@ -82,18 +82,34 @@ namespace SYDALIX.Multimedia.Midi
             foreach (var key in Values.Keys.ToList())
             {
                 var value = ConfigurationManager.AppSettings[key];
-                if (value != null) Values[key] = value;
+                if (value != null)
+                {
+                    Values[key] = value;
+                }
             }
         }
 
-        internal static string Text(string key) => Values["MidiUnit." + key];
+        internal static string Text(string key)
+        {
+            return Values["MidiUnit." + key];
+        }
 
-        internal static int Int(string key) => int.Parse(Text(key), CultureInfo.InvariantCulture);
+        internal static int Int(string key)
+        {
+            return int.Parse(Text(key), CultureInfo.InvariantCulture);
+        }
 
-        internal static ulong Hex(string key) => (ulong)FunctionCommons.ParseHexString(Text(key), true);
+        internal static ulong Hex(string key)
+        {
+            return (ulong)FunctionCommons.ParseHexString(Text(key), true);
+        }
 
-        internal static byte[] HexBytes(string key) =>
-            Text(key).Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(h => Convert.ToByte(h, 16)).ToArray();
+        internal static byte[] HexBytes(string key)
+        {
+            return Text(key).Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries)
+                            .Select(h => Convert.ToByte(h, 16))
+                            .ToArray();
+        }
     }
 
     /// <summary>
@@ -105,7 +121,9 @@ namespace SYDALIX.Multimedia.Midi
         public const string FileListName = "FLST_SEQ.ZT2";
         private const int ErrGeneral = -1, ErrCrc = -3, ErrFull = -5;
 
-        private static SimulatedUnit _current = bool.Parse(UnitSettings.Text("Plugged")) ? new SimulatedUnit(UnitSettings.Text("Folder")) : null;
+        private static SimulatedUnit _current = bool.Parse(UnitSettings.Text("Plugged"))
+                                                    ? new SimulatedUnit(UnitSettings.Text("Folder"))
+                                                    : null;
         private readonly BlockingCollection<byte[]> _inbox = new BlockingCollection<byte[]>();
         private readonly DataProc _dp = new DataProc();
         private readonly Queue<byte[]> _ackReplies = new Queue<byte[]>();
@@ -114,7 +132,10 @@ namespace SYDALIX.Multimedia.Midi
         private bool _finding;
 
         /// <summary>The unit plugged in, or null.</summary>
-        public static SimulatedUnit Current => _current;
+        public static SimulatedUnit Current
+        {
+            get { return _current; }
+        }
 
         /// <summary>Plugs in a new unit built from UnitSettings, loading the given folder (default: the setting).</summary>
         public static SimulatedUnit Plug(string folder = null)
@@ -127,7 +148,10 @@ namespace SYDALIX.Multimedia.Midi
         public static void Unplug()
         {
             var unit = Interlocked.Exchange(ref _current, null);
-            if (unit == null) return;
+            if (unit == null)
+            {
+                return;
+            }
             unit._inbox.CompleteAdding();
             InputDevice.Unplugged();
         }
@@ -146,13 +170,18 @@ namespace SYDALIX.Multimedia.Midi
             if (Directory.Exists(folder))
             {
                 foreach (var path in Directory.GetFiles(folder).Where(f => !f.EndsWith(".zptc", StringComparison.OrdinalIgnoreCase)))
+                {
                     Files[Path.GetFileName(path)] = File.ReadAllBytes(path);
+                }
                 var slot = 0;
                 foreach (var path in Directory.GetFiles(folder, "*.zptc").OrderBy(f => f, StringComparer.Ordinal))
                 {
                     var m = Regex.Match(Path.GetFileName(path), @"^(\d+) - ");
                     var index = m.Success ? int.Parse(m.Groups[1].Value) : slot++;
-                    if (index < Patches.Length) Patches[index] = Fit(File.ReadAllBytes(path));
+                    if (index < Patches.Length)
+                    {
+                        Patches[index] = Fit(File.ReadAllBytes(path));
+                    }
                 }
             }
             var thread = new Thread(Run) { IsBackground = true, Name = "Simulated MIDI unit" };
@@ -161,7 +190,10 @@ namespace SYDALIX.Multimedia.Midi
 
         #region State (read by tests)
         public int ModelId { get; }
-        public byte DeviceId => (byte)((ModelId >> 16) & 0x7F);
+        public byte DeviceId
+        {
+            get { return (byte)((ModelId >> 16) & 0x7F); }
+        }
         public string Version { get; }
         public int PatchSize { get; }
         public int PatchesPerGroup { get; }
@@ -178,12 +210,18 @@ namespace SYDALIX.Multimedia.Midi
         public bool Answering { get; set; } = true;
         /// <summary>True: the CRC of each patch dump is damaged on the way out.</summary>
         public bool CorruptDumps { get; set; }
-        public int FreeSize => StorageSize - Files.Values.Sum(f => f.Length);
+        public int FreeSize
+        {
+            get { return StorageSize - Files.Values.Sum(f => f.Length); }
+        }
         #endregion
 
         internal void Receive(byte[] message)
         {
-            if (!_inbox.IsAddingCompleted) _inbox.Add(message);
+            if (!_inbox.IsAddingCompleted)
+            {
+                _inbox.Add(message);
+            }
         }
 
         private void Run()
@@ -191,8 +229,14 @@ namespace SYDALIX.Multimedia.Midi
             foreach (var request in _inbox.GetConsumingEnumerable())
             {
                 byte[] reply;
-                lock (this) reply = Answer(request);
-                if (reply != null && Answering) InputDevice.Deliver(reply);
+                lock (this)
+                {
+                    reply = Answer(request);
+                }
+                if (reply != null && Answering)
+                {
+                    InputDevice.Deliver(reply);
+                }
             }
         }
 
@@ -207,39 +251,91 @@ namespace SYDALIX.Multimedia.Midi
         private byte[] Answer(byte[] m)
         {
             if (m.Length == 6 && m[1] == 0x7E && m[3] == 0x06 && m[4] == 0x01)
-                return Msg(new byte[] { 0xF0, 0x7E, 0x00, 0x06, 0x02, 0x52, DeviceId, (byte)((ModelId >> 24) & 0x7F), (byte)(ModelId & 0x7F), (byte)((ModelId >> 8) & 0x7F) },
+            {
+                return Msg(
+                    new byte[]
+                    {
+                        0xF0, 0x7E, 0x00, 0x06, 0x02, 0x52, DeviceId,
+                        (byte)((ModelId >> 24) & 0x7F), (byte)(ModelId & 0x7F), (byte)((ModelId >> 8) & 0x7F)
+                    },
                     TextConst.TextEncoding.GetBytes(Version));
-            if (m.Length < 6 || m[1] != 0x52 || m[3] != DeviceId) return null;
+            }
+            if (m.Length < 6 || m[1] != 0x52 || m[3] != DeviceId)
+            {
+                return null;
+            }
             switch (m[4])
             {
-                case 0x52: PcMode = true; return Resp(0);
-                case 0x53: PcMode = false; return Resp(0);
-                case 0x56: AudioEnabled = false; return Resp(0);
-                case 0x57: AudioEnabled = true; return Resp(0);
-                case 0x05: BulkWrite = true; return Resp(0);
-                case 0x04: var code = BulkWrite ? 0 : 0x09; BulkWrite = false; return Resp(code);
-                case 0x48: return Head(0x49, N7(UnitSettings.Hex("ZdlGeneration")), N7(UnitSettings.Hex("ZdlRegions")), N7(UnitSettings.Hex("ZdlRegions") >> 32),
-                    new[] { (byte)UnitSettings.Int("ZdlUnits") }, Fixed(UnitSettings.HexBytes("ZdlRegionLevels"), 64));
-                case 0x4A: return Head(0x4B, N7(UnitSettings.Hex("PtcGeneration")), N7(UnitSettings.Hex("PtcRegions")), N7(UnitSettings.Hex("PtcRegions") >> 32),
-                    N7((ulong)UnitSettings.Int("PtcUnits")), UnitSettings.Text("GroupTexts").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
-                        .SelectMany(t => Fixed(TextConst.TextEncoding.GetBytes(t.Trim()), 4)).ToArray());
-                case 0x44: return Head(0x43, V2(Patches.Length), V2(PatchSize), V2(PatchesPerGroup), V2(PatchesPerBank), Fixed(UnitSettings.HexBytes("PatchDisplay"), 16));
-                case 0x46: return Dump(m);
-                case 0x45: return WritePatch(m);
+                case 0x52:
+                    PcMode = true;
+                    return Resp(0);
+                case 0x53:
+                    PcMode = false;
+                    return Resp(0);
+                case 0x56:
+                    AudioEnabled = false;
+                    return Resp(0);
+                case 0x57:
+                    AudioEnabled = true;
+                    return Resp(0);
+                case 0x05:
+                    BulkWrite = true;
+                    return Resp(0);
+                case 0x04:
+                    var code = BulkWrite ? 0 : 0x09;
+                    BulkWrite = false;
+                    return Resp(code);
+                case 0x48:
+                    return Head(
+                        0x49,
+                        N7(UnitSettings.Hex("ZdlGeneration")),
+                        N7(UnitSettings.Hex("ZdlRegions")),
+                        N7(UnitSettings.Hex("ZdlRegions") >> 32),
+                        new[] { (byte)UnitSettings.Int("ZdlUnits") },
+                        Fixed(UnitSettings.HexBytes("ZdlRegionLevels"), 64));
+                case 0x4A:
+                    return Head(
+                        0x4B,
+                        N7(UnitSettings.Hex("PtcGeneration")),
+                        N7(UnitSettings.Hex("PtcRegions")),
+                        N7(UnitSettings.Hex("PtcRegions") >> 32),
+                        N7((ulong)UnitSettings.Int("PtcUnits")),
+                        UnitSettings.Text("GroupTexts").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
+                            .SelectMany(t => Fixed(TextConst.TextEncoding.GetBytes(t.Trim()), 4)).ToArray());
+                case 0x44:
+                    return Head(
+                        0x43,
+                        V2(Patches.Length),
+                        V2(PatchSize),
+                        V2(PatchesPerGroup),
+                        V2(PatchesPerBank),
+                        Fixed(UnitSettings.HexBytes("PatchDisplay"), 16));
+                case 0x46:
+                    return Dump(m);
+                case 0x45:
+                    return WritePatch(m);
                 case 0x4C:
                     var buffer = _dp.Convert78(m.Skip(5).Take(m.Length - 6).ToArray());
-                    if (buffer.Length != PatchSize) return Resp(0x07);
+                    if (buffer.Length != PatchSize)
+                    {
+                        return Resp(0x07);
+                    }
                     EditBuffer = buffer;
                     return Resp(0);
-                case 0x60: return FileSystem(m);
-                default: return null;
+                case 0x60:
+                    return FileSystem(m);
+                default:
+                    return null;
             }
         }
 
         private byte[] Dump(byte[] m)
         {
             var index = Slot(m);
-            if (index < 0) return Resp(0x0A);
+            if (index < 0)
+            {
+                return Resp(0x0A);
+            }
             var crc = _dp.CalcCrc32(Patches[index], (uint)PatchSize) ^ (CorruptDumps ? 1u : 0u);
             return Head(0x45, m.Skip(5).Take(6).ToArray(), V2(PatchSize), _dp.Convert87(Patches[index]), N7(crc));
         }
@@ -247,12 +343,24 @@ namespace SYDALIX.Multimedia.Midi
         private byte[] WritePatch(byte[] m)
         {
             var index = Slot(m);
-            if (index < 0) return Resp(0x0A);
-            if (m.Length < 19 || _dp.ConvertBytesToNumber(m.Skip(11).Take(2).ToArray(), 2) != PatchSize) return Resp(0x07);
+            if (index < 0)
+            {
+                return Resp(0x0A);
+            }
+            if (m.Length < 19 || _dp.ConvertBytesToNumber(m.Skip(11).Take(2).ToArray(), 2) != PatchSize)
+            {
+                return Resp(0x07);
+            }
             var body = _dp.Convert78(m.Skip(13).Take(m.Length - 19).ToArray());
-            if (body.Length < PatchSize) return Resp(0x07);
+            if (body.Length < PatchSize)
+            {
+                return Resp(0x07);
+            }
             body = Fit(body);
-            if ((uint)Num(m, m.Length - 6) != _dp.CalcCrc32(body, (uint)body.Length)) return Resp(0x08);
+            if ((uint)Num(m, m.Length - 6) != _dp.CalcCrc32(body, (uint)body.Length))
+            {
+                return Resp(0x08);
+            }
             Patches[index] = body;
             return Resp(0);
         }
@@ -260,7 +368,10 @@ namespace SYDALIX.Multimedia.Midi
         /// <summary>Slot of the group, bank and patch numbers at [5..10], or -1 when out of range.</summary>
         private int Slot(byte[] m)
         {
-            if (m.Length < 12) return -1;
+            if (m.Length < 12)
+            {
+                return -1;
+            }
             Func<int, int> v = i => (int)_dp.ConvertBytesToNumber(new[] { m[i], m[i + 1] }, 2);
             var index = v(5) * PatchesPerGroup + v(7) * PatchesPerBank + v(9);
             return v(9) < PatchesPerBank && index < Patches.Length ? index : -1;
@@ -269,26 +380,52 @@ namespace SYDALIX.Multimedia.Midi
         private byte[] FileSystem(byte[] m)
         {
             var sub = m[5];
-            if (sub == 0x21) return _ackReplies.Count > 0 ? _ackReplies.Dequeue() : Stat(ErrGeneral);
+            if (sub == 0x21)
+            {
+                return _ackReplies.Count > 0 ? _ackReplies.Dequeue() : Stat(ErrGeneral);
+            }
             _ackReplies.Clear();
             switch (sub)
             {
-                case 0x20: return Data(MidiConstants.FfsInforeadCommand, Stat(0), N7((ulong)MaxFiles), N7((ulong)Files.Count));
-                case 0x22: return Data(MidiConstants.FDiskfreeCommand, Stat(0), N7((ulong)StorageSize), N7((ulong)FreeSize));
+                case 0x20:
+                    return Data(MidiConstants.FfsInforeadCommand, Stat(0), N7((ulong)MaxFiles), N7((ulong)Files.Count));
+                case 0x22:
+                    return Data(MidiConstants.FDiskfreeCommand, Stat(0), N7((ulong)StorageSize), N7((ulong)FreeSize));
                 case 0x23:
                     var name = Name(m, 6);
                     _finding = true;
                     Files.TryGetValue(name, out var found);
-                    return Data(MidiConstants.FFileFirstCommand, Stat(found != null ? 0 : MidiConstants.ZFFS_ERR_FILE_NOTFIND), new byte[4],
-                        Fixed(found != null ? TextConst.TextEncoding.GetBytes(name) : new byte[0], 13), new byte[2], N7((ulong)(found?.Length ?? 0)));
-                case 0x24: var wasFinding = _finding; _finding = false; return Stat(wasFinding ? 0 : ErrGeneral);
-                case 0x25: return Open(m[6] == MidiConstants.FFS_O_CREATE, Name(m, 16));
-                case 0x26: return Stat(_handles.Remove(Num(m, 6)) ? 0 : ErrGeneral);
-                case 0x27: return Read(m);
-                case 0x28: return Write(m);
-                case 0x29: return Stat(Files.Remove(Name(m, 6)) ? 0 : MidiConstants.ZFFS_ERR_FILE_NOTFIND);
-                case 0x2A: return Head(0x60, new byte[] { MidiConstants.FfsAckRespondence, Files.ContainsKey(FileListName) ? MidiConstants.ACK : (byte)0x15 });
-                default: return Stat(ErrGeneral);
+                    return Data(
+                        MidiConstants.FFileFirstCommand,
+                        Stat(found != null ? 0 : MidiConstants.ZFFS_ERR_FILE_NOTFIND),
+                        new byte[4],
+                        Fixed(found != null ? TextConst.TextEncoding.GetBytes(name) : new byte[0], 13),
+                        new byte[2],
+                        N7((ulong)(found?.Length ?? 0)));
+                case 0x24:
+                    var wasFinding = _finding;
+                    _finding = false;
+                    return Stat(wasFinding ? 0 : ErrGeneral);
+                case 0x25:
+                    return Open(m[6] == MidiConstants.FFS_O_CREATE, Name(m, 16));
+                case 0x26:
+                    return Stat(_handles.Remove(Num(m, 6)) ? 0 : ErrGeneral);
+                case 0x27:
+                    return Read(m);
+                case 0x28:
+                    return Write(m);
+                case 0x29:
+                    return Stat(Files.Remove(Name(m, 6)) ? 0 : MidiConstants.ZFFS_ERR_FILE_NOTFIND);
+                case 0x2A:
+                    return Head(
+                        0x60,
+                        new byte[]
+                        {
+                            MidiConstants.FfsAckRespondence,
+                            Files.ContainsKey(FileListName) ? MidiConstants.ACK : (byte)0x15
+                        });
+                default:
+                    return Stat(ErrGeneral);
             }
         }
 
@@ -297,18 +434,35 @@ namespace SYDALIX.Multimedia.Midi
             var status = 0;
             if (create && !Files.ContainsKey(name))
             {
-                if (Files.Count >= MaxFiles) status = ErrFull;
-                else Files[name] = new byte[0];
+                if (Files.Count >= MaxFiles)
+                {
+                    status = ErrFull;
+                }
+                else
+                {
+                    Files[name] = new byte[0];
+                }
             }
-            else if (!Files.ContainsKey(name)) status = MidiConstants.ZFFS_ERR_FILE_NOTFIND;
+            else if (!Files.ContainsKey(name))
+            {
+                status = MidiConstants.ZFFS_ERR_FILE_NOTFIND;
+            }
             var handle = 0;
-            if (status == 0) _handles[handle = ++_lastHandle] = new OpenFile { Name = name, Write = create };
+            if (status == 0)
+            {
+                _handles[handle = ++_lastHandle] = new OpenFile { Name = name, Write = create };
+            }
             return Data(MidiConstants.FOpen, Stat(status), N7((ulong)handle));
         }
 
         private byte[] Read(byte[] m)
         {
-            if (!_handles.TryGetValue(Num(m, 6), out var file) || file.Write || !Files.TryGetValue(file.Name, out var data)) return Stat(ErrGeneral);
+            if (!_handles.TryGetValue(Num(m, 6), out var file)
+                || file.Write
+                || !Files.TryGetValue(file.Name, out var data))
+            {
+                return Stat(ErrGeneral);
+            }
             var count = Math.Max(0, Math.Min(Num(m, 11), data.Length - file.Position));
             var block = data.Skip(file.Position).Take(count).ToArray();
             file.Position += count;
@@ -318,36 +472,74 @@ namespace SYDALIX.Multimedia.Midi
 
         private byte[] Write(byte[] m)
         {
-            if (!_handles.TryGetValue(Num(m, 6), out var file) || !file.Write || m.Length < 22) return Stat(ErrGeneral);
+            if (!_handles.TryGetValue(Num(m, 6), out var file) || !file.Write || m.Length < 22)
+            {
+                return Stat(ErrGeneral);
+            }
             var count = Num(m, 11);
             var block = _dp.Convert78(m.Skip(16).Take(m.Length - 22).ToArray());
-            var status = block.Length < count || (uint)Num(m, m.Length - 6) != _dp.CalcCrc32(block, (uint)count) ? ErrCrc : count > FreeSize ? ErrFull : 0;
-            if (status == 0) Files[file.Name] = Files[file.Name].Concat(block.Take(count)).ToArray();
+            var status = block.Length < count || (uint)Num(m, m.Length - 6) != _dp.CalcCrc32(block, (uint)count)
+                             ? ErrCrc
+                             : count > FreeSize ? ErrFull : 0;
+            if (status == 0)
+            {
+                Files[file.Name] = Files[file.Name].Concat(block.Take(count)).ToArray();
+            }
             return Data(MidiConstants.FWriteCommand, Stat(status), N7((ulong)(status == 0 ? count : 0)));
         }
 
         #region Message building
         private byte[] Data(byte command, byte[] ack, params byte[][] payload)
         {
-            if (ack != null) _ackReplies.Enqueue(ack);
-            return Head(0x60, new byte[] { MidiConstants.FfsFunctionCodeDataSend, command, 0, 0, 0, 0 }, payload.SelectMany(p => p).ToArray());
+            if (ack != null)
+            {
+                _ackReplies.Enqueue(ack);
+            }
+            return Head(
+                0x60,
+                new byte[] { MidiConstants.FfsFunctionCodeDataSend, command, 0, 0, 0, 0 },
+                payload.SelectMany(p => p).ToArray());
         }
 
-        private byte[] Stat(int code) => Head(0x60, new[] { MidiConstants.FfsRespondenceFileSystemFunctionCode }, N7(unchecked((uint)code)));
+        private byte[] Stat(int code)
+        {
+            return Head(0x60, new[] { MidiConstants.FfsRespondenceFileSystemFunctionCode }, N7(unchecked((uint)code)));
+        }
 
-        private byte[] Resp(int code) => Head(0x00, new[] { (byte)code });
+        private byte[] Resp(int code)
+        {
+            return Head(0x00, new[] { (byte)code });
+        }
 
-        private byte[] Head(byte functionCode, params byte[][] body) => Msg(new byte[] { 0xF0, 0x52, 0x00, DeviceId, functionCode }, body);
+        private byte[] Head(byte functionCode, params byte[][] body)
+        {
+            return Msg(new byte[] { 0xF0, 0x52, 0x00, DeviceId, functionCode }, body);
+        }
 
-        private static byte[] Msg(byte[] head, params byte[][] body) => head.Concat(body.SelectMany(b => b)).Concat(new byte[] { 0xF7 }).ToArray();
+        private static byte[] Msg(byte[] head, params byte[][] body)
+        {
+            return head.Concat(body.SelectMany(b => b)).Concat(new byte[] { 0xF7 }).ToArray();
+        }
 
-        private byte[] N7(ulong value) => _dp.Convert87Type2(BitConverter.GetBytes((uint)value), 4);
+        private byte[] N7(ulong value)
+        {
+            return _dp.Convert87Type2(BitConverter.GetBytes((uint)value), 4);
+        }
 
-        private byte[] V2(int value) => _dp.ConvertNumberToBytes((uint)value, 2);
+        private byte[] V2(int value)
+        {
+            return _dp.ConvertNumberToBytes((uint)value, 2);
+        }
 
-        private int Num(byte[] m, int at) => m.Length < at + 5 ? -1 : BitConverter.ToInt32(_dp.Convert78Type2(m.Skip(at).Take(5).ToArray(), 5), 0);
+        private int Num(byte[] m, int at)
+        {
+            return m.Length < at + 5 ? -1 : BitConverter.ToInt32(_dp.Convert78Type2(m.Skip(at).Take(5).ToArray(), 5), 0);
+        }
 
-        private static string Name(byte[] m, int at) => m.Length < at + 13 ? "" : TextConst.TextEncoding.GetString(m, at, 13).TrimEnd('\0');
+        private static string Name(byte[] m, int at)
+        {
+            return m.Length < at + 13 ? "" : TextConst.TextEncoding.GetString(m, at, 13).TrimEnd('\0');
+        }
 
         private static byte[] Fixed(byte[] bytes, int length)
         {

@@ -22,7 +22,10 @@ namespace SYDALIX.Framework.Common
                 for (int j = 0; j < 7 && i * 7 + j < s; j++, msb >>= 1)
                 {
                     var b = bytes8[i * 7 + j];
-                    if ((b & 0x80) != 0) d[i * 8] |= msb;
+                    if ((b & 0x80) != 0)
+                    {
+                        d[i * 8] |= msb;
+                    }
                     d[i * 8 + j + 1] = (byte)(b & 0x7F);
                 }
             }
@@ -38,9 +41,15 @@ namespace SYDALIX.Framework.Common
             for (int j = 0; j < d.Length; j++)
             {
                 int n = j % 7;
-                if (n == 0) msb = bytes7[i++];
+                if (n == 0)
+                {
+                    msb = bytes7[i++];
+                }
                 d[j] = (byte)((msb << (n + 1)) & 0x80);
-                if (i < s) d[j] |= bytes7[i++];
+                if (i < s)
+                {
+                    d[j] |= bytes7[i++];
+                }
             }
             return d;
         }
@@ -54,7 +63,10 @@ namespace SYDALIX.Framework.Common
             var d = new byte[(len * 8 + 6) / 7];
             for (int bit = 0; bit < len * 8; bit++)
             {
-                if ((bytes8[bit / 8] >> (bit % 8) & 1) != 0) d[bit / 7] |= (byte)(1 << (bit % 7));
+                if ((bytes8[bit / 8] >> (bit % 8) & 1) != 0)
+                {
+                    d[bit / 7] |= (byte)(1 << (bit % 7));
+                }
             }
             return d;
         }
@@ -65,7 +77,10 @@ namespace SYDALIX.Framework.Common
             var d = new byte[(len * 7 + 7) / 8];
             for (int bit = 0; bit < len * 7; bit++)
             {
-                if ((bytes7[bit / 7] >> (bit % 7) & 1) != 0) d[bit / 8] |= (byte)(1 << (bit % 8));
+                if ((bytes7[bit / 7] >> (bit % 7) & 1) != 0)
+                {
+                    d[bit / 8] |= (byte)(1 << (bit % 8));
+                }
             }
             return d;
         }
@@ -74,7 +89,10 @@ namespace SYDALIX.Framework.Common
         public byte[] ConvertNumberToBytes(uint number, int count)
         {
             var d = new byte[count];
-            for (int i = 0; i < count; i++) d[i] = (byte)((number >> (7 * i)) & 0x7F);
+            for (int i = 0; i < count; i++)
+            {
+                d[i] = (byte)((number >> (7 * i)) & 0x7F);
+            }
             return d;
         }
 
@@ -82,7 +100,10 @@ namespace SYDALIX.Framework.Common
         public uint ConvertBytesToNumber(byte[] bytes, int count)
         {
             uint n = 0;
-            for (int i = 0; i < count; i++) n |= (uint)(bytes[i] & 0x7F) << (7 * i);
+            for (int i = 0; i < count; i++)
+            {
+                n |= (uint)(bytes[i] & 0x7F) << (7 * i);
+            }
             return n;
         }
 
@@ -90,7 +111,10 @@ namespace SYDALIX.Framework.Common
         public uint CalcCrc32(byte[] data, uint len)
         {
             uint crc = 0xFFFFFFFF;
-            for (uint i = 0; i < len; i++) crc = CrcTable[(crc ^ data[i]) & 0xFF] ^ (crc >> 8);
+            for (uint i = 0; i < len; i++)
+            {
+                crc = CrcTable[(crc ^ data[i]) & 0xFF] ^ (crc >> 8);
+            }
             return ~crc;
         }
 
@@ -100,7 +124,10 @@ namespace SYDALIX.Framework.Common
             for (uint n = 0; n < 256; n++)
             {
                 uint c = n;
-                for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1;
+                for (int k = 0; k < 8; k++)
+                {
+                    c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1;
+                }
                 t[n] = c;
             }
             return t;

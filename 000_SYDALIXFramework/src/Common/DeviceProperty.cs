@@ -15,7 +15,10 @@ namespace SYDALIX.Framework.Common
     {
         private static readonly DeviceProperty _instance = new DeviceProperty();
 
-        public static DeviceProperty Instance() => _instance;
+        public static DeviceProperty Instance()
+        {
+            return _instance;
+        }
 
         private DeviceProperty()
         {
@@ -37,7 +40,7 @@ namespace SYDALIX.Framework.Common
 
         public bool Synchronizing
         {
-            get => _synchronizing;
+            get { return _synchronizing; }
             set
             {
                 _synchronizing = value;
@@ -47,7 +50,7 @@ namespace SYDALIX.Framework.Common
 
         public bool NonLockSync
         {
-            get => _nonLockSync;
+            get { return _nonLockSync; }
             set
             {
                 _nonLockSync = value;

@@ -31,7 +31,10 @@ namespace SYDALIX.Framework.Common
             return result;
         }
 
-        public static byte[] AddBytes(List<byte[]> parts) => parts.SelectMany(p => p).ToArray();
+        public static byte[] AddBytes(List<byte[]> parts)
+        {
+            return parts.SelectMany(p => p).ToArray();
+        }
 
         /// <summary>Appends bytes to the list and returns the same list.</summary>
         public static List<byte> AddBytes(List<byte> list, IEnumerable<byte> bytes)
@@ -40,10 +43,16 @@ namespace SYDALIX.Framework.Common
             return list;
         }
 
-        public static byte[] Combine(byte[] first, byte[] second) => first.Concat(second).ToArray();
+        public static byte[] Combine(byte[] first, byte[] second)
+        {
+            return first.Concat(second).ToArray();
+        }
 
         /// <summary>Rounds index up to the next multiple of n.</summary>
-        public static int Check4BytesAligned(int index, int n) => (index + n - 1) / n * n;
+        public static int Check4BytesAligned(int index, int n)
+        {
+            return (index + n - 1) / n * n;
+        }
 
         #endregion
 
@@ -68,33 +77,49 @@ namespace SYDALIX.Framework.Common
             }
         }
 
-        public static byte[] SafeReadFile(string path, int retries, int delayMs) =>
-            Retry(() => File.ReadAllBytes(path), retries, delayMs);
+        public static byte[] SafeReadFile(string path, int retries, int delayMs)
+        {
+            return Retry(() => File.ReadAllBytes(path), retries, delayMs);
+        }
 
-        public static FileStream SafeOpenFile(string path, FileMode mode, FileAccess access, FileShare share, int retries, int delayMs) =>
-            Retry(() => new FileStream(path, mode, access, share), retries, delayMs);
+        public static FileStream SafeOpenFile(string path, FileMode mode, FileAccess access, FileShare share, int retries, int delayMs)
+        {
+            return Retry(() => new FileStream(path, mode, access, share), retries, delayMs);
+        }
 
         /// <summary>Without overwrite an existing destination throws at once.</summary>
         public static void SafeCopyFile(string source, string destination, bool overwrite)
         {
             if (!overwrite && File.Exists(destination))
+            {
                 throw new IOException("File already exists: " + destination);
-            Retry(() => { File.Copy(source, destination, true); return true; }, 10, 50);
+            }
+            Retry(() =>
+            {
+                File.Copy(source, destination, true);
+                return true;
+            }, 10, 50);
         }
 
         /// <summary>Deletes every file and folder inside the folder, keeping the folder.</summary>
         public static void Empty(this DirectoryInfo directory)
         {
             foreach (var file in directory.GetFiles())
+            {
                 file.Delete();
+            }
             foreach (var sub in directory.GetDirectories())
+            {
                 sub.Delete(true);
+            }
         }
 
         public static void EmptyDirectory(string path)
         {
             if (Directory.Exists(path))
+            {
                 Empty(new DirectoryInfo(path));
+            }
         }
 
         /// <summary>
@@ -107,13 +132,17 @@ namespace SYDALIX.Framework.Common
             var extension = Path.GetExtension(path);
             var candidate = path;
             for (int n = 1; File.Exists(candidate) || Directory.Exists(candidate); n++)
+            {
                 candidate = Path.Combine(folder, string.Format("{0} ({1}){2}", name, n, extension));
+            }
             return candidate;
         }
 
         /// <summary>Drops the characters Windows forbids in file names (and control characters).</summary>
-        public static string RemoveIllegalFilenameChars(string name) =>
-            new string(name.Where(c => c >= ' ' && IllegalFilenameChars.IndexOf(c) < 0).ToArray()).Trim();
+        public static string RemoveIllegalFilenameChars(string name)
+        {
+            return new string(name.Where(c => c >= ' ' && IllegalFilenameChars.IndexOf(c) < 0).ToArray()).Trim();
+        }
 
         /// <summary>
         /// A usable Windows folder name: not blank, no forbidden character, not ending in a dot or
@@ -123,10 +152,15 @@ namespace SYDALIX.Framework.Common
         {
             if (string.IsNullOrWhiteSpace(name) || name.EndsWith(".") || name.EndsWith(" ")
                 || name.Any(c => c < ' ' || IllegalFilenameChars.IndexOf(c) >= 0))
+            {
                 return false;
+            }
             var stem = name.Split('.')[0].Trim().ToUpperInvariant();
             return !(new[] { "CON", "PRN", "AUX", "NUL" }.Contains(stem)
-                     || (stem.Length == 4 && (stem.StartsWith("COM") || stem.StartsWith("LPT")) && stem[3] >= '1' && stem[3] <= '9'));
+                     || (stem.Length == 4
+                         && (stem.StartsWith("COM") || stem.StartsWith("LPT"))
+                         && stem[3] >= '1'
+                         && stem[3] <= '9'));
         }
 
         #endregion
@@ -142,7 +176,9 @@ namespace SYDALIX.Framework.Common
         {
             var digits = StripHexPrefix(modelId?.Trim() ?? "");
             if (digits.Length == 0 || digits.Length > 8)
+            {
                 throw new FormatException("Bad model id: " + modelId);
+            }
             return unchecked((int)uint.Parse(digits, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture));
         }
 
@@ -154,17 +190,26 @@ namespace SYDALIX.Framework.Common
         {
             var digits = text?.Trim() ?? "";
             if (allowPrefix)
+            {
                 digits = StripHexPrefix(digits);
+            }
             if (digits.Length == 0 || digits.Length > 16)
+            {
                 throw new FormatException("Bad hex string: " + text);
+            }
             return unchecked((long)ulong.Parse(digits, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture));
         }
 
-        private static string StripHexPrefix(string s) =>
-            s.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? s.Substring(2) : s;
+        private static string StripHexPrefix(string s)
+        {
+            return s.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? s.Substring(2) : s;
+        }
 
-        private static bool IsStorable(string text) =>
-            !text.Any(char.IsControl) && TextConst.TextEncoding.GetString(TextConst.TextEncoding.GetBytes(text)) == text;
+        private static bool IsStorable(string text)
+        {
+            return !text.Any(char.IsControl)
+                   && TextConst.TextEncoding.GetString(TextConst.TextEncoding.GetBytes(text)) == text;
+        }
 
         /// <summary>
         /// NullOrSpace for a blank name; PatchNamesAreValid when it is storable in
@@ -173,9 +218,12 @@ namespace SYDALIX.Framework.Common
         public static ValidationError ValidatePatchName(string name)
         {
             if (string.IsNullOrWhiteSpace(name))
+            {
                 return ValidationError.NullOrSpace;
+            }
             return IsStorable(name) && TextConst.TextEncoding.GetByteCount(name) <= PatchNameMaxLength
-                ? ValidationError.PatchNamesAreValid : ValidationError.None;
+                ? ValidationError.PatchNamesAreValid
+                : ValidationError.None;
         }
 
         /// <summary>
@@ -186,9 +234,13 @@ namespace SYDALIX.Framework.Common
         public static ValidationError ValidateComment(string comment)
         {
             if (string.IsNullOrWhiteSpace(comment))
+            {
                 return ValidationError.NullOrSpace;
-            return IsStorable(comment.Replace("\r", "").Replace("\n", "")) && TextConst.TextEncoding.GetByteCount(comment) <= Configuration.CommentMaxLength
-                ? ValidationError.GroupNameNotContainInvalidChar : ValidationError.None;
+            }
+            return IsStorable(comment.Replace("\r", "").Replace("\n", ""))
+                   && TextConst.TextEncoding.GetByteCount(comment) <= Configuration.CommentMaxLength
+                ? ValidationError.GroupNameNotContainInvalidChar
+                : ValidationError.None;
         }
 
         #endregion
@@ -214,32 +266,56 @@ namespace SYDALIX.Framework.Common
             task = task == null ? Task.Run(action) : task.ContinueWith(_ => action());
         }
 
-        public static string CheckLanguagesSystem() => CultureInfo.CurrentUICulture.Name;
+        public static string CheckLanguagesSystem()
+        {
+            return CultureInfo.CurrentUICulture.Name;
+        }
 
         /// <summary>True when the UI culture is ja-JP, the culture that gets the Japanese texts.</summary>
-        public static bool IsJpLangCurrent() => CheckLanguagesSystem() == "ja-JP";
+        public static bool IsJpLangCurrent()
+        {
+            return CheckLanguagesSystem() == "ja-JP";
+        }
 
         #endregion
 
         #region Logging
 
-        public static void LogDebug(string message) => LogProvider.Instance.Write(LogLevels.DEBUG, null, message);
+        public static void LogDebug(string message)
+        {
+            LogProvider.Instance.Write(LogLevels.DEBUG, null, message);
+        }
 
-        public static void LogDebugFormat(string format, params object[] args) =>
+        public static void LogDebugFormat(string format, params object[] args)
+        {
             LogProvider.Instance.Write(LogLevels.DEBUG, null, string.Format(format, args));
+        }
 
         /// <summary>Logs message under the name of a method on the stack: depth 1 is the caller, 2 its caller.</summary>
-        public static void LogDebugMethod(string message, int depth = 1, LogLevels level = LogLevels.DEBUG) =>
+        public static void LogDebugMethod(string message, int depth = 1, LogLevels level = LogLevels.DEBUG)
+        {
             LogProvider.Instance.Write(level, LogProvider.CallerName(depth), message);
+        }
 
-        public static void LogDebugMethodStart() => LogProvider.Instance.Write(LogLevels.DEBUG, LogProvider.CallerName(1), "Start");
+        public static void LogDebugMethodStart()
+        {
+            LogProvider.Instance.Write(LogLevels.DEBUG, LogProvider.CallerName(1), "Start");
+        }
 
-        public static void LogDebugMethodEnd() => LogProvider.Instance.Write(LogLevels.DEBUG, LogProvider.CallerName(1), "End");
+        public static void LogDebugMethodEnd()
+        {
+            LogProvider.Instance.Write(LogLevels.DEBUG, LogProvider.CallerName(1), "End");
+        }
 
-        public static void LogError(Exception ex, int depth = 1) =>
+        public static void LogError(Exception ex, int depth = 1)
+        {
             LogProvider.Instance.Write(LogLevels.ERROR, LogProvider.CallerName(depth), ex.ToString());
+        }
 
-        public static void LogException(Exception ex) => LogProvider.Instance.Write(LogLevels.ERROR, LogProvider.CallerName(1), ex.ToString());
+        public static void LogException(Exception ex)
+        {
+            LogProvider.Instance.Write(LogLevels.ERROR, LogProvider.CallerName(1), ex.ToString());
+        }
 
         #endregion
     }

@@ -21,20 +21,41 @@ namespace SYDALIX.Framework.Common
         {
         }
 
-        public void WriteLog(string message) => Write(LogLevels.INFO, null, message);
+        public void WriteLog(string message)
+        {
+            Write(LogLevels.INFO, null, message);
+        }
 
-        public void WriteLog(string message, LogLevels level) => Write(level, null, message);
+        public void WriteLog(string message, LogLevels level)
+        {
+            Write(level, null, message);
+        }
 
         /// <summary>depth names the method in the line: 1 is the caller of WriteLog, 2 its caller.</summary>
-        public void WriteLog(string message, LogLevels level, int depth) => Write(level, CallerName(depth), message);
+        public void WriteLog(string message, LogLevels level, int depth)
+        {
+            Write(level, CallerName(depth), message);
+        }
 
-        public void WriteLog(string message, LogLevels level, LogModules module) => Write(level, module.ToString(), message);
+        public void WriteLog(string message, LogLevels level, LogModules module)
+        {
+            Write(level, module.ToString(), message);
+        }
 
-        public void WriteLog(string message, Exception ex, LogLevels level) => Write(level, null, message + ": " + ex);
+        public void WriteLog(string message, Exception ex, LogLevels level)
+        {
+            Write(level, null, message + ": " + ex);
+        }
 
-        public void WriteLog(Exception ex) => Write(LogLevels.ERROR, null, ex.ToString());
+        public void WriteLog(Exception ex)
+        {
+            Write(LogLevels.ERROR, null, ex.ToString());
+        }
 
-        public void WriteLog(Exception ex, LogLevels level) => Write(level, null, ex.ToString());
+        public void WriteLog(Exception ex, LogLevels level)
+        {
+            Write(level, null, ex.ToString());
+        }
 
         /// <summary>Name of the method depth frames above the method calling this one.</summary>
         internal static string CallerName(int depth)
@@ -45,8 +66,12 @@ namespace SYDALIX.Framework.Common
 
         internal void Write(LogLevels level, string source, string message)
         {
-            var line = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} [{1}] [{2}]{3} {4}", DateTime.Now, level,
-                Thread.CurrentThread.ManagedThreadId, source == null ? "" : " [" + source + "]", message);
+            var line = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} [{1}] [{2}]{3} {4}",
+                                     DateTime.Now,
+                                     level,
+                                     Thread.CurrentThread.ManagedThreadId,
+                                     source == null ? "" : " [" + source + "]",
+                                     message);
             lock (_lock)
             {
                 try
@@ -55,7 +80,13 @@ namespace SYDALIX.Framework.Common
                     {
                         var folder = Path.Combine(TextConst.ResourcePath, "Log");
                         Directory.CreateDirectory(folder);
-                        _writer = new StreamWriter(new FileStream(Path.Combine(folder, "SYDALIX.log"), FileMode.Append, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true };
+                        _writer = new StreamWriter(new FileStream(Path.Combine(folder, "SYDALIX.log"),
+                                                                  FileMode.Append,
+                                                                  FileAccess.Write,
+                                                                  FileShare.ReadWrite))
+                        {
+                            AutoFlush = true
+                        };
                     }
                     _writer.WriteLine(line);
                 }

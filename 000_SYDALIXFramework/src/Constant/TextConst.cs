@@ -13,7 +13,9 @@ namespace SYDALIX.Framework.Constant
     public static class TextConst
     {
         /// <summary>The program's data folder.</summary>
-        public static string ResourcePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SYDALIX", "EffectManager");
+        public static string ResourcePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                                                         "SYDALIX",
+                                                         "EffectManager");
 
         /// <summary>Local copy of the update server's effect library (AllZDL2.lst, Download.lst, one folder per effect type).</summary>
         public static string folderServer = Path.Combine(ResourcePath, "Server");

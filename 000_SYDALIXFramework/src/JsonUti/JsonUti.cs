@@ -9,11 +9,16 @@ namespace SYDALIX.Framework.JsonUti
     /// </summary>
     public class JsonUti
     {
-        public static T JsonToObject<T>(string path) =>
-            new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<T>(File.ReadAllText(path));
+        public static T JsonToObject<T>(string path)
+        {
+            return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<T>(File.ReadAllText(path));
+        }
 
         /// <summary>Reads AllZDL2.lst: {"Models": [ {"ModelId": "0x006E0000", ..., "Effects": [ {"Type": "..."} ] } ]}.</summary>
-        public AllZDLObject JsonToObject(string path) => JsonToObject<AllZDLObject>(path);
+        public AllZDLObject JsonToObject(string path)
+        {
+            return JsonToObject<AllZDLObject>(path);
+        }
     }
 
     public class AllZDLObject
@@ -50,8 +55,8 @@ namespace SYDALIX.Framework.JsonUti
     {
         public new bool this[string type]
         {
-            get => type != null && TryGetValue(type, out var done) && done;
-            set => base[type] = value;
+            get { return type != null && TryGetValue(type, out var done) && done; }
+            set { base[type] = value; }
         }
     }
 }

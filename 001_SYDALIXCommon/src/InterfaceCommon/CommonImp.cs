@@ -40,7 +40,10 @@ namespace SYDALIX.Common.InterfaceCommon
         public event Action<uint, uint, uint> PatchDataChanged;
         public event Action<int, int> RestoreEnded;
 
-        public int InputDeviceID => _midi?.InputDeviceID ?? -1;
+        public int InputDeviceID
+        {
+            get { return _midi?.InputDeviceID ?? -1; }
+        }
 
         #region Link
 
@@ -60,7 +63,10 @@ namespace SYDALIX.Common.InterfaceCommon
             }
             lock (_connectLock)
             {
-                if (_midi != null && _property.IsConnected) return;
+                if (_midi != null && _property.IsConnected)
+                {
+                    return;
+                }
                 try
                 {
                     Close();
@@ -87,7 +93,10 @@ namespace SYDALIX.Common.InterfaceCommon
                 {
                     FunctionCommons.LogError(ex);
                     Close();
-                    while (ex.InnerException != null) ex = ex.InnerException;
+                    while (ex.InnerException != null)
+                    {
+                        ex = ex.InnerException;
+                    }
                     throw ex;
                 }
                 finally
@@ -103,8 +112,14 @@ namespace SYDALIX.Common.InterfaceCommon
         {
             bool wasOnline = _property.IsConnected || _midi != null;
             _property.IsConnected = false;
-            if (TextConst.IsRealDevice) Close();
-            if (wasOnline) DeviceChanged?.Invoke(false);
+            if (TextConst.IsRealDevice)
+            {
+                Close();
+            }
+            if (wasOnline)
+            {
+                DeviceChanged?.Invoke(false);
+            }
         }
 
         /// <summary>Tries each MIDI port in turn; the unit answers on one of them.</summary>
@@ -130,7 +145,10 @@ namespace SYDALIX.Common.InterfaceCommon
         {
             var midi = _midi;
             _midi = null;
-            if (midi == null) return;
+            if (midi == null)
+            {
+                return;
+            }
             try
             {
                 midi.Disconnect();
@@ -168,18 +186,35 @@ namespace SYDALIX.Common.InterfaceCommon
             p.PtcUseUnitNum = n7(ptc, 20);
             p.PtcGroupDispText = new List<GroupDispText>();
             for (int i = 25; i + 4 < ptc.Length; i += 4)
-                p.PtcGroupDispText.Add(new GroupDispText { GroupDispTextNo1 = ptc[i], GroupDispTextNo2 = ptc[i + 1], GroupDispTextNo3 = ptc[i + 2], GroupDispTextNo4 = ptc[i + 3] });
+            {
+                p.PtcGroupDispText.Add(new GroupDispText
+                {
+                    GroupDispTextNo1 = ptc[i],
+                    GroupDispTextNo2 = ptc[i + 1],
+                    GroupDispTextNo3 = ptc[i + 2],
+                    GroupDispTextNo4 = ptc[i + 3]
+                });
+            }
             p.PtcTotalNumberOfPatches = v2(5);
             p.PtcOnePatchDataSize = v2(7);
             p.PtcNumberOfPatchesInAGroup = v2(9);
             p.PtcNumberOfPatchesInABank = v2(11);
             p.PatchDispMode = layout[13];
             p.PtcOffsetOfGroupNumber = layout[14];
-            p.PtcGroupDispFormat0001 = layout[15]; p.PtcGroupDispFormat0010 = layout[16]; p.PtcGroupDispFormat0100 = layout[17]; p.PtcGroupDispFormat1000 = layout[18];
+            p.PtcGroupDispFormat0001 = layout[15];
+            p.PtcGroupDispFormat0010 = layout[16];
+            p.PtcGroupDispFormat0100 = layout[17];
+            p.PtcGroupDispFormat1000 = layout[18];
             p.PtcOffsetOfBankNumber = layout[19];
-            p.PtcBankDispFormat0001 = layout[20]; p.PtcBankDispFormat0010 = layout[21]; p.PtcBankDispFormat0100 = layout[22]; p.PtcBankDispFormat1000 = layout[23];
+            p.PtcBankDispFormat0001 = layout[20];
+            p.PtcBankDispFormat0010 = layout[21];
+            p.PtcBankDispFormat0100 = layout[22];
+            p.PtcBankDispFormat1000 = layout[23];
             p.PtcOffsetOfPatchNumber = layout[24];
-            p.PtcPatchDispFormat0001 = layout[25]; p.PtcPatchDispFormat0010 = layout[26]; p.PtcPatchDispFormat0100 = layout[27]; p.PtcPatchDispFormat1000 = layout[28];
+            p.PtcPatchDispFormat0001 = layout[25];
+            p.PtcPatchDispFormat0010 = layout[26];
+            p.PtcPatchDispFormat0100 = layout[27];
+            p.PtcPatchDispFormat1000 = layout[28];
             p.FfsInforeadNumberOfFiles = (int)n7(info, 11);
             p.CurrentNumberOfFiles = (int)n7(info, 16);
         }
@@ -201,7 +236,10 @@ namespace SYDALIX.Common.InterfaceCommon
         private void DumpAllPatches()
         {
             EmptyFile(TextConst.folderPatchDump);
-            lock (_dumpLock) _dumped = 0;
+            lock (_dumpLock)
+            {
+                _dumped = 0;
+            }
             uint total = _property.PtcTotalNumberOfPatches;
             for (uint i = 0; i < total; i++)
             {
@@ -211,7 +249,12 @@ namespace SYDALIX.Common.InterfaceCommon
             lock (_dumpLock)
             {
                 while (_dumped < total)
-                    if (!Monitor.Wait(_dumpLock, MidiConstants.TimeoutExtreme)) throw new TimeoutException("Patch dump");
+                {
+                    if (!Monitor.Wait(_dumpLock, MidiConstants.TimeoutExtreme))
+                    {
+                        throw new TimeoutException("Patch dump");
+                    }
+                }
             }
         }
 
@@ -221,7 +264,11 @@ namespace SYDALIX.Common.InterfaceCommon
             {
                 uint index = groupNo * _property.PtcNumberOfPatchesInAGroup + bankNo * _property.PtcNumberOfPatchesInABank + patchNo;
                 lock (_property.patchLock)
-                    File.WriteAllBytes(Path.Combine(TextConst.folderPatchDump, GetPatchFileName(new DirectoryInfo(TextConst.folderPatchDump), index)), content);
+                {
+                    File.WriteAllBytes(
+                        Path.Combine(TextConst.folderPatchDump, GetPatchFileName(new DirectoryInfo(TextConst.folderPatchDump), index)),
+                        content);
+                }
                 PatchDataChanged?.Invoke(groupNo, bankNo, patchNo);
             }
             catch (Exception ex)
@@ -262,7 +309,10 @@ namespace SYDALIX.Common.InterfaceCommon
         private void WritePatchFiles(string folder)
         {
             var files = Directory.GetFiles(folder, TextConst.PatchFilePattern).Where(f => FileIndex(f) >= 0).OrderBy(FileIndex).ToList();
-            if (files.Count == 0) return;
+            if (files.Count == 0)
+            {
+                return;
+            }
             bool multi = _multiDump || files.Count > 1, done = false;
             _multiDump = false;
             _property.NonLockSync = true;
@@ -271,14 +321,27 @@ namespace SYDALIX.Common.InterfaceCommon
                 var contents = files.Select(f =>
                 {
                     Slot((uint)FileIndex(f), out uint g, out uint b, out uint p);
-                    return new PatchContent { GroupOffset = g, BankOffset = b, PatchOffset = p, PatchBytes = FunctionCommons.SafeReadFile(f, 10, 50) };
+                    return new PatchContent
+                    {
+                        GroupOffset = g,
+                        BankOffset = b,
+                        PatchOffset = p,
+                        PatchBytes = FunctionCommons.SafeReadFile(f, 10, 50)
+                    };
                 }).ToList();
                 if (TextConst.IsRealDevice)
                 {
                     Check(_midi != null, "link");
                     var c = contents[0];
-                    Check(multi ? _midi.WriteAllPatch(contents, (int)(_property.PtcTotalNumberOfPatches / Math.Max(1, _property.PtcNumberOfPatchesInAGroup)), (int)(_property.PtcNumberOfPatchesInAGroup / Math.Max(1, _property.PtcNumberOfPatchesInABank)), (int)_property.PtcNumberOfPatchesInABank)
-                                : _midi.WritePatch(c.GroupOffset, c.BankOffset, c.PatchOffset, c.PatchBytes), "write patch");
+                    Check(
+                        multi
+                            ? _midi.WriteAllPatch(
+                                contents,
+                                (int)(_property.PtcTotalNumberOfPatches / Math.Max(1, _property.PtcNumberOfPatchesInAGroup)),
+                                (int)(_property.PtcNumberOfPatchesInAGroup / Math.Max(1, _property.PtcNumberOfPatchesInABank)),
+                                (int)_property.PtcNumberOfPatchesInABank)
+                            : _midi.WritePatch(c.GroupOffset, c.BankOffset, c.PatchOffset, c.PatchBytes),
+                        "write patch");
                 }
                 done = true;
                 for (int i = 0; i < files.Count; i++)
@@ -287,7 +350,13 @@ namespace SYDALIX.Common.InterfaceCommon
                     var body = new byte[Math.Max(c.PatchBytes.Length, (int)_property.PtcOnePatchDataSize)];
                     c.PatchBytes.CopyTo(body, 0);
                     lock (_property.patchLock)
-                        File.WriteAllBytes(Path.Combine(TextConst.folderPatchDump, GetPatchFileName(new DirectoryInfo(TextConst.folderPatchDump), (uint)FileIndex(files[i]))), body);
+                    {
+                        File.WriteAllBytes(
+                            Path.Combine(
+                                TextConst.folderPatchDump,
+                                GetPatchFileName(new DirectoryInfo(TextConst.folderPatchDump), (uint)FileIndex(files[i]))),
+                            body);
+                    }
                     PatchDataChanged?.Invoke(c.GroupOffset, c.BankOffset, c.PatchOffset);
                 }
             }
@@ -307,10 +376,21 @@ namespace SYDALIX.Common.InterfaceCommon
 
         private void EndRestore(List<string> files, bool written)
         {
-            if (_restoreFiles == null) return;
+            if (_restoreFiles == null)
+            {
+                return;
+            }
             foreach (var f in files)
-                if (_restoreFiles.Remove(f) && written) _restoreCount++;
-            if (_restoreFiles.Count > 0) return;
+            {
+                if (_restoreFiles.Remove(f) && written)
+                {
+                    _restoreCount++;
+                }
+            }
+            if (_restoreFiles.Count > 0)
+            {
+                return;
+            }
             _restoreFiles = null;
             RestoreEnded?.Invoke(_restoreCount, _restoreTotal);
         }
@@ -339,15 +419,24 @@ namespace SYDALIX.Common.InterfaceCommon
         public void UpdatePatchComment(string path, string comment, bool isEnglish)
         {
             var patch = Patch.ParserPatchFile(path);
-            if (isEnglish) patch.TextCkEnStr = comment;
-            else patch.TextCkJpStr = comment;
+            if (isEnglish)
+            {
+                patch.TextCkEnStr = comment;
+            }
+            else
+            {
+                patch.TextCkJpStr = comment;
+            }
             File.WriteAllBytes(path, Patch.PatchFileToBytes(patch));
         }
 
         /// <summary>Sends the patch file to the unit's edit buffer.</summary>
         public void SelectPatch(string path)
         {
-            if (!TextConst.IsRealDevice) return;
+            if (!TextConst.IsRealDevice)
+            {
+                return;
+            }
             Check(_midi != null && _midi.SelectPatch(FunctionCommons.SafeReadFile(path, 10, 50)), "select patch");
         }
 
@@ -361,8 +450,12 @@ namespace SYDALIX.Common.InterfaceCommon
         public void EmptyFile(string folder)
         {
             lock (_property.patchLock)
+            {
                 foreach (var file in Directory.GetFiles(folder))
+                {
                     File.Delete(file);
+                }
+            }
         }
 
         private static int FileIndex(string path)
@@ -382,13 +475,31 @@ namespace SYDALIX.Common.InterfaceCommon
         private string SlotLabel(uint index)
         {
             var p = _property;
-            if (p.PatchDispMode == 1 || p.PatchDispMode == 2) return (index + p.PatchDispMode - 1).ToString();
+            if (p.PatchDispMode == 1 || p.PatchDispMode == 2)
+            {
+                return (index + p.PatchDispMode - 1).ToString();
+            }
             Slot(index, out uint g, out uint b, out uint n);
             g += p.PtcOffsetOfGroupNumber;
             string group = p.PtcGroupDispFormat0001 == 4 ? p.PtcGroupDispText[(int)g].ToString()
                 : Digits(g, p.PtcGroupDispFormat0001, p.PtcGroupDispFormat0010, p.PtcGroupDispFormat0100, p.PtcGroupDispFormat1000);
-            string bank = Digits(b + p.PtcOffsetOfBankNumber, p.PtcBankDispFormat0001, p.PtcBankDispFormat0010, p.PtcBankDispFormat0100, p.PtcBankDispFormat1000);
-            return string.Join(":", new[] { group, bank }.Where(s => s.Length > 0).Concat(new[] { Digits(n + p.PtcOffsetOfPatchNumber, p.PtcPatchDispFormat0001, p.PtcPatchDispFormat0010, p.PtcPatchDispFormat0100, p.PtcPatchDispFormat1000) }));
+            string bank = Digits(
+                b + p.PtcOffsetOfBankNumber,
+                p.PtcBankDispFormat0001,
+                p.PtcBankDispFormat0010,
+                p.PtcBankDispFormat0100,
+                p.PtcBankDispFormat1000);
+            return string.Join(
+                ":",
+                new[] { group, bank }.Where(s => s.Length > 0).Concat(new[]
+                {
+                    Digits(
+                        n + p.PtcOffsetOfPatchNumber,
+                        p.PtcPatchDispFormat0001,
+                        p.PtcPatchDispFormat0010,
+                        p.PtcPatchDispFormat0100,
+                        p.PtcPatchDispFormat1000)
+                }));
         }
 
         /// <summary>Four decimal digits from the ones upward: format 1 digit, 2 'A'.., 3 'a'.., else left out.</summary>
@@ -399,7 +510,10 @@ namespace SYDALIX.Common.InterfaceCommon
             {
                 char digit = (char)(value % 10);
                 value /= 10;
-                if (format >= 1 && format <= 3) text = (char)("0Aa"[format - 1] + digit) + text;
+                if (format >= 1 && format <= 3)
+                {
+                    text = (char)("0Aa"[format - 1] + digit) + text;
+                }
             }
             return text;
         }
@@ -425,7 +539,10 @@ namespace SYDALIX.Common.InterfaceCommon
                 Check(record != null, "effect " + id);
                 record.IsLoaded = 0;
                 SaveList(listPath, categories);
-                if (TextConst.IsRealDevice) _midi?.DeleteZdl(_property.ComDeviceID, fileName);
+                if (TextConst.IsRealDevice)
+                {
+                    _midi?.DeleteZdl(_property.ComDeviceID, fileName);
+                }
             }
             else
             {
@@ -437,17 +554,31 @@ namespace SYDALIX.Common.InterfaceCommon
                     var category = categories.FirstOrDefault(c => c.StartCategory[4] == zdl.Category);
                     if (category == null)
                     {
-                        category = new CategoryEffect { StartCategory = ParserConstants.StartCategory.ToArray(), EffectContents = new List<EffectContent>(), EndCategory = ParserConstants.EndCategory.ToArray() };
+                        category = new CategoryEffect
+                        {
+                            StartCategory = ParserConstants.StartCategory.ToArray(),
+                            EffectContents = new List<EffectContent>(),
+                            EndCategory = ParserConstants.EndCategory.ToArray()
+                        };
                         category.StartCategory[4] = category.EndCategory[4] = zdl.Category;
                         categories.Add(category);
                     }
-                    record = new EffectContent { FileNameStr = Fixed(fileName, 13), TypeNum = BitConverter.GetBytes(id), Reserve = new byte[3] };
+                    record = new EffectContent
+                    {
+                        FileNameStr = Fixed(fileName, 13),
+                        TypeNum = BitConverter.GetBytes(id),
+                        Reserve = new byte[3]
+                    };
                     category.EffectContents.Add(record);
                 }
                 record.VersionStr = Fixed(new string(zdl.VerStr), 4);
                 record.IsLoaded = 1;
                 if (TextConst.IsRealDevice)
-                    Check(_midi != null && _midi.WriteZDL(_property.ComDeviceID, fileName, FunctionCommons.SafeReadFile(zd2, 10, 50).ToList()), "write " + fileName);
+                {
+                    Check(
+                        _midi != null && _midi.WriteZDL(_property.ComDeviceID, fileName, FunctionCommons.SafeReadFile(zd2, 10, 50).ToList()),
+                        "write " + fileName);
+                }
                 SaveList(listPath, categories);
             }
             ReadMemoryUsage();
@@ -458,7 +589,9 @@ namespace SYDALIX.Common.InterfaceCommon
         {
             var categories = new EffectListParser().ParserEffectList(listPath);
             foreach (var record in categories.SelectMany(c => c.EffectContents).Where(e => BitConverter.ToUInt32(e.TypeNum, 0) == id))
+            {
                 record.Favorite = favorite;
+            }
             SaveList(listPath, categories);
         }
 
@@ -468,7 +601,9 @@ namespace SYDALIX.Common.InterfaceCommon
             var bytes = new EffectListParser().ParserEffectListToBytes(categories);
             File.WriteAllBytes(listPath, bytes);
             if (TextConst.IsRealDevice)
+            {
                 Check(_midi != null && _midi.WriteFileList(_property.ComDeviceID, FileList, bytes.ToList()), "write " + FileList);
+            }
         }
 
         /// <summary>The library's .ZD2 (folderServer/type/*.ZD2) of the effect id.</summary>
@@ -479,7 +614,10 @@ namespace SYDALIX.Common.InterfaceCommon
             {
                 var table = new System.Collections.Hashtable();
                 zdl = new SYDALIX.Core.EffectFile.Effect().ParserEffectFile(path, ref table);
-                if (zdl.Type == id) return path;
+                if (zdl.Type == id)
+                {
+                    return path;
+                }
             }
             return null;
         }
@@ -507,9 +645,16 @@ namespace SYDALIX.Common.InterfaceCommon
             try
             {
                 var model = FindModel();
-                if (model == null) return;
+                if (model == null)
+                {
+                    return;
+                }
                 using (var client = new CustomWebClient())
-                    File.WriteAllBytes(Path.Combine(TextConst.folderServer, TextConst.Icon), client.DownloadData(Address("Device/" + model.ModelId + ".png")));
+                {
+                    File.WriteAllBytes(
+                        Path.Combine(TextConst.folderServer, TextConst.Icon),
+                        client.DownloadData(Address("Device/" + model.ModelId + ".png")));
+                }
             }
             catch (Exception ex)
             {
@@ -566,7 +711,9 @@ namespace SYDALIX.Common.InterfaceCommon
             try
             {
                 using (var client = new CustomWebClient())
+                {
                     return client.DownloadString(Address(file)).Trim();
+                }
             }
             catch (Exception ex)
             {
@@ -584,7 +731,10 @@ namespace SYDALIX.Common.InterfaceCommon
 
         private static void Check(bool ok, string what)
         {
-            if (!ok) throw new IOException("Device job failed: " + what);
+            if (!ok)
+            {
+                throw new IOException("Device job failed: " + what);
+            }
         }
     }
 }

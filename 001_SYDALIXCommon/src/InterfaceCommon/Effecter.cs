@@ -86,7 +86,11 @@ namespace SYDALIX.Common.InterfaceCommon
                         EffectRows effectRows = new EffectRows();
                         uint id = BitConverter.ToUInt32(effectContent.TypeNum, 0);
                         // Remove invalid effects (indexEffect still moves past them)
-                        if (id == 0) { indexEffect++; continue; }
+                        if (id == 0)
+                        {
+                            indexEffect++;
+                            continue;
+                        }
 
                         EffectPool effectPool = GetAnEffectPool(id);
                         // An id not found in any server model comes back as the dummy effect; the

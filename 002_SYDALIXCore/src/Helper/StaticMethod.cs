@@ -27,7 +27,8 @@ namespace SYDALIX.Core.Helper
         /// </summary>
         private static class Selections
         {
-            public static readonly ConditionalWeakTable<TreeView, List<TreeViewItems>> Table = new ConditionalWeakTable<TreeView, List<TreeViewItems>>();
+            public static readonly ConditionalWeakTable<TreeView, List<TreeViewItems>> Table =
+                new ConditionalWeakTable<TreeView, List<TreeViewItems>>();
         }
 
         #region Files
@@ -39,14 +40,26 @@ namespace SYDALIX.Core.Helper
         public static void DeleteFolder(string path, bool deleteRoot)
         {
             var dir = new DirectoryInfo(path);
-            if (!dir.Exists) return;
-            if (deleteRoot) dir.Delete(true);
-            else FunctionCommons.Empty(dir);
+            if (!dir.Exists)
+            {
+                return;
+            }
+            if (deleteRoot)
+            {
+                dir.Delete(true);
+            }
+            else
+            {
+                FunctionCommons.Empty(dir);
+            }
         }
 
         public static void DeleteFile(string path)
         {
-            if (File.Exists(path)) File.Delete(path);
+            if (File.Exists(path))
+            {
+                File.Delete(path);
+            }
         }
 
         /// <summary>
@@ -58,10 +71,16 @@ namespace SYDALIX.Core.Helper
             var dir = new DirectoryInfo(source);
             Directory.CreateDirectory(dest);
             foreach (var file in dir.GetFiles(pattern))
+            {
                 FunctionCommons.SafeCopyFile(file.FullName, Path.Combine(dest, file.Name), true);
+            }
             if (copySubDirs)
+            {
                 foreach (var sub in dir.GetDirectories())
+                {
                     DirectoryCopy(sub.FullName, Path.Combine(dest, sub.Name), pattern, true);
+                }
+            }
         }
 
         /// <summary>
@@ -123,19 +142,35 @@ namespace SYDALIX.Core.Helper
                 if (item != null && Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
                 {
                     run.AddRange(selected.Where(i => i != item));
-                    if (!selected.Contains(item) || run.Count == 0) run.Add(item);
+                    if (!selected.Contains(item) || run.Count == 0)
+                    {
+                        run.Add(item);
+                    }
                 }
                 else if (item != null && anchor != null && Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)
                          && parent != null && parent == ItemsControl.ItemsControlFromItemContainer(anchor))
                 {
                     int from = parent.Items.IndexOf(anchor), to = parent.Items.IndexOf(item), step = from < to ? 1 : -1;
                     for (int i = from; i != to + step; i += step)
-                        if (parent.Items[i] is TreeViewItems t) run.Add(t);
+                    {
+                        if (parent.Items[i] is TreeViewItems t)
+                        {
+                            run.Add(t);
+                        }
+                    }
                 }
                 else if (item != null)
+                {
                     run.Add(item);
-                foreach (var i in selected.Except(run)) i.ClearValue(Control.BackgroundProperty);
-                foreach (var i in run) i.Background = SystemColors.HighlightBrush;
+                }
+                foreach (var i in selected.Except(run))
+                {
+                    i.ClearValue(Control.BackgroundProperty);
+                }
+                foreach (var i in run)
+                {
+                    i.Background = SystemColors.HighlightBrush;
+                }
                 selected.Clear();
                 selected.AddRange(run);
             };
@@ -154,9 +189,15 @@ namespace SYDALIX.Core.Helper
         /// </summary>
         public static void UnselectAll(TreeView treeView)
         {
-            if (treeView.SelectedItem is TreeViewItem item) item.IsSelected = false;
+            if (treeView.SelectedItem is TreeViewItem item)
+            {
+                item.IsSelected = false;
+            }
             var selected = GetSelectedItems(treeView);
-            foreach (var i in selected) i.ClearValue(Control.BackgroundProperty);
+            foreach (var i in selected)
+            {
+                i.ClearValue(Control.BackgroundProperty);
+            }
             selected.Clear();
         }
 
@@ -168,12 +209,17 @@ namespace SYDALIX.Core.Helper
         {
             for (int i = 0; i < items.Count; i++)
             {
-                if (i < treeView.Items.Count && Equals(treeView.Items[i], items[i])) continue;
+                if (i < treeView.Items.Count && Equals(treeView.Items[i], items[i]))
+                {
+                    continue;
+                }
                 treeView.Items.Remove(items[i]);
                 treeView.Items.Insert(i, items[i]);
             }
             while (treeView.Items.Count > items.Count)
+            {
                 treeView.Items.RemoveAt(items.Count);
+            }
             treeView.Items.Refresh();
         }
 
@@ -194,7 +240,9 @@ namespace SYDALIX.Core.Helper
                 try
                 {
                     if (item != null && item.Items.Count > 0)
+                    {
                         (item.ItemContainerGenerator.ContainerFromIndex(item.Items.Count - 1) as FrameworkElement)?.BringIntoView();
+                    }
                     item?.BringIntoView();
                 }
                 finally
@@ -215,11 +263,20 @@ namespace SYDALIX.Core.Helper
         /// </summary>
         public static bool IsBottomItem(this TreeViewItem item)
         {
-            if (item.IsExpanded && item.Items.Count > 0) return false;
+            if (item.IsExpanded && item.Items.Count > 0)
+            {
+                return false;
+            }
             for (ItemsControl parent; (parent = ItemsControl.ItemsControlFromItemContainer(item)) != null; item = (TreeViewItem)parent)
             {
-                if (parent.Items.IndexOf(item) != parent.Items.Count - 1) return false;
-                if (!(parent is TreeViewItem)) break;
+                if (parent.Items.IndexOf(item) != parent.Items.Count - 1)
+                {
+                    return false;
+                }
+                if (!(parent is TreeViewItem))
+                {
+                    break;
+                }
             }
             return true;
         }
@@ -230,7 +287,8 @@ namespace SYDALIX.Core.Helper
 
         private static DependencyObject GetParent(DependencyObject element)
         {
-            return (element is Visual || element is Visual3D ? VisualTreeHelper.GetParent(element) : null) ?? LogicalTreeHelper.GetParent(element);
+            return (element is Visual || element is Visual3D ? VisualTreeHelper.GetParent(element) : null)
+                   ?? LogicalTreeHelper.GetParent(element);
         }
 
         /// <summary>
@@ -247,7 +305,9 @@ namespace SYDALIX.Core.Helper
         public static T GetAncestor<T>(this DependencyObject element) where T : DependencyObject
         {
             while (element != null && !(element is T))
+            {
                 element = GetParent(element);
+            }
             return element as T;
         }
 
@@ -269,9 +329,14 @@ namespace SYDALIX.Core.Helper
             {
                 var child = VisualTreeHelper.GetChild(parent, i);
                 if (child is T found && (string.IsNullOrEmpty(childName) || (child as FrameworkElement)?.Name == childName))
+                {
                     return found;
+                }
                 var inner = FindChild<T>(child, childName);
-                if (inner != null) return inner;
+                if (inner != null)
+                {
+                    return inner;
+                }
             }
             return null;
         }

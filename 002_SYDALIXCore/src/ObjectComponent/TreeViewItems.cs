@@ -41,7 +41,9 @@ namespace SYDALIX.Core.ObjectComponent
             /// </summary>
             Removed = 3,
             // The effect tree's names for the same states
-            Normal = Loaded, Nothing = None, Disable = Removed
+            Normal = Loaded,
+            Nothing = None,
+            Disable = Removed
         }
 
         public enum Warning

@@ -43,17 +43,29 @@ namespace SYDALIX.Core.PatchFile
                             parserResult.PatchNameStr = TextConst.TextEncoding.GetString(body).Split('\0')[0];
                             break;
                         case "TXJ1":
-                            parserResult.TextCkJapanesePatch = new TextCkJapanesePatch { Str = TextConst.TextEncoding.GetString(body).ToCharArray() };
+                            parserResult.TextCkJapanesePatch = new TextCkJapanesePatch
+                            {
+                                Str = TextConst.TextEncoding.GetString(body).ToCharArray()
+                            };
                             break;
                         case "TXE1":
-                            parserResult.TextCkEnglishPatch = new TextCkEnglishPatch { Str = TextConst.TextEncoding.GetString(body).ToCharArray() };
+                            parserResult.TextCkEnglishPatch = new TextCkEnglishPatch
+                            {
+                                Str = TextConst.TextEncoding.GetString(body).ToCharArray()
+                            };
                             break;
                         case "TYPE":
                             for (int i = 0; i + 4 <= body.Length; i += 4)
+                            {
                                 parserResult.Type.Add(BitConverter.ToUInt32(body, i));
+                            }
                             break;
                         case "EDTB":
-                            parserResult.EditBufferCk = new EditBufferCk { DllChunkHdrPatch = dllChunkHdr, CompressedEditBuffer = body };
+                            parserResult.EditBufferCk = new EditBufferCk
+                            {
+                                DllChunkHdrPatch = dllChunkHdr,
+                                CompressedEditBuffer = body
+                            };
                             break;
                         default:
                             return parserResult;
@@ -74,7 +86,9 @@ namespace SYDALIX.Core.PatchFile
         /// </summary>
         public static byte[] PatchFileToBytes(PatchDataHdr patch)
         {
-            var head = BitConverter.GetBytes(patch.Gen).Concat(BitConverter.GetBytes(patch.UseUnitNum)).Concat(BitConverter.GetBytes(patch.SupportRegion));
+            var head = BitConverter.GetBytes(patch.Gen)
+                                   .Concat(BitConverter.GetBytes(patch.UseUnitNum))
+                                   .Concat(BitConverter.GetBytes(patch.SupportRegion));
             var chunks = new List<byte[]>
             {
                 Chunk("PTCF", head.ToArray()),
@@ -84,7 +98,9 @@ namespace SYDALIX.Core.PatchFile
                 Chunk("TYPE", patch.Type.SelectMany(BitConverter.GetBytes).ToArray())
             };
             if (patch.EditBufferCk != null)
+            {
                 chunks.Add(Chunk("EDTB", patch.EditBufferCk.CompressedEditBuffer));
+            }
             return FunctionCommons.AddBytes(chunks);
         }
 
