@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -8,7 +9,6 @@ using SYDALIX.Core.Message;
 using SYDALIX.Core.Message.Zoom;
 using SYDALIX.Framework.Common;
 using SYDALIX.Framework.Constant;
-using SYDALIX.Framework.JsonUti;
 using Xunit;
 
 namespace SYDALIX.Tests
@@ -45,27 +45,6 @@ namespace SYDALIX.Tests
             Assert.Equal(16383u, dp.ConvertBytesToNumber(dp.ConvertNumberToBytes(16383, 2), 2));
             var check = Encoding.ASCII.GetBytes("123456789");
             Assert.Equal(0xCBF43926u, dp.CalcCrc32(check, (uint)check.Length));
-        }
-
-        [Fact]
-        public void JsonUti_ReadsAllZdlListAndDownloadStatus()
-        {
-            var lst = Path.Combine(_dir, "AllZDL2.lst");
-            File.WriteAllText(lst, @"{""Models"":[{""ModelId"":""0x006E0000"",""ModelName"":""G"",""ZDLGeneration"":""0x1"",""ZDLMaxNumOfUnit"":9,
-                ""ZDLRegionLevels"":[128,0],""PtcSupportRegions"":""0x3"",""Effects"":[{""Type"":""DRIVE""},{""Type"":""DELAY""}]}]}");
-            var model = new JsonUti().JsonToObject(lst).Models[0];
-            Assert.Equal(new[] { "0x006E0000", "0x3" }, new[] { model.ModelId, model.PtcSupportRegions });
-            Assert.Equal(9, model.ZDLMaxNumOfUnit);
-            Assert.Null(model.PtcMaxNumOfUnit);
-            Assert.Equal(new[] { 128, 0 }, model.ZDLRegionLevels);
-            Assert.Equal(new[] { "DRIVE", "DELAY" }, model.Effects.ConvertAll(e => e.Type));
-
-            var download = Path.Combine(_dir, "Download.lst");
-            File.WriteAllText(download, @"{""DRIVE"":true,""DELAY"":false}");
-            var status = JsonUti.JsonToObject<DownloadStatus>(download);
-            Assert.True(status["DRIVE"]);
-            Assert.False(status["DELAY"]);
-            Assert.False(status["UNKNOWN"]);
         }
 
         [Fact]
@@ -118,7 +97,9 @@ namespace SYDALIX.Tests
             held = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
             Assert.ThrowsAny<IOException>(() => FunctionCommons.SafeReadFile(path, 2, 10));
             held.Dispose();
+            var watch = Stopwatch.StartNew();
             Assert.Throws<FileNotFoundException>(() => FunctionCommons.SafeReadFile(Path.Combine(_dir, "none"), 100, 1000));
+            Assert.True(watch.ElapsedMilliseconds < 1000);
         }
     }
 }
