@@ -893,7 +893,9 @@ namespace SYDALIX.EffectManageAppUI
             }
             // Another row chosen while a cell is edited ends the edit, as Tab does.
             if ( IsTextChange )
+            {
                 ListEndChangeText( _cellIndex, true, true );
+            }
             // Only a press on a row sends it: the rows that a move, a copy or an undo selects are
             // not sent (IsDragPatchRow is set from the press on a row until its release or drag).
             if ( !IsDragPatchRow || Mouse.LeftButton != MouseButtonState.Pressed )
