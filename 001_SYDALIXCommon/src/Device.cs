@@ -177,12 +177,19 @@ namespace SYDALIX.Common
                 ClassGuid = GUID_DEVINTERFACE_USB_DEVICE,
                 Name = 0
             };
-            // Size must be set after building the struct because the API checks it. The unmanaged
-            // buffer is returned through the registration and is never freed here.
+            // Size must be set after building the struct because the API checks it. The system
+            // copies the filter during the registration, so the unmanaged buffer is freed after it.
             structure.Size = Marshal.SizeOf(structure);
             IntPtr ptr = Marshal.AllocHGlobal(structure.Size);
-            Marshal.StructureToPtr(structure, ptr, true);
-            return RegisterDeviceNotification(windowHandle, ptr, 0);
+            try
+            {
+                Marshal.StructureToPtr(structure, ptr, true);
+                return RegisterDeviceNotification(windowHandle, ptr, 0);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(ptr);
+            }
         }
 
         /// <summary>

@@ -280,9 +280,13 @@ namespace SYDALIX.Common.InterfaceCommon
                         // any message.
                         if (Directory.Exists(pathTypeFolder))
                         {
-                            // Only the first .ZD2 header in the type folder is used; an empty
-                            // folder makes files[0] throw, and that aborts the whole pool load.
+                            // Only the first .ZD2 header in the type folder is used; a folder
+                            // without one is left out like a missing folder.
                             string[] files = Directory.GetFiles(pathTypeFolder, "*.ZD2");// path zdl header
+                            if (files.Length == 0)
+                            {
+                                continue;
+                            }
                             string pathTmp = files[0];
                             SYDALIX.Core.EffectFile.Effect effectTmp = new SYDALIX.Core.EffectFile.Effect();
                             Hashtable effectCompatibilityHash = new Hashtable();
@@ -544,6 +548,7 @@ namespace SYDALIX.Common.InterfaceCommon
                     // does not depend on the stream once it is loaded.
                     MemoryStream temp = new MemoryStream();
                     bitmap.Save(temp, System.Drawing.Imaging.ImageFormat.Png);
+                    bitmap.Dispose();
                     image.BeginInit();
                     image.CreateOptions = BitmapCreateOptions.PreservePixelFormat;
                     image.CacheOption = BitmapCacheOption.OnLoad;
@@ -583,9 +588,10 @@ namespace SYDALIX.Common.InterfaceCommon
                             break;
                         }
                     }
-                    // This break leaves the outer loop after the first category, so only the
-                    // effects of the first category are searched.
-                    break;
+                    if (result)
+                    {
+                        break;
+                    }
                 }
                 return result;
             }catch (Exception ex)
