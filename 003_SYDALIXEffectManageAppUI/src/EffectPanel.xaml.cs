@@ -460,20 +460,20 @@ namespace SYDALIX.EffectManageAppUI
                 container = VisualTreeHelper.GetChild(container, 0);
             }
             var verScroll = (ScrollViewer)container;
-            var position = DgEffectClient.PointToScreen(Mouse.GetPosition(row));
+            var position = e.GetPosition(verScroll);
             double h = verScroll.ActualHeight * 0.1;
             double marginV = verScroll.ActualHeight * 0.8;
 
-            // position.Y is negated, so these bounds compare against the negated screen value.
+            // position.Y is measured from the viewport's top edge, like these bounds.
             // Example: with a 400-pixel viewport, h is 40 and marginV is 320.
-            if (position.Y * -1 < h)
+            if (position.Y < h)
             {
                 // The tiny offset nudge comes before LineUp/LineDown so the scroll viewer
                 // processes a change even when a line step alone would not apply.
                 verScroll.ScrollToVerticalOffset(verScroll.VerticalOffset - 0.001);
                 verScroll.LineUp();
             }
-            if (position.Y * -1 > marginV)
+            if (position.Y > marginV)
             {
                 verScroll.ScrollToVerticalOffset(verScroll.VerticalOffset + 0.001);
                 verScroll.LineDown();
@@ -911,12 +911,16 @@ namespace SYDALIX.EffectManageAppUI
                 index = DgEffectClient.Items.IndexOf(row);
                 if (index >= 0)
                 {
+                    // The grid was just reloaded, so its layout is brought up to date first for the
+                    // row to be realized; a row still without a container is left unselected.
+                    DgEffectClient.UpdateLayout();
                     DgEffectClient.ScrollIntoView(DgEffectClient.Items[index]);
                     var item1 = (DataGridRow)DgEffectClient.ItemContainerGenerator.ContainerFromIndex(index);
-                    // The container can be null if the row was not realized; the catch below would
-                    // then disconnect a real device.
-                    item1.IsSelected = true;
-                    item1.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
+                    if (item1 != null)
+                    {
+                        item1.IsSelected = true;
+                        item1.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
+                    }
                 }
                 _property.CurrentNumberOfFiles += 1;
             }

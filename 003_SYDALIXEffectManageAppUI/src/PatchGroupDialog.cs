@@ -147,8 +147,8 @@ namespace SYDALIX.EffectManageAppUI
                 if (newPath.Equals(_items.Path))
                     return;
 
-                // The undo entry is recorded before the move. If Directory.Move throws, that entry
-                // stays in the undo history.
+                // The undo entry is recorded only after the move, so a failed move leaves none.
+                Directory.Move(_items.Path, newPath);
                 _undoRedoItems = new List<ItemBackup>();
                 _undoRedoItems.Add(new UndoRedoItemPatchPool
                 {
@@ -160,7 +160,6 @@ namespace SYDALIX.EffectManageAppUI
                 if (_undoRedoItems.Count > 0)
                     _undoRedo.InsertUndo(new List<ItemBackup>(_undoRedoItems), 6);
 
-                Directory.Move(_items.Path, newPath);
                 _items.SetDetail(displayName, newPath, _items.IsIncompatible);
                 // Child paths are rebuilt from the node's new path, so SetDetail must run first.
                 _items.ChangePathForChild();

@@ -62,8 +62,8 @@ namespace SYDALIX.EffectManageAppUI
         private static readonly Brush brushHighlight = Brushes.White;
 
         /// <summary>
-        /// All the highlight thicknesses below are built from this value, so changing it resizes
-        /// every one of them together.
+        /// All the highlight thicknesses below but thicknessNone are built from this value, so
+        /// changing it resizes every one of them together.
         /// </summary>
         private static readonly int thicknessHighlight = 3;
         /// <summary>
@@ -73,7 +73,7 @@ namespace SYDALIX.EffectManageAppUI
         private static readonly Thickness thicknessBottom =
             new Thickness(0, 0, 0, thicknessHighlight);
 
-        private static readonly Thickness thicknessNone = new Thickness(thicknessHighlight);
+        private static readonly Thickness thicknessNone = new Thickness(0);
 
         /// <summary>
         /// Left, top and right are 3 units and the bottom is open; thicknessMultBottom mirrors this
@@ -1063,7 +1063,7 @@ namespace SYDALIX.EffectManageAppUI
                     sb.Length = 0;
                     sb.Append( fileIndex++ );
                     sb.Append( " - " );
-                    sb.Append(os.PatchName);
+                    sb.Append(FunctionCommons.RemoveIllegalFilenameChars(os.PatchName));
                     sb.Append( ".zptc" );
                     FileInfo sourceFileName = new FileInfo( os.Path );
                     string destFileName = Path.Combine( directory.FullName, sb.ToString() );
@@ -1447,12 +1447,14 @@ namespace SYDALIX.EffectManageAppUI
                 _cellIndex = dgPatchClient.CurrentColumn.DisplayIndex;
             }
             // Only display column 1 (name) and display column 2 (comment) are editable. Any other
-            // column aborts, and the finally block resets `_cellIndex` to -1.
+            // column aborts and resets `_cellIndex` to -1, as does an empty row.
             if ( _cellIndex != 1 && _cellIndex != 2 ) {
+                _cellIndex = -1;
                 return;
             }
             _patchRows = dgPatchClient.CurrentItem as PatchRows;
             if ( _patchRows != null && _patchRows.IsEmpty ) {
+                _cellIndex = -1;
                 return;
             }
             try {
@@ -1889,6 +1891,7 @@ namespace SYDALIX.EffectManageAppUI
                     FileInfo fi = null;
                     var dirPatch = Directory.CreateDirectory(TextConst.folderPatchDump);
                     var lstBackupMove = new Dictionary<string, string>();
+                    var newPaths = new List<string>();
                     // Both ends must be valid indexes in ListPatch, and fromIndex ≤ toIndex, or
                     // nothing is moved.
                     for (int i = fromIndex; i <= toIndex; i++)
@@ -1905,8 +1908,9 @@ namespace SYDALIX.EffectManageAppUI
                         lstBackupMove.Add(Path.Combine(tempDir, fi.Name), newDataPath);
 
                         // The new path is the slot's dump file, "i - slot.zptc", the name the
-                        // device service writes the dump back under.
-                        ListPatch[i].Path = Path.Combine(TextConst.folderPatchDump, newFileName);
+                        // device service writes the dump back under. Rows take it only once the
+                        // copies have run, so a failure before then leaves them on their files.
+                        newPaths.Add(Path.Combine(TextConst.folderPatchDump, newFileName));
                     }
 
                     //Process all step to setup dump data from device list
@@ -1915,6 +1919,10 @@ namespace SYDALIX.EffectManageAppUI
                     foreach (var fileMove in lstBackupMove)
                     {
                         FunctionCommons.SafeCopyFile(fileMove.Key, fileMove.Value, true);
+                    }
+                    for (int i = fromIndex; i <= toIndex; i++)
+                    {
+                        ListPatch[i].Path = newPaths[i - fromIndex];
                     }
 
                     FunctionCommons.EmptyDirectory(tempDir);
@@ -2115,7 +2123,15 @@ namespace SYDALIX.EffectManageAppUI
         }
         private void TvPatchBackup_OnDragOver(object sender, DragEventArgs e)
         {
-
+            // The item handlers leave a drag during sync to this one, which refuses it.
+            lock (_property.patchLock)
+            {
+                if (_property.Synchronizing)
+                {
+                    e.Effects = DragDropEffects.None;
+                    return;
+                }
+            }
             try
             {
                 if (e.Data.GetDataPresent(DataFormats.FileDrop))
@@ -2275,8 +2291,8 @@ namespace SYDALIX.EffectManageAppUI
         /// https://msdn.microsoft.com/en-us/library/ms752057(v=vs.110).aspx
         private void TvPatchBackupItem_DragOverAbove(object sender, DragEventArgs e)
         {
-            // The lock is held only to read Synchronizing. While a sync runs, the drag is ignored
-            // and Effects is left as it is.
+            // The lock is held only to read Synchronizing. While a sync runs, the drag is left to
+            // the tree's handler, which refuses it.
             lock (_property.patchLock)
             {
                 if (_property.Synchronizing)
@@ -2502,6 +2518,13 @@ namespace SYDALIX.EffectManageAppUI
             try
             {
                 e.Handled = true;
+                lock (_property.patchLock)
+                {
+                    if (_property.Synchronizing)
+                    {
+                        return;
+                    }
+                }
                 if (e.Data.GetDataPresent(DataFormats.FileDrop))
                 {
                     var files = e.Data.GetData(DataFormats.FileDrop) as string[];
@@ -2644,6 +2667,13 @@ namespace SYDALIX.EffectManageAppUI
         {
             try
             {
+                lock (_property.patchLock)
+                {
+                    if (_property.Synchronizing)
+                    {
+                        return;
+                    }
+                }
                 if (e.Data.GetDataPresent(DataFormats.FileDrop))
                 {
                     var files = e.Data.GetData(DataFormats.FileDrop) as string[];
@@ -2759,6 +2789,13 @@ namespace SYDALIX.EffectManageAppUI
         {
             try
             {
+                lock (_property.patchLock)
+                {
+                    if (_property.Synchronizing)
+                    {
+                        return;
+                    }
+                }
                 if (e.Data.GetDataPresent(DataFormats.FileDrop))
                 {
                     var files = e.Data.GetData(DataFormats.FileDrop) as string[];

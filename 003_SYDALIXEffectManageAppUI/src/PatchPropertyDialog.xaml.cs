@@ -188,9 +188,8 @@ namespace SYDALIX.EffectManageAppUI
                     }
                     else
                     {
-                        // The category byte is the type divided by 0x00FFFFFF, not shifted, so the
-                        // result depends on that exact division.
-                        byte catId = (byte)(listCategoryId[i] / 0x00FFFFFF);
+                        // The category byte is the type's top byte.
+                        byte catId = (byte)(listCategoryId[i] >> 24);
                         if (MidiConstants.InternalCategories.Contains(catId))
                         {
                             lastName = "BUILT IN EFFECT";
