@@ -89,9 +89,14 @@ namespace SYDALIX.Core
 
         /// <summary>
         /// Dispatcher of a dedicated thread. Patch dump events are raised on it so subscribers
-        /// never run on the MIDI callback thread.
+        /// never run on the MIDI callback thread. Dispose shuts it down.
         /// </summary>
         private Dispatcher _dumpDispatcher;
+        /// <summary>
+        /// Set once _dumpDispatcher is captured. ForwardPatchDump waits for it, so a dump that
+        /// arrives right after recording starts is still raised.
+        /// </summary>
+        private readonly ManualResetEventSlim _dumpDispatcherReady = new ManualResetEventSlim();
         #endregion
         public delegate void PatchDataDumpReceivedHandler(uint groupNo, uint bankNo, uint patchNo, byte[] content);
 
@@ -139,6 +144,7 @@ namespace SYDALIX.Core
                     // Captured on the pool thread that then blocks in Dispatcher.Run. Until this
                     // line runs, _dumpDispatcher is null.
                     _dumpDispatcher = Dispatcher.CurrentDispatcher;
+                    _dumpDispatcherReady.Set();
                     System.Windows.Threading.Dispatcher.Run();
                 });
 
@@ -281,6 +287,16 @@ namespace SYDALIX.Core
                     FunctionCommons.LogError(ex);
                 }
                 this.outDevice = null;
+
+                try
+                {
+                    // Queued behind the dump notices already posted, which still reach subscribers.
+                    this._dumpDispatcher?.BeginInvokeShutdown(DispatcherPriority.Background);
+                }
+                catch (Exception ex)
+                {
+                    FunctionCommons.LogError(ex);
+                }
 
                 FunctionCommons.LogDebugMethodEnd();
             }
@@ -459,6 +475,7 @@ namespace SYDALIX.Core
 
                     // Posted asynchronously at Background priority. The MIDI callback returns at
                     // once, and subscribers receive the decoded 8-bit body.
+                    _dumpDispatcherReady.Wait();
                     _dumpDispatcher.BeginInvoke(new Action(() =>
                     {
                     this.PatchDataDumpReceived(
@@ -495,6 +512,7 @@ namespace SYDALIX.Core
             Monitor.TryEnter(this._sequenceLock, MidiConstants.TimeoutFunction, ref lockAcquired);
             if (!lockAcquired)
             {
+                connecting = false;
                 throw new TimeoutException();
             }
             FunctionCommons.LogDebugMethodStart();
@@ -1332,7 +1350,7 @@ namespace SYDALIX.Core
                     this._property.FileListSize = fileSizeInt;
                 }
 
-                return !res ? this.ReadStorageDataList(deviceId, fileNameBytes, fileSizeInt, false) : fileBytesData;
+                return res ? fileBytesData : null;
             }
             catch (Exception ex)
             {
@@ -2398,7 +2416,7 @@ namespace SYDALIX.Core
             // [5]
             // Close ZDL
             var ffsMsgClose = this.CheckFfsRespondenceMsgReceived(fFindClose, deviceId);
-            return ffsMsgClose != MidiConstants.ZFFS_ERR_OK;
+            return ffsMsgClose == MidiConstants.ZFFS_ERR_OK;
         }
 
         private bool CheckFFindFirstMsgReceived(byte[] fFindFirst, byte deviceId, ref byte[] fFindFirstMsg)
@@ -2512,6 +2530,10 @@ namespace SYDALIX.Core
                 var readCountMaxByte8 = dataProc.Convert87Type2(readCountMaxByte, readCountMaxByte.Length);
 
                 var readFailed = false;
+
+                // Each attempt reads the file from its start, so blocks kept from a failed attempt
+                // are dropped.
+                dataReturnTotal = new byte[] { };
 
                 // Each block is a three-step exchange. The read request returns the byte count,
                 // the first acknowledgement returns the data, and the second returns a file system

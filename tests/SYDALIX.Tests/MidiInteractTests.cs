@@ -153,6 +153,29 @@ namespace SYDALIX.Tests
                 Assert.True(rig.FileList.Length > MidiConstants.NumberBlockData);
                 Assert.Equal(rig.FileList, rig.Midi.ReadStorageDataListFromDevice(rig.Id, "FLST_SEQ.ZT2", ref ret));
                 Assert.Equal(rig.FileList.Length, DeviceProperty.Instance().FileListSize);
+
+                // The unit loses the file after sending the first block, so the second block's read
+                // fails, and gets it back with that failure; the read starts over and returns it once.
+                var step = 0;
+                var tap = new InputDevice(0);
+                tap.SysExMessageReceived += (s, e) =>
+                {
+                    var m = e.Message.GetBytes();
+                    if (step == 0 && m.Length > 17 && m[5] == MidiConstants.FfsFunctionCodeDataSend && m[6] == MidiConstants.FReadCommand)
+                    {
+                        step = rig.Unit.Files.Remove("FLST_SEQ.ZT2") ? 1 : 0;
+                    }
+                    else if (step == 1 && m[5] == MidiConstants.FfsRespondenceFileSystemFunctionCode && m[6] != 0)
+                    {
+                        rig.Unit.Files["FLST_SEQ.ZT2"] = rig.FileList;
+                        step = 2;
+                    }
+                };
+                tap.StartRecording();
+                Assert.Equal(rig.FileList, rig.Midi.ReadStorageDataListFromDevice(rig.Id, "FLST_SEQ.ZT2", ref ret));
+                tap.Close();
+                Assert.Equal(2, step);
+
                 var ex = Assert.ThrowsAny<Exception>(() => rig.Midi.ReadStorageDataListFromDevice(rig.Id, "NONE.ZD2", ref ret, false));
                 Assert.Contains(nameof(FileNotFoundException), ex.Message);
                 Assert.Equal(MidiConstants.ZFFS_ERR_FILE_NOTFIND, ret);

@@ -51,6 +51,7 @@ namespace SYDALIX.Core.ObjectComponent
             {
                 _patchName = value;
                 NotifyPropertyChanged("PatchName");
+                NotifyPropertyChanged("IsWarning");
             }
         }
 
@@ -97,8 +98,8 @@ namespace SYDALIX.Core.ObjectComponent
         {
             get
             {
-                // Rows without a patch name never warn. IsWarning is not raised when PatchName or
-                // Path changes.
+                // Rows without a patch name never warn. IsWarning is raised when PatchName or Path
+                // changes.
                 return !string.IsNullOrEmpty(PatchName) && StaticMethod.IsPatchWarning(Path, _effectList);
             }
         }
@@ -110,6 +111,7 @@ namespace SYDALIX.Core.ObjectComponent
             {
                 _path = value;
                 NotifyPropertyChanged("Path");
+                NotifyPropertyChanged("IsWarning");
             }
         }
 

@@ -406,10 +406,14 @@ namespace SYDALIX.Core.ObjectComponent
                 for (int ioffset = 0; ioffset < Child.Count; ioffset++)
                 {
                     item = Child[ioffset];
-                    // Missing files are neither re-added to Items nor renamed. ioffset still
-                    // advances, so later numbers leave a gap.
+                    // Missing files are neither re-added to Items nor renamed. They leave Child
+                    // too, so Child keeps mirroring Items and later numbers leave no gap.
                     if (!File.Exists(Child[ioffset].Path))
+                    {
+                        Child.RemoveAt(ioffset);
+                        ioffset--;
                         continue;
+                    }
                     patch = StaticMethod.GetPatchInformation(Child[ioffset].Path);
                     // Dock labels are used only in the backup folder, for compatible patches,
                     // while connected, and until the labels run out.
@@ -423,11 +427,8 @@ namespace SYDALIX.Core.ObjectComponent
                         header = patch.PatchNameStr;
                     }
 
-                    // Only the first underscore is doubled, and only when it is not the first
-                    // character: "a_b_c" becomes "a__b_c".
-                    int index = header.IndexOf("_");
-                    if (index > 0)
-                        header = header.Insert(index, "_");
+                    // Every underscore is doubled, as in SetDetail: "a_b_c" becomes "a__b__c".
+                    header = header.Replace("_", "__");
                     item.HeaderName = header;
                     if ((_effectList!=null) && (StaticMethod.IsPatchWarning(Child[ioffset].Path, _effectList)))
                         item.RePaint("warning.png");
@@ -520,7 +521,7 @@ namespace SYDALIX.Core.ObjectComponent
                 if ((!item.IsIncompatible) && (i < _dock.Length))
                 {
                     PatchDataHdr patch = StaticMethod.GetPatchInformation(item.Path);
-                    string header = string.Format("{0}: {1}", _dock[i++], patch.PatchNameStr);
+                    string header = string.Format("{0}: {1}", _dock[i++], patch.PatchNameStr).Replace("_", "__");
                     // Only nodes whose header actually changes are repainted.
                     if (!object.Equals(item.HeaderName, header))
                     {
