@@ -117,7 +117,7 @@ namespace SYDALIX.Core.Helper
         {
             var patch = GetPatchInformation(path);
             return patch != null && patch.Type.Any(t => t > 1
-                && !MidiConstants.InternalCategories.Contains((byte)(t / 0x00FFFFFF))
+                && !MidiConstants.InternalCategories.Contains((byte)(t >> 24))
                 && !effectList.Any(e => e.id == t && !e.IsRemove));
         }
 
