@@ -172,7 +172,7 @@ namespace SYDALIX.Common
         {
             FunctionCommons.LogDebugMethodStart();
             DevBroadcastDeviceinterface structure = new DevBroadcastDeviceinterface {
-                DeviceType = 5,
+                DeviceType = DBT_DEVTYP_DEVICEINTERFACE,
                 Reserved = 0,
                 ClassGuid = GUID_DEVINTERFACE_USB_DEVICE,
                 Name = 0
@@ -198,9 +198,8 @@ namespace SYDALIX.Common
         /// </summary>
         public IntPtr HandleDeviceChange(IntPtr hwnd, int msg, IntPtr wparam, IntPtr lparam, ref bool handled)
         {
-            // 0x219 is WM_DEVICECHANGE. Every subtype triggers a recount, not just arrival and
-            // removal.
-            if (msg == 0x219)
+            // Every subtype of WM_DEVICECHANGE triggers a recount, not just arrival and removal.
+            if (msg == WM_DEVICECHANGE)
             {
                 FunctionCommons.QueueAction(ref this.task, delegate {
                     int deviceCount;
