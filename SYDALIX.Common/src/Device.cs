@@ -131,26 +131,26 @@ namespace SYDALIX.Common
         {
             try
             {
-                DirectoryInfo info = new DirectoryInfo("G5n_Device_Simulator");
-                FileInfo[] files = info.GetFiles("*.*");
-                int num = 0;
+                DirectoryInfo folder = new DirectoryInfo("G5n_Device_Simulator");
+                FileInfo[] files = folder.GetFiles("*.*");
+                int index = 0;
                 StaticMethod.DeleteFolder(TextConst.FolderPatchEffect, false);
-                foreach (FileInfo info2 in files)
+                foreach (FileInfo file in files)
                 {
                     // Matched by substring anywhere in the name, not by extension. The first
                     // matching branch wins.
-                    if (info2.Name.Contains("ZT2"))
+                    if (file.Name.Contains("ZT2"))
                     {
-                        FunctionCommons.SafeCopyFile(info2.FullName, Path.Combine(TextConst.FolderPatchEffect, info2.Name), true);
+                        FunctionCommons.SafeCopyFile(file.FullName, Path.Combine(TextConst.FolderPatchEffect, file.Name), true);
                     }
-                    else if (info2.Name.Contains("png") || info2.Name.Contains("gif"))
+                    else if (file.Name.Contains("png") || file.Name.Contains("gif"))
                     {
-                        FunctionCommons.SafeCopyFile(info2.FullName, Path.Combine(TextConst.folderServer, info2.Name), true);
+                        FunctionCommons.SafeCopyFile(file.FullName, Path.Combine(TextConst.folderServer, file.Name), true);
                     }
-                    else if (info2.Name.Contains("zptc"))
+                    else if (file.Name.Contains("zptc"))
                     {
-                        FunctionCommons.SafeCopyFile(info2.FullName, Path.Combine(TextConst.folderPatchDump, num + " - .zptc"), true);
-                        num++;
+                        FunctionCommons.SafeCopyFile(file.FullName, Path.Combine(TextConst.folderPatchDump, index + " - .zptc"), true);
+                        index++;
                     }
                 }
             }
@@ -265,10 +265,10 @@ namespace SYDALIX.Common
                     this.interactSys.ConnectDevice(TextConst.IsFirstConnectDevice);
                     return;
                 }
-                catch (Exception exception2)
+                catch (Exception ex)
                 {
-                    FunctionCommons.LogError(exception2);
-                    exception = exception2;
+                    FunctionCommons.LogError(ex);
+                    exception = ex;
                     while (exception.InnerException != null)
                     {
                         exception = exception.InnerException;
