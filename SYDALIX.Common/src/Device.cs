@@ -86,7 +86,7 @@ namespace SYDALIX.Common
                 _property.ZDLUseUnitNum = 9;
             }
             Effecter effecter = new Effecter();
-            ALLZDLModel model = effecter.ALLZDLModel.FirstOrDefault<ALLZDLModel>(x => FunctionCommons.ParseModelIDStr(x.ModelId) == _property.ComDeviceIDFull);
+            ALLZDLModel model = effecter.ALLZDLModel.FirstOrDefault(x => FunctionCommons.ParseModelIDStr(x.ModelId) == _property.ComDeviceIDFull);
             if (model != null)
             {
                 if (!string.IsNullOrEmpty(model.ZDLGeneration))
@@ -101,11 +101,10 @@ namespace SYDALIX.Common
                 {
                     _property.ZDLRegionLvl = model.ZDLRegionLevels.Select(x => (byte) x).ToArray();
                 }
-                int? zDLMaxNumOfUnit = model.ZDLMaxNumOfUnit;
-                if (zDLMaxNumOfUnit.HasValue)
+                if (model.ZDLMaxNumOfUnit.HasValue)
                 {
                     // Only the low byte is kept, so 300 becomes 44.
-                    _property.ZDLUseUnitNum = (byte) (zDLMaxNumOfUnit.Value & 0xff);
+                    _property.ZDLUseUnitNum = (byte) (model.ZDLMaxNumOfUnit.Value & 0xff);
                 }
                 if (!string.IsNullOrEmpty(model.PtcGeneration))
                 {
