@@ -56,7 +56,7 @@ namespace SYDALIX.Common
                 if (!TextConst.IsRealDevice)
                 {
                     _property.IsConnected = true;
-                    CopyFilefromDeviceToFolder();
+                    CopyFileFromDeviceToFolder();
                     SetDeviceProperties();
                 }
                 return _property.IsConnected;
@@ -126,7 +126,7 @@ namespace SYDALIX.Common
         /// the first is "0 - .zptc", the next "1 - .zptc". The order follows GetFiles, which is
         /// unspecified.
         /// </summary>
-        private static void CopyFilefromDeviceToFolder()
+        private static void CopyFileFromDeviceToFolder()
         {
             try
             {
