@@ -21,7 +21,7 @@ namespace SYDALIX.Common
         /// Last value actually passed to Changed, used by NotifyOnChangeOnly. It is read and
         /// written without a lock.
         /// </summary>
-        private T _lastLastValue;
+        private T _lastNotifiedValue;
         private static readonly int DEFAULT_WAIT_TIME = 500;
         private static readonly int DEFAULT_MAX_WAIT_TIME = 3000;
         private Dispatcher dispatcher;
@@ -143,9 +143,9 @@ namespace SYDALIX.Common
         {
             if (this.Changed != null)
             {
-                if (!this.NotifyOnChangeOnly || !EqualityComparer<T>.Default.Equals(this._lastLastValue, value))
+                if (!this.NotifyOnChangeOnly || !EqualityComparer<T>.Default.Equals(this._lastNotifiedValue, value))
                 {
-                    this._lastLastValue = value;
+                    this._lastNotifiedValue = value;
                     if (this.Changed != null)
                     {
                         this.Changed(value);

@@ -30,8 +30,8 @@ namespace SYDALIX.Common
             this.path = path;
             this.wait = true;
             this.theWatcher = new Watcher(path);
-            this.theWatcher.Created += new FileSystemEventHandler(this.AlmightyHandler);
-            this.theWatcher.Changed += new FileSystemEventHandler(this.AlmightyHandler);
+            this.theWatcher.Created += new FileSystemEventHandler(this.OnWatcherEvent);
+            this.theWatcher.Changed += new FileSystemEventHandler(this.OnWatcherEvent);
             this.WaitTime = DEFAULT_WAIT_TIME;
             this.MaxWaitTime = DEFAULT_MAX_WAIT_TIME;
             // The dispatcher arrives through a callback. An event raised before it is set would
@@ -45,7 +45,7 @@ namespace SYDALIX.Common
         /// Each event re-arms the wait. Only the first event of a burst queues Notify, and later
         /// ones just extend the quiet period.
         /// </summary>
-        private void AlmightyHandler(object sender, FileSystemEventArgs e)
+        private void OnWatcherEvent(object sender, FileSystemEventArgs e)
         {
             lock (this._lock)
             {
