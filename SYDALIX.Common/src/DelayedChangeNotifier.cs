@@ -90,8 +90,7 @@ namespace SYDALIX.Common
 
         private void Notify()
         {
-            Stopwatch watch = new Stopwatch();
-            this.Notify(watch);
+            this.Notify(new Stopwatch());
         }
 
         private void Notify(Stopwatch watch)

@@ -60,8 +60,7 @@ namespace SYDALIX.Common
 
         private void Notify()
         {
-            Stopwatch watch = new Stopwatch();
-            this.Notify(watch);
+            this.Notify(new Stopwatch());
         }
 
         /// <summary>
