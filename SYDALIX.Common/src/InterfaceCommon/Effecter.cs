@@ -57,10 +57,10 @@ namespace SYDALIX.Common.InterfaceCommon
         /// <summary>
         /// Get a list of effects from Sydalix2 Device
         /// </summary>
-        /// <param name="isLanguage">Get effect comment in English</param>
+        /// <param name="isEnglish">Get effect comment in English</param>
         /// <param name="countUse">Show the number of patches use this effect</param>
         /// <returns>List Effect In Device</returns>
-        public List<EffectRows> GetEffectDevice(bool isLanguage = false,bool countUse = false)
+        public List<EffectRows> GetEffectDevice(bool isEnglish = false,bool countUse = false)
         {
             try
             {
@@ -117,7 +117,7 @@ namespace SYDALIX.Common.InterfaceCommon
                             effectRows.version = "0.00";
                         }
                         effectRows.ImageEffect = effectPool.ImageEffect;
-                        effectRows.comment = isLanguage == true ? effectPool.comment : effectPool.commentjp;
+                        effectRows.comment = isEnglish ? effectPool.comment : effectPool.commentjp;
                         if (countUse)
                         {
                             // An effect that no patch uses is missing from the dictionary and gets
@@ -154,10 +154,10 @@ namespace SYDALIX.Common.InterfaceCommon
         /// <summary>
         /// Count the number of use happens
         /// </summary>
-        /// <param name="u">id number</param>
+        /// <param name="id">id number</param>
         /// <returns>number of use</returns>
         [Obsolete("GetNumberOfUse is deprecated, please use CountEffectUse instead.")]
-        public int GetNumberOfUse(uint u)
+        public int GetNumberOfUse(uint id)
         {
             try
             {
@@ -170,9 +170,9 @@ namespace SYDALIX.Common.InterfaceCommon
                 {
                     foreach (FileInfo fileInfo in dirInfo.GetFiles(TextConst.PatchFilePattern))
                     {
-                        List<uint> uList = GetListEffectInPatch(fileInfo.FullName);
+                        List<uint> types = GetListEffectInPatch(fileInfo.FullName);
                         // Each patch counts at most once per id, however many slots use it.
-                        if (uList.Contains(u))
+                        if (types.Contains(id))
                         {
                             useNum++;
                         }
@@ -212,7 +212,7 @@ namespace SYDALIX.Common.InterfaceCommon
         {
             try
             {
-                Dictionary<uint, int> ecfDictionary = new Dictionary<uint, int>();
+                Dictionary<uint, int> useCounts = new Dictionary<uint, int>();
                 // The path must be an existing directory. File.GetAttributes throws when the path
                 // does not exist, and a plain file raises ArgumentException; both are wrapped with
                 // the inner exception kept.
@@ -234,18 +234,18 @@ namespace SYDALIX.Common.InterfaceCommon
                         // effect twice adds 2 for that id.
                         foreach (uint effectType in listTypes)
                         {
-                            if (ecfDictionary.ContainsKey(effectType))
+                            if (useCounts.ContainsKey(effectType))
                             {
-                                ecfDictionary[effectType] += 1;
+                                useCounts[effectType] += 1;
                             }
                             else
                             {
-                                ecfDictionary[effectType] = 1;
+                                useCounts[effectType] = 1;
                             }
                         }
                     }
                 }
-                return ecfDictionary;
+                return useCounts;
             }
             catch (Exception ex)
             {
@@ -266,7 +266,7 @@ namespace SYDALIX.Common.InterfaceCommon
                 AllZDLObject allZDL = jsonUtil.JsonToObject(allZDLFilePath);
                 List<Model> models = allZDL.Models;
                 List<EffectPool> allEffectPool = new List<EffectPool>();
-                List<ALLZDLModel> modalZDLs = new List<ALLZDLModel>();
+                List<ALLZDLModel> modelZDLs = new List<ALLZDLModel>();
                 foreach (Model model in models)
                 {
                     ALLZDLModel modelZDL = new ALLZDLModel();
@@ -334,9 +334,9 @@ namespace SYDALIX.Common.InterfaceCommon
                     modelZDL.PtcMaxNumOfUnit = model.PtcMaxNumOfUnit;
                     modelZDL.PtcSupportRegions = model.PtcSupportRegions;
                     modelZDL.ListEffectPools = effectPools;
-                    modalZDLs.Add(modelZDL);
+                    modelZDLs.Add(modelZDL);
                 }
-                return modalZDLs;    
+                return modelZDLs;    
             }catch (Exception ex)
             {
                 throw new Exception("Get Effect Pool: " + ex);
@@ -418,9 +418,9 @@ namespace SYDALIX.Common.InterfaceCommon
                             }
                             // Each header is parsed again from effectPool.filename; a null result
                             // leaves IsCompatible unchanged.
-                            SYDALIX.Core.EffectFile.Effect effecter = new SYDALIX.Core.EffectFile.Effect();
+                            SYDALIX.Core.EffectFile.Effect effectFile = new SYDALIX.Core.EffectFile.Effect();
                             Hashtable effectCompatibilityHash = new Hashtable();
-                            ZDLFck zDLFck = effecter.ParserEffectFile(effectPool.filename, ref effectCompatibilityHash);
+                            ZDLFck zDLFck = effectFile.ParserEffectFile(effectPool.filename, ref effectCompatibilityHash);
                             if (zDLFck != null)
                             {
                                 EffectCompatibility effectZdl = new EffectCompatibility();
@@ -460,7 +460,7 @@ namespace SYDALIX.Common.InterfaceCommon
                 //Lv1,Lv2,Lv3
 
                 // RegionLvl
-                bool regionBool = false;
+                bool levelMet = false;
                 // Walks the shared region bits from the lowest; bit i selects Lvl[i]. For region
                 // 0b101, indexes 0 and 2 are checked and index 1 is skipped. One shared region
                 // with a high enough level is enough to pass.
@@ -473,14 +473,14 @@ namespace SYDALIX.Common.InterfaceCommon
                         // is rethrown.
                         if (fromDevice.Lvl[i] >= fromZdl.Lvl[i])
                         {
-                            regionBool = true;
+                            levelMet = true;
                             break;
                         }
                     }
                 }
                 // All three checks must pass: a shared generation bit, at least one shared region
                 // where the device level meets the effect level, and enough units on the device.
-                if (regionBool)
+                if (levelMet)
                 {
                     //UnitUse
                     return fromDevice.UseUnitNum >= fromZdl.UseUnitNum;
@@ -505,7 +505,7 @@ namespace SYDALIX.Common.InterfaceCommon
                     // Sorting by id first means the distinct categories come out in order of first
                     // appearance by id. This returns null for an unknown model id, not an empty
                     // list.
-                    effectPoolsInCat = modelZDL.ListEffectPools.OrderBy(effect => effect.id).Select(efffect => efffect.type).Distinct().ToList();
+                    effectPoolsInCat = modelZDL.ListEffectPools.OrderBy(effect => effect.id).Select(effect => effect.type).Distinct().ToList();
                 }
                 return effectPoolsInCat;
             }catch (Exception ex)
