@@ -566,7 +566,7 @@ namespace SYDALIX.Common.InterfaceCommon
             }
         }
 
-        public bool IsEffectRowses(uint id)
+        public bool IsEffectOnDevice(uint id)
         {
             try
             {
