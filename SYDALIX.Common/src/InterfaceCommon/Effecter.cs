@@ -192,10 +192,8 @@ namespace SYDALIX.Common.InterfaceCommon
         {
             try
             {
-                new Patch();
                 PatchDataHdr patchDataHdr = Patch.ParserPatchFile(filePath);
-                List<uint> List = patchDataHdr.Type;
-                return List;
+                return patchDataHdr.Type;
             }
             catch (Exception ex)
             {
@@ -355,15 +353,13 @@ namespace SYDALIX.Common.InterfaceCommon
                 // Starts as a dummy for the id, so a lookup that finds nothing still returns an
                 // object and never null; the first match across all models wins.
                 EffectPool effectPool = EffectPool.DummyEffect(id);
-                var allZDL = this.ALLZDLModel;
-                foreach (var item in allZDL)
+                foreach (var item in this.ALLZDLModel)
                 {
                     foreach (var effect in item.ListEffectPools)
                     {
                         if (id == effect.id)
                         {
-                            effectPool = effect;
-                            return effectPool;
+                            return effect;
                         }
                     }
                 }
