@@ -310,8 +310,7 @@ namespace SYDALIX.Common.InterfaceCommon
                             // IsDownloaded is looked up by the folder name effect.Type, not by the
                             // parsed id.
                             effectPool.IsDownloaded = _downloadStatus[effect.Type];
-                            Color color = Color.FromArgb((int)zDLFck.DispColor_R, (int)zDLFck.DispColor_G, (int)zDLFck.DispColor_B);
-                            effectPool.color = color;
+                            effectPool.color = Color.FromArgb(zDLFck.DispColor_R, zDLFck.DispColor_G, zDLFck.DispColor_B);
                             allEffectPool.Add(effectPool);
                             // allEffectPool is filled alongside each model's list but is never
                             // returned.
