@@ -1686,9 +1686,9 @@ namespace SYDALIX.Core
         {
             int retryNum = 0;
 
-            bool matestate = false;
+            bool done = false;
 
-            while (!matestate)
+            while (!done)
             {
                 if (retryNum >= MidiConstants.RetryNumber)
                 {
@@ -1725,7 +1725,7 @@ namespace SYDALIX.Core
 
                 // Version
                 version = identityReplyMsg.SubArrayDeepClone(10, 4);
-                matestate = true;
+                done = true;
             }
             return true;
         }
@@ -1739,9 +1739,9 @@ namespace SYDALIX.Core
         {
             int retryNum = 0;
 
-            bool matestate = false;
+            bool done = false;
 
-            while (!matestate)
+            while (!done)
             {
                 if (retryNum >= MidiConstants.RetryNumber)
                 {
@@ -1781,7 +1781,7 @@ namespace SYDALIX.Core
 
                 // Version
                 version = identityReplyMsg.SubArrayDeepClone(10, 4);
-                matestate = true;
+                done = true;
             }
             return true;
         }
@@ -1799,10 +1799,10 @@ namespace SYDALIX.Core
         {
             int retryNum = 0;
 
-            bool matestate = false;
+            bool done = false;
 
 
-            while (!matestate)
+            while (!done)
             {
                 if (retryNum >= MidiConstants.RetryNumber)
                 {
@@ -1838,7 +1838,7 @@ namespace SYDALIX.Core
                     retryNum++;
                     continue;
                 }
-                matestate = true;
+                done = true;
             }
             return true;
         }
@@ -1850,9 +1850,9 @@ namespace SYDALIX.Core
         {
             int retryNum = 0;
 
-            bool matestate = false;
+            bool done = false;
 
-            while (!matestate)
+            while (!done)
             {
                 if (retryNum >= MidiConstants.RetryNumber)
                 {
@@ -1886,7 +1886,7 @@ namespace SYDALIX.Core
                     retryNum++;
                     continue;
                 }
-                matestate = true;
+                done = true;
             }
             return true;
         }
@@ -1895,9 +1895,9 @@ namespace SYDALIX.Core
         {
             int retryNum = 0;
 
-            bool matestate = false;
+            bool done = false;
 
-            while (!matestate)
+            while (!done)
             {
                 if (retryNum >= MidiConstants.RetryNumber)
                 {
@@ -1927,7 +1927,7 @@ namespace SYDALIX.Core
                 }
                 // The whole raw reply is handed back, not only its payload.
                 supportZdlInformation = replyInfoMsg;
-                matestate = true;
+                done = true;
             }
             return true;
         }
@@ -1936,9 +1936,9 @@ namespace SYDALIX.Core
         {
             int retryNum = 0;
 
-            bool matestate = false;
+            bool done = false;
 
-            while (!matestate)
+            while (!done)
             {
                 if (retryNum >= MidiConstants.RetryNumber)
                 {
@@ -1967,7 +1967,7 @@ namespace SYDALIX.Core
                     continue;
                 }
                 supportPatchInformation = replyInfoMsg;
-                matestate = true;
+                done = true;
             }
             return true;
         }
@@ -1976,9 +1976,9 @@ namespace SYDALIX.Core
         {
             int retryNum = 0;
 
-            bool matestate = false;
+            bool done = false;
 
-            while (!matestate)
+            while (!done)
             {
                 if (retryNum >= MidiConstants.RetryNumber)
                 {
@@ -2065,7 +2065,7 @@ namespace SYDALIX.Core
                 }
 
                 advancedPatchDataInformation = replyInfoMsg;
-                matestate = true;
+                done = true;
             }
             return true;
         }
@@ -2074,10 +2074,10 @@ namespace SYDALIX.Core
         {
             int retryNum = 0;
 
-            bool matestate = false;
+            bool done = false;
 
 
-            while (!matestate)
+            while (!done)
             {
                 if (retryNum >= MidiConstants.RetryNumber)
                 {
@@ -2119,7 +2119,7 @@ namespace SYDALIX.Core
                     continue;
                 }
 
-                matestate = true;
+                done = true;
             }
             return true;
         }
@@ -2132,9 +2132,9 @@ namespace SYDALIX.Core
         {
             int retryNum = 0;
 
-            bool matestate = false;
+            bool done = false;
 
-            while (!matestate)
+            while (!done)
             {
                 if (retryNum >= MidiConstants.RetryNumber)
                 {
@@ -2147,7 +2147,7 @@ namespace SYDALIX.Core
                     continue;
                 }
 
-                matestate = true;
+                done = true;
             }
 
         }
@@ -2156,9 +2156,9 @@ namespace SYDALIX.Core
         {
             int retryNum = 0;
 
-            bool matestate = false;
+            bool done = false;
 
-            while (!matestate)
+            while (!done)
             {
                 if (retryNum >= MidiConstants.RetryNumber)
                 {
@@ -2192,7 +2192,7 @@ namespace SYDALIX.Core
                     continue;
                 }
 
-                matestate = true;
+                done = true;
             }
             return true;
         }
@@ -2201,9 +2201,9 @@ namespace SYDALIX.Core
         {
             int retryNum = 0;
 
-            bool matestate = false;
+            bool done = false;
 
-            while (!matestate)
+            while (!done)
             {
                 if (retryNum >= MidiConstants.RetryNumber)
                 {
@@ -2234,7 +2234,7 @@ namespace SYDALIX.Core
                     continue;
                 }
 
-                matestate = true;
+                done = true;
             }
             return true;
         }
@@ -2247,10 +2247,10 @@ namespace SYDALIX.Core
         {
             int retryNum = 0;
 
-            bool matestate = false;
+            bool done = false;
 
             int retVal = 1;
-            while (!matestate)
+            while (!done)
             {
                 if (retryNum >= MidiConstants.RetryNumber)
                 {
@@ -2283,7 +2283,7 @@ namespace SYDALIX.Core
                 var fsCode8 = dataProc.Convert78Type2(fsCode5, fsCode5.Length);
                 var intToReturn = BitConverter.ToInt32(fsCode8, 0);
                 retVal = intToReturn;
-                matestate = true;
+                done = true;
             }
             return retVal;
         }
@@ -2292,9 +2292,9 @@ namespace SYDALIX.Core
         {
             int retryNum = 0;
 
-            bool matestate = false;
+            bool done = false;
 
-            while (!matestate)
+            while (!done)
             {
                 if (retryNum >= MidiConstants.RetryNumber)
                 {
@@ -2332,7 +2332,7 @@ namespace SYDALIX.Core
                     retryNum++;
                     continue;
                 }
-                matestate = true;
+                done = true;
             }
             return true;
         }
@@ -2423,9 +2423,9 @@ namespace SYDALIX.Core
         {
             int retryNum = 0;
 
-            bool matestate = false;
+            bool done = false;
 
-            while (!matestate)
+            while (!done)
             {
                 if (retryNum >= MidiConstants.RetryNumber)
                 {
@@ -2454,7 +2454,7 @@ namespace SYDALIX.Core
                     continue;
                 }
 
-                matestate = true;
+                done = true;
             }
             return true;
         }
@@ -2499,9 +2499,9 @@ namespace SYDALIX.Core
 
             byte[] fCloseMsg = null;
 
-            bool matestate = false;
+            bool done = false;
 
-            while (!matestate)
+            while (!done)
             {
                 if (retryNum >= MidiConstants.RetryNumber)
                 {
@@ -2642,7 +2642,7 @@ namespace SYDALIX.Core
                     continue;
                 }
 
-                matestate = true;
+                done = true;
             }
 
             // not in loop, always close correctly
