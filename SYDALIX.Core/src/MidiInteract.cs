@@ -700,14 +700,14 @@ namespace SYDALIX.Core
 
                 lock (this._patchDumpLock)
                 {
-                    var advancedPatchDataDumpRequest = new DataProc();
+                    var dataProc = new DataProc();
                     var advancedPatchDataDumpRequestMsg = SysExMessageByte.AdvancedPatchDataDumpRequest;
 
                     // Get Advanced Patch Data Dump Request
                     advancedPatchDataDumpRequestMsg[3] = deviceId;
-                    var groupOffsetBytes = advancedPatchDataDumpRequest.ConvertNumberToBytes(groupOff, 2);
-                    var bankOffsetBytes = advancedPatchDataDumpRequest.ConvertNumberToBytes(bankOff, 2);
-                    var patchOffsetBytes = advancedPatchDataDumpRequest.ConvertNumberToBytes(patchOff, 2);
+                    var groupOffsetBytes = dataProc.ConvertNumberToBytes(groupOff, 2);
+                    var bankOffsetBytes = dataProc.ConvertNumberToBytes(bankOff, 2);
+                    var patchOffsetBytes = dataProc.ConvertNumberToBytes(patchOff, 2);
 
                     advancedPatchDataDumpRequestMsg[5] = groupOffsetBytes[0];
                     advancedPatchDataDumpRequestMsg[6] = groupOffsetBytes[1];
@@ -801,13 +801,11 @@ namespace SYDALIX.Core
 
 
                 // Data Integrity
-                var data78 = new DataProc();
                 // The CRC is taken as the four bytes BitConverter gives for this machine, then
                 // packed into 7-bit bytes.
-                var crc32Encoded = data78.CalcCrc32(advancedPatchDataDumpBodyTmp, (uint)advancedPatchDataDumpBodyTmp.Length);
+                var crc32Encoded = dataProc.CalcCrc32(advancedPatchDataDumpBodyTmp, (uint)advancedPatchDataDumpBodyTmp.Length);
                 var crc32Bytes = BitConverter.GetBytes(crc32Encoded);
-                var data87 = new DataProc();
-                var crc32Bytes8 = data87.Convert87Type2(crc32Bytes, crc32Bytes.Length);
+                var crc32Bytes8 = dataProc.Convert87Type2(crc32Bytes, crc32Bytes.Length);
 
                 // This is the system-exclusive end byte that closes the assembled message.
                 byte[] infoBody_ = { 0xF7 };
@@ -1151,13 +1149,13 @@ namespace SYDALIX.Core
                 Buffer.BlockCopy(editBufferDataBody8, 0, editBufferDataTmp, 0, editBufferSize);
                 editBufferDataBody8 = editBufferDataTmp;
 
-                var dat78 = new DataProc();
+                var dataProc = new DataProc();
 
                 // Edit Buffer Dump
                 var editBufferDumpMsg = SysExMessageByte.EditBufferDump;
                 editBufferDumpMsg[3] = deviceId;
                 // No CRC is appended here. The message is header, 7-bit body and end byte.
-                var editBufferDump7 = dat78.Convert87(editBufferDataBody8);
+                var editBufferDump7 = dataProc.Convert87(editBufferDataBody8);
 
                 byte[] info = { 0xF7 };
 
@@ -1223,17 +1221,17 @@ namespace SYDALIX.Core
                     return false;
                 }
 
-                var data = new DataProc();
+                var dataProc = new DataProc();
 
                 // Total Size
                 var totalSizeBody5 = fDiskFreeInfo.SubArrayDeepClone(11, 5);
-                var totalSizeBody8 = data.Convert78Type2(totalSizeBody5, totalSizeBody5.Length);
+                var totalSizeBody8 = dataProc.Convert78Type2(totalSizeBody5, totalSizeBody5.Length);
 
                 totalSize = BitConverter.ToInt32(totalSizeBody8, 0);
 
                 // Remaining Size
                 var remainingSizeBody5 = fDiskFreeInfo.SubArrayDeepClone(16, 5);
-                var remainingSizeBody8 = data.Convert78Type2(remainingSizeBody5, remainingSizeBody5.Length);
+                var remainingSizeBody8 = dataProc.Convert78Type2(remainingSizeBody5, remainingSizeBody5.Length);
 
                 remainingSize = BitConverter.ToInt32(remainingSizeBody8, 0);
 
