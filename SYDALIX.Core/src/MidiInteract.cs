@@ -808,14 +808,14 @@ namespace SYDALIX.Core
                 var crc32Bytes8 = dataProc.Convert87Type2(crc32Bytes, crc32Bytes.Length);
 
                 // This is the system-exclusive end byte that closes the assembled message.
-                byte[] infoBody_ = { 0xF7 };
+                byte[] eox = { MidiConstants.Eox };
 
                 advancedPatchDataDumpMsg = FunctionCommons.AddBytes(new List<byte[]>()
                 {
                     advancedPatchDataDumpMsg,
                     advancedPatchDataDumpBodyAdapted,
                     crc32Bytes8,
-                    infoBody_
+                    eox
                 });
 
                 return this.CheckRespondenceMsgReceived(advancedPatchDataDumpMsg, deviceId);
@@ -1157,13 +1157,13 @@ namespace SYDALIX.Core
                 // No CRC is appended here. The message is header, 7-bit body and end byte.
                 var editBufferDump7 = dataProc.Convert87(editBufferDataBody8);
 
-                byte[] info = { 0xF7 };
+                byte[] eox = { MidiConstants.Eox };
 
                 editBufferDumpMsg = FunctionCommons.AddBytes(new List<byte[]>()
                 {
                     editBufferDumpMsg,
                     editBufferDump7,
-                    info
+                    eox
                 });
 
                 return this.CheckRespondenceMsgReceived(editBufferDumpMsg, deviceId);
@@ -1540,7 +1540,7 @@ namespace SYDALIX.Core
 
                 var fUnlink = SysExMessageByte.FUnlink;
                 fUnlink[3] = deviceId;
-                var infoBody = new byte[] { 0xF7 };
+                var eox = new byte[] { MidiConstants.Eox };
 
                 var fUnlinkMsg = fUnlink;
 
@@ -1548,7 +1548,7 @@ namespace SYDALIX.Core
                 {
                     fUnlinkMsg,
                     fileNameBytes,
-                    infoBody
+                    eox
                 });
 
                 return this.CheckFfsRespondenceMsgReceived(fUnlinkMsg, deviceId);
@@ -2355,7 +2355,7 @@ namespace SYDALIX.Core
             }
 
             fFindFirst[3] = deviceId;
-            var infoBody = new byte[] { 0xF7 };
+            var eox = new byte[] { MidiConstants.Eox };
 
             var fFindFirstMsg = fFindFirst;
 
@@ -2363,7 +2363,7 @@ namespace SYDALIX.Core
             {
                 fFindFirstMsg,
                 fileNameWithPath,
-                infoBody
+                eox
             });
 
             var fFindFirstMsgReply = new byte[] { };
@@ -2481,7 +2481,7 @@ namespace SYDALIX.Core
             var fileOpenMode7_ = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00 };
 
 
-            var foInfoBody = new byte[] { 0xF7 };
+            var eox = new byte[] { MidiConstants.Eox };
 
             var fOpenMsg = FunctionCommons.AddBytes(new List<byte[]>()
             {
@@ -2489,7 +2489,7 @@ namespace SYDALIX.Core
                 fileOpenMode7,
                 fileOpenMode7_,
                 fileNameBytes,
-                foInfoBody
+                eox
             });
 
             var fClose = SysExMessageByte.FClose;
@@ -2518,7 +2518,7 @@ namespace SYDALIX.Core
                 {
                     fClose,
                     fcbBytes7,
-                    foInfoBody
+                    eox
                 });
                 var dataProc = new DataProc();
 
@@ -2547,7 +2547,7 @@ namespace SYDALIX.Core
                         fReadMsg,
                         fcbBytes7,
                         readCountMaxByte8,
-                        foInfoBody
+                        eox
                     });
 
                     this.SendMessage(fReadMsg);
@@ -2736,7 +2736,7 @@ namespace SYDALIX.Core
                     fileNameBytes[i] = fileNameSrc[i];
                 }
 
-                var foInfoBody = new byte[] { 0xF7 };
+                var eox = new byte[] { MidiConstants.Eox };
 
                 fileOpen = FunctionCommons.AddBytes(new List<byte[]>()
                 {
@@ -2744,7 +2744,7 @@ namespace SYDALIX.Core
                     fileOpenMode7,
                     fileOpenMode7_,
                     fileNameBytes,
-                    foInfoBody
+                    eox
                 });
 
                 var fcbBytes7 = new byte[] { };
@@ -2780,7 +2780,7 @@ namespace SYDALIX.Core
                     {
                         fClose,
                         fcbBytes7,
-                        foInfoBody
+                        eox
                     });
 
                     var dataListLoops = new List<byte[]>();
@@ -2823,7 +2823,7 @@ namespace SYDALIX.Core
                             bufferCount8,
                             info8arr7,
                             infoCrc8arr7,
-                            foInfoBody
+                            eox
                         };
                         fWrite = FunctionCommons.AddBytes(fWriteMsg);
 
