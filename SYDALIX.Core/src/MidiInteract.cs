@@ -2590,17 +2590,17 @@ namespace SYDALIX.Core
                     // The data reply has 11 header bytes, a 5-byte CRC and the end byte, which add
                     // up to 17 bytes. For example, a 60-byte reply has its body at 11 to 53 and
                     // its CRC at 54 to 58.
-                    var dataBody8Length = fReadReturnData.Length - 4 - 13;
-                    var dataBody8 = fReadReturnData.SubArrayDeepClone(11, dataBody8Length);
-                    var dataBody7 = fReadReturnData.SubArrayDeepClone(fReadReturnData.Length - 6, 5);
+                    var dataBody7Length = fReadReturnData.Length - 4 - 13;
+                    var dataBody7 = fReadReturnData.SubArrayDeepClone(11, dataBody7Length);
+                    var crc32Bytes7 = fReadReturnData.SubArrayDeepClone(fReadReturnData.Length - 6, 5);
 
-                    if (!this.CheckDataIntegrity(dataBody8, dataBody7))
+                    if (!this.CheckDataIntegrity(dataBody7, crc32Bytes7))
                     {
                         readFailed = true;
                         break;
                     }
 
-                    var convert78 = dataProc.Convert78(dataBody8);
+                    var convert78 = dataProc.Convert78(dataBody7);
                     dataReturnTotal = FunctionCommons.Combine(dataReturnTotal, convert78);
 
                     this.SendMessage(fFsAck);
