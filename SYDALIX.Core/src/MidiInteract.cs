@@ -319,15 +319,15 @@ namespace SYDALIX.Core
             var allZdlFilePath = Path.Combine(TextConst.folderServer, "AllZDL2.lst");
             var jsonObject = new JsonUti();
 
-            var rooms = jsonObject.JsonToObject(allZdlFilePath);
+            var allZdl = jsonObject.JsonToObject(allZdlFilePath);
 
-            foreach (var room in rooms.Models)
+            foreach (var model in allZdl.Models)
             {
-                var modelId = FunctionCommons.ParseModelIDStr(room.ModelId);
+                var modelId = FunctionCommons.ParseModelIDStr(model.ModelId);
                 // The byte-sized device id sits in bits 16 to 23 of a parsed model id. For
                 // example, 0x005F0201 gives 0x5F.
-                var temp = (modelId & 0xFF0000) >> 16;
-                if (temp == deviceId)
+                var modelDeviceId = (modelId & 0xFF0000) >> 16;
+                if (modelDeviceId == deviceId)
                 {
                     return true;
                 }
@@ -349,11 +349,11 @@ namespace SYDALIX.Core
             var allZdlFilePath = Path.Combine(TextConst.folderServer, "AllZDL2.lst");
             var jsonObject = new JsonUti();
 
-            var rooms = jsonObject.JsonToObject(allZdlFilePath);
+            var allZdl = jsonObject.JsonToObject(allZdlFilePath);
 
-            foreach (var room in rooms.Models)
+            foreach (var model in allZdl.Models)
             {
-                var modelId = FunctionCommons.ParseModelIDStr(room.ModelId);
+                var modelId = FunctionCommons.ParseModelIDStr(model.ModelId);
                 if (modelId == deviceId)
                 {
                     return true;
@@ -1612,7 +1612,7 @@ namespace SYDALIX.Core
         /// </summary>
         private bool SendMessage(byte[] byteSend, object lockObject)
         {
-            bool imessageReturn = false;
+            bool messageReturned = false;
 
             try
             {
@@ -1639,9 +1639,9 @@ namespace SYDALIX.Core
 
                         this.outDevice.Send(this._sysExMessage);
 
-                        imessageReturn = Monitor.Wait(lockObject, MidiConstants.TimeoutSendMessage);
+                        messageReturned = Monitor.Wait(lockObject, MidiConstants.TimeoutSendMessage);
 
-                        if (!imessageReturn)
+                        if (!messageReturned)
                         {
                             stopWatch.Stop();
 
@@ -1672,7 +1672,7 @@ namespace SYDALIX.Core
                 throw;
             }
 
-            return imessageReturn;
+            return messageReturned;
         }
 
         /*
@@ -2753,7 +2753,7 @@ namespace SYDALIX.Core
                 var fClose = SysExMessageByte.FClose;
                 fClose[3] = deviceId;
 
-                byte[] fClose_ = null;
+                byte[] fCloseMsg = null;
 
                 while (true)
                 {
@@ -2776,7 +2776,7 @@ namespace SYDALIX.Core
                     }
 
 
-                    fClose_ = FunctionCommons.AddBytes(new List<byte[]>()
+                    fCloseMsg = FunctionCommons.AddBytes(new List<byte[]>()
                     {
                         fClose,
                         fcbBytes7,
@@ -2875,12 +2875,12 @@ namespace SYDALIX.Core
 
                     retryNum++;
 
-                    this.CheckFfsRespondenceMsgReceived(fClose_, deviceId);
+                    this.CheckFfsRespondenceMsgReceived(fCloseMsg, deviceId);
                 }
 
                 // Reached only after every block succeeded. The result is the status of the final
                 // close.
-                var ffsCloseCode = this.CheckFfsRespondenceMsgReceived(fClose_, deviceId);
+                var ffsCloseCode = this.CheckFfsRespondenceMsgReceived(fCloseMsg, deviceId);
                 return ffsCloseCode == MidiConstants.ZFFS_ERR_OK;
             }
             finally
