@@ -1542,11 +1542,9 @@ namespace SYDALIX.Core
                 fUnlink[3] = deviceId;
                 var eox = new byte[] { MidiConstants.Eox };
 
-                var fUnlinkMsg = fUnlink;
-
-                fUnlinkMsg = FunctionCommons.AddBytes(new List<byte[]>()
+                var fUnlinkMsg = FunctionCommons.AddBytes(new List<byte[]>()
                 {
-                    fUnlinkMsg,
+                    fUnlink,
                     fileNameBytes,
                     eox
                 });
@@ -2279,8 +2277,7 @@ namespace SYDALIX.Core
                 var fsCode5 = replyFfsMsg.SubArrayDeepClone(6, 5);
                 var dataProc = new DataProc();
                 var fsCode8 = dataProc.Convert78Type2(fsCode5, fsCode5.Length);
-                var intToReturn = BitConverter.ToInt32(fsCode8, 0);
-                retVal = intToReturn;
+                retVal = BitConverter.ToInt32(fsCode8, 0);
                 done = true;
             }
             return retVal;
@@ -2357,11 +2354,9 @@ namespace SYDALIX.Core
             fFindFirst[3] = deviceId;
             var eox = new byte[] { MidiConstants.Eox };
 
-            var fFindFirstMsg = fFindFirst;
-
-            fFindFirstMsg = FunctionCommons.AddBytes(new List<byte[]>()
+            var fFindFirstMsg = FunctionCommons.AddBytes(new List<byte[]>()
             {
-                fFindFirstMsg,
+                fFindFirst,
                 fileNameWithPath,
                 eox
             });
@@ -2541,10 +2536,9 @@ namespace SYDALIX.Core
                     var fRead = SysExMessageByte.FRead;
                     fRead[3] = deviceId;
 
-                    var fReadMsg = fRead;
-                    fReadMsg = FunctionCommons.AddBytes(new List<byte[]>()
+                    var fReadMsg = FunctionCommons.AddBytes(new List<byte[]>()
                     {
-                        fReadMsg,
+                        fRead,
                         fcbBytes7,
                         readCountMaxByte8,
                         eox
@@ -2600,8 +2594,7 @@ namespace SYDALIX.Core
                         break;
                     }
 
-                    var convert78 = dataProc.Convert78(dataBody7);
-                    dataReturnTotal = FunctionCommons.Combine(dataReturnTotal, convert78);
+                    dataReturnTotal = FunctionCommons.Combine(dataReturnTotal, dataProc.Convert78(dataBody7));
 
                     this.SendMessage(fFsAck);
 
