@@ -227,7 +227,7 @@ namespace SYDALIX.Core.Message
             // is 5 bytes.
             var size = bytes7.Length;
             var newSize = (size * 7 + 8 - 1) / 8;
-            var newBytes7 = new byte[newSize];
+            var bytes8 = new byte[newSize];
             int s=0;
             for (int i = 0; i < newSize; i++)
             {
@@ -238,16 +238,16 @@ namespace SYDALIX.Core.Message
                 {
                     s++;
                 }
-                newBytes7[i] = (byte)(bytes7[s]>>n);
+                bytes8[i] = (byte)(bytes7[s]>>n);
 
                 // The last input byte has no following byte to borrow high bits from.
                 if(s<size-1)
                 {
-                    newBytes7[i]|=(byte)(bytes7[s+1] << (7 - n));
+                    bytes8[i]|=(byte)(bytes7[s+1] << (7 - n));
                 }
                 s++;
             }
-            return newBytes7;
+            return bytes8;
         }
         /// <summary>
         /// These readers assume the input is enough to fill the target type after unpacking.
@@ -287,9 +287,9 @@ namespace SYDALIX.Core.Message
             // give 8 outputs.
             var size = bytes8.Length;
             var newSize = (size * 8 + 7 - 1) / 7;
-            var newBytes8 = new byte[newSize];
+            var bytes7 = new byte[newSize];
             int s = 0;
-            newBytes8[0] = 0;
+            bytes7[0] = 0;
             for (int i = 0; i < size; i++)
             {
                 int n = i % 7;
@@ -299,11 +299,11 @@ namespace SYDALIX.Core.Message
                 }
                 // Masking with 0x7F keeps each output byte a valid SysEx data byte with bit 7
                 // clear.
-                newBytes8[s] |= (byte)(bytes8[i]<<n &0x7f);
-                newBytes8[s + 1] = (byte)(bytes8[i]>>(7-n) &0x7f);
+                bytes7[s] |= (byte)(bytes8[i]<<n &0x7f);
+                bytes7[s + 1] = (byte)(bytes8[i]>>(7-n) &0x7f);
                 s++;
             }
-            return newBytes8;
+            return bytes7;
         }
     }
 }
