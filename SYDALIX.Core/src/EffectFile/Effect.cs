@@ -28,8 +28,7 @@ namespace SYDALIX.Core.EffectFile
                 int startIndex = 0;
 
                 hashtable.Add("DllChunkHdr_ckID", startIndex);
-                var temp = TextConst.TextEncoding.GetString(sourceBytes, startIndex, 4).ToCharArray();   // CkID;
-                dllChunkHdr.CkID = temp;
+                dllChunkHdr.CkID = TextConst.TextEncoding.GetString(sourceBytes, startIndex, 4).ToCharArray();
                 startIndex += 4;
 
                 hashtable.Add("DllChunkHdr_ckSize", startIndex);
@@ -43,90 +42,75 @@ namespace SYDALIX.Core.EffectFile
                 startIndex = FunctionCommons.Check4BytesAligned(startIndex, 4);
                 hashtable.Add("CRC", startIndex);
                 tempByteArray = FunctionCommons.SubArrayDeepClone(sourceBytes, startIndex, 4);
-                uint crc = BitConverter.ToUInt32(tempByteArray, 0);
-                parserResult.Crc = crc;
+                parserResult.Crc = BitConverter.ToUInt32(tempByteArray, 0);
                 startIndex += 4;
 
                 // check is align 4bytes
                 startIndex = FunctionCommons.Check4BytesAligned(startIndex, 4);
                 hashtable.Add("Gen", startIndex);
                 tempByteArray = FunctionCommons.SubArrayDeepClone(sourceBytes, startIndex, 4);
-                uint gen = BitConverter.ToUInt32(tempByteArray, 0);
-                parserResult.Gen = gen;
+                parserResult.Gen = BitConverter.ToUInt32(tempByteArray, 0);
                 startIndex += 4;
 
                 // check is align 8bytes
                 startIndex = FunctionCommons.Check4BytesAligned(startIndex, 8);
                 hashtable.Add("SupportRegion", startIndex);
                 tempByteArray = FunctionCommons.SubArrayDeepClone(sourceBytes, startIndex, 8);
-                ulong SupportRegionLong = BitConverter.ToUInt64(tempByteArray, 0);
-                parserResult.SupportRegion = SupportRegionLong;
+                parserResult.SupportRegion = BitConverter.ToUInt64(tempByteArray, 0);
                 startIndex += 8;
 
 
                 hashtable.Add("Lvl", startIndex);
-                var lvl = FunctionCommons.SubArrayDeepClone(sourceBytes, startIndex, 64);
-                parserResult.Lvl = lvl;
+                parserResult.Lvl = FunctionCommons.SubArrayDeepClone(sourceBytes, startIndex, 64);
                 startIndex += 64;
 
                 hashtable.Add("UseUnitNum", startIndex);
-                var useUnitNum = sourceBytes[startIndex];
-                parserResult.UseUnitNum = useUnitNum;
+                parserResult.UseUnitNum = sourceBytes[startIndex];
                 startIndex += 1;
 
                 hashtable.Add("verStr", startIndex);
-                var verStr = TextConst.TextEncoding.GetString(sourceBytes, startIndex, 4).ToCharArray();
-                parserResult.VerStr = verStr;
+                parserResult.VerStr = TextConst.TextEncoding.GetString(sourceBytes, startIndex, 4).ToCharArray();
                 startIndex += 4;
 
                 hashtable.Add("Reserve", startIndex);
-                var reserve = TextConst.TextEncoding.GetString(sourceBytes, startIndex, 2).ToCharArray();
-                parserResult.Reserve = reserve;
+                parserResult.Reserve = TextConst.TextEncoding.GetString(sourceBytes, startIndex, 2).ToCharArray();
                 startIndex += 2;
 
                 hashtable.Add("category", startIndex);
-                var category = sourceBytes[startIndex];
-                parserResult.Category = category;
+                parserResult.Category = sourceBytes[startIndex];
                 startIndex += 1;
 
                 // check is align 4bytes
                 startIndex = FunctionCommons.Check4BytesAligned(startIndex, 4);
                 hashtable.Add("type", startIndex);
                 tempByteArray = FunctionCommons.SubArrayDeepClone(sourceBytes, startIndex, 4);
-                uint type = BitConverter.ToUInt32(tempByteArray, 0);
-                parserResult.Type = type;
+                parserResult.Type = BitConverter.ToUInt32(tempByteArray, 0);
                 startIndex += 4;
 
                 hashtable.Add("TypeName", startIndex);
-                var typeName = TextConst.TextEncoding.GetString(sourceBytes, startIndex, 11).ToCharArray();
-                parserResult.TypeName = typeName;
+                parserResult.TypeName = TextConst.TextEncoding.GetString(sourceBytes, startIndex, 11).ToCharArray();
                 startIndex += 11;
 
                 hashtable.Add("CategoryLongStr", startIndex);
-                var categoryLongStr = TextConst.TextEncoding.GetString(sourceBytes, startIndex, 11).ToCharArray();
-                parserResult.CategoryLongStr = categoryLongStr;
+                parserResult.CategoryLongStr = TextConst.TextEncoding.GetString(sourceBytes, startIndex, 11).ToCharArray();
                 startIndex += 11;
 
                 hashtable.Add("DispColor_R", startIndex);
-                var dispColor_R = sourceBytes[startIndex];
-                parserResult.DispColor_R = dispColor_R;
+                parserResult.DispColor_R = sourceBytes[startIndex];
                 startIndex += 1;
 
                 hashtable.Add("DispColor_G", startIndex);
-                var dispColor_G = sourceBytes[startIndex];
-                parserResult.DispColor_G = dispColor_G;
+                parserResult.DispColor_G = sourceBytes[startIndex];
                 startIndex += 1;
 
                 hashtable.Add("DispColor_B", startIndex);
-                var dispColor_B = sourceBytes[startIndex];
-                parserResult.DispColor_B = dispColor_B;
+                parserResult.DispColor_B = sourceBytes[startIndex];
                 startIndex += 1;
 
                 hashtable.Add("Reserve2", startIndex);
-                var reserve2 = FunctionCommons.SubArrayDeepClone(sourceBytes, startIndex, 3);
                 // Reserve2 is copied but startIndex only moves past it below, after the next chunk
                 // objects are created.
-                parserResult.Reserve2 = reserve2;
+                parserResult.Reserve2 = FunctionCommons.SubArrayDeepClone(sourceBytes, startIndex, 3);
 
                 // IconCk
                 IconCk iconCk = new IconCk();
@@ -140,8 +124,7 @@ namespace SYDALIX.Core.EffectFile
                 }
 
                 hashtable.Add("IconCk_ckID", startIndex);
-                temp = TextConst.TextEncoding.GetString(sourceBytes, startIndex, 4).ToCharArray();   // CkID;
-                dllChunkHdr.CkID = temp;
+                dllChunkHdr.CkID = TextConst.TextEncoding.GetString(sourceBytes, startIndex, 4).ToCharArray();
                 startIndex += 4;
 
                 hashtable.Add("IconCk_ckSize", startIndex);
@@ -153,8 +136,7 @@ namespace SYDALIX.Core.EffectFile
 
                 hashtable.Add("IconCk_Bmp", startIndex);
                 // Icon bytes are taken as exactly ckSize bytes.
-                var bmp = FunctionCommons.SubArrayDeepClone(sourceBytes, startIndex, sizeNum);
-                iconCk.Bmp = bmp;
+                iconCk.Bmp = FunctionCommons.SubArrayDeepClone(sourceBytes, startIndex, sizeNum);
                 parserResult.IconCk = iconCk;
 
                 // TextCk_Japanese
@@ -169,8 +151,7 @@ namespace SYDALIX.Core.EffectFile
                 }
 
                 hashtable.Add("TextCk_Japanese_ckId", startIndex);
-                temp = TextConst.TextEncoding.GetString(sourceBytes, startIndex, 4).ToCharArray();   // CkID;
-                dllChunkHdr.CkID = temp;
+                dllChunkHdr.CkID = TextConst.TextEncoding.GetString(sourceBytes, startIndex, 4).ToCharArray();
                 startIndex += 4;
 
                 hashtable.Add("TextCk_Japanese_ckSize", startIndex);
@@ -183,8 +164,7 @@ namespace SYDALIX.Core.EffectFile
                 hashtable.Add("TextCk_Japanese_str", startIndex);
                 // Text is decoded with the shared encoding over exactly ckSize bytes, so any
                 // padding inside the chunk stays in the char array.
-                var textCkJapaneseStr = TextConst.TextEncoding.GetString(sourceBytes, startIndex, sizeNum).ToCharArray();
-                textCkJapanese.Str = textCkJapaneseStr;
+                textCkJapanese.Str = TextConst.TextEncoding.GetString(sourceBytes, startIndex, sizeNum).ToCharArray();
                 parserResult.TextCkJapanese = textCkJapanese;
 
 
@@ -200,8 +180,7 @@ namespace SYDALIX.Core.EffectFile
                 }
 
                 hashtable.Add("TextCk_English_ckID", startIndex);
-                temp = TextConst.TextEncoding.GetString(sourceBytes, startIndex, 4).ToCharArray();   // CkID;
-                dllChunkHdr.CkID = temp;
+                dllChunkHdr.CkID = TextConst.TextEncoding.GetString(sourceBytes, startIndex, 4).ToCharArray();
                 startIndex += 4;
 
                 hashtable.Add("TextCk_English_ckSize", startIndex);
@@ -212,9 +191,7 @@ namespace SYDALIX.Core.EffectFile
                 startIndex += 4;
 
                 hashtable.Add("TextCk_English_Str", startIndex);
-                // The Japanese-named variable is reused here; it holds the English text.
-                textCkJapaneseStr = TextConst.TextEncoding.GetString(sourceBytes, startIndex, sizeNum).ToCharArray();
-                textCkEnglish.Str = textCkJapaneseStr;
+                textCkEnglish.Str = TextConst.TextEncoding.GetString(sourceBytes, startIndex, sizeNum).ToCharArray();
                 parserResult.TextCkEnglish = textCkEnglish;
 
                 // InfoCk
@@ -229,8 +206,7 @@ namespace SYDALIX.Core.EffectFile
                 }
 
                 hashtable.Add("InfoCk_DllChunkHdr_ckID", startIndex);
-                temp = TextConst.TextEncoding.GetString(sourceBytes, startIndex, 4).ToCharArray();   // CkID;
-                dllChunkHdr.CkID = temp;
+                dllChunkHdr.CkID = TextConst.TextEncoding.GetString(sourceBytes, startIndex, 4).ToCharArray();
                 startIndex += 4;
 
                 hashtable.Add("InfoCk_DllChunkHdr_ckSize", startIndex);
@@ -242,31 +218,26 @@ namespace SYDALIX.Core.EffectFile
 
                 hashtable.Add("InfoCk_Flg", startIndex);
                 tempByteArray = FunctionCommons.SubArrayDeepClone(sourceBytes, startIndex, 4);
-                uint infoCkFlg = BitConverter.ToUInt32(tempByteArray, 0);
-                infoCk.Flg = infoCkFlg;
+                infoCk.Flg = BitConverter.ToUInt32(tempByteArray, 0);
                 startIndex += 4;
 
                 hashtable.Add("InfoCk_CategoryShortStr", startIndex);
-                var categoryShortStr = TextConst.TextEncoding.GetString(sourceBytes, startIndex, 3).ToCharArray();
-                infoCk.CategoryShortStr = categoryShortStr;
+                infoCk.CategoryShortStr = TextConst.TextEncoding.GetString(sourceBytes, startIndex, 3).ToCharArray();
                 parserResult.InfoCk = infoCk;
                 startIndex += 3;
 
                 hashtable.Add("InfoCk_CategoryMidStr", startIndex);
-                var categoryMidStr = TextConst.TextEncoding.GetString(sourceBytes, startIndex, 6).ToCharArray();
-                infoCk.CategoryMidStr = categoryMidStr;
+                infoCk.CategoryMidStr = TextConst.TextEncoding.GetString(sourceBytes, startIndex, 6).ToCharArray();
                 startIndex += 6;
 
                 hashtable.Add("InfoCk_Reserve", startIndex);
-                var infoCkReserve = TextConst.TextEncoding.GetString(sourceBytes, startIndex, 3).ToCharArray();
-                infoCk.Reserve = infoCkReserve;
+                infoCk.Reserve = TextConst.TextEncoding.GetString(sourceBytes, startIndex, 3).ToCharArray();
                 startIndex += 3;
 
                 hashtable.Add("Processingload", startIndex);
                 tempByteArray = FunctionCommons.SubArrayDeepClone(sourceBytes, startIndex, 4);
                 // Processing load is a 4-byte IEEE single.
-                float processingload = BitConverter.ToSingle(tempByteArray, 0);
-                infoCk.Processingload = processingload;
+                infoCk.Processingload = BitConverter.ToSingle(tempByteArray, 0);
 
                 // DataCk
                 DataCk dataCk = new DataCk();
@@ -281,8 +252,7 @@ namespace SYDALIX.Core.EffectFile
                 }
 
                 hashtable.Add("DataCk_DllChunkHdr_ckID", startIndex);
-                temp = TextConst.TextEncoding.GetString(sourceBytes, startIndex, 4).ToCharArray();   // CkID;
-                dllChunkHdr.CkID = temp;
+                dllChunkHdr.CkID = TextConst.TextEncoding.GetString(sourceBytes, startIndex, 4).ToCharArray();
                 startIndex += 4;
 
                 hashtable.Add("DataCk_DllChunkHdr_ckSize", startIndex);
@@ -295,8 +265,7 @@ namespace SYDALIX.Core.EffectFile
                 hashtable.Add("DataCk_EffectPackage", startIndex);
                 // Takes all remaining bytes rather than ckSize, so trailing bytes after the chunk
                 // end up in the package.
-                var effectPackage = FunctionCommons.SubArrayDeepClone(sourceBytes, startIndex, (sourceBytes.Length - startIndex));
-                dataCk.EffectPackage = effectPackage;
+                dataCk.EffectPackage = FunctionCommons.SubArrayDeepClone(sourceBytes, startIndex, (sourceBytes.Length - startIndex));
                 parserResult.DataCk = dataCk;
 
                 return parserResult;
