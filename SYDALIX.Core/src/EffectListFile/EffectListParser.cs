@@ -62,28 +62,22 @@ namespace SYDALIX.Core.EffectListFile
                             EffectContent effectContent = new EffectContent();
 
                             // bytes 0~12
-                            var fileNameStr = TextConst.TextEncoding.GetString(bytes26Effect, 0, 13).ToCharArray();
-                            effectContent.FileNameStr = fileNameStr;
+                            effectContent.FileNameStr = TextConst.TextEncoding.GetString(bytes26Effect, 0, 13).ToCharArray();
 
                             // bytes 13~16
-                            var versionStr = TextConst.TextEncoding.GetString(bytes26Effect, 13, 4).ToCharArray();
-                            effectContent.VersionStr = versionStr;
+                            effectContent.VersionStr = TextConst.TextEncoding.GetString(bytes26Effect, 13, 4).ToCharArray();
 
                             // bytes 17
-                            var favorite = bytes26Effect[17];
-                            effectContent.Favorite = favorite;
+                            effectContent.Favorite = bytes26Effect[17];
 
                             // bytes 18 when had loaded into the unit, it will be 0x01
-                            var isLoaded = bytes26Effect[18];
-                            effectContent.IsLoaded = isLoaded;
+                            effectContent.IsLoaded = bytes26Effect[18];
 
                             // values use the bytes 19~22
-                            var typeNum = FunctionCommons.SubArrayDeepClone(bytes26Effect, 19, 4);
-                            effectContent.TypeNum = typeNum;
+                            effectContent.TypeNum = FunctionCommons.SubArrayDeepClone(bytes26Effect, 19, 4);
 
                             // 23 ~ 25
-                            var reserve = FunctionCommons.SubArrayDeepClone(bytes26Effect, 23, 3);
-                            effectContent.Reserve = reserve;
+                            effectContent.Reserve = FunctionCommons.SubArrayDeepClone(bytes26Effect, 23, 3);
 
                             effectContents.Add(effectContent);
 
