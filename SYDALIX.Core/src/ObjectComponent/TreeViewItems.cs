@@ -179,11 +179,11 @@ namespace SYDALIX.Core.ObjectComponent
                 RePaint("");
         }
 
-        public void SetDetail(string name, StatusItems isNew, string color)
+        public void SetDetail(string name, StatusItems status, string color)
         {
             name = name.Replace("_", "__");
             HeaderName = name;
-            switch (isNew)
+            switch (status)
             {
                 case StatusItems.New:
                     Status = "- NEW";
@@ -227,15 +227,15 @@ namespace SYDALIX.Core.ObjectComponent
         /// <summary>
         /// This overload leaves _isNew and IsRemoved untouched and draws no colour rectangle.
         /// </summary>
-        public void SetDetail(string name, StatusItems isNew)
+        public void SetDetail(string name, StatusItems status)
         {
             name = name.Replace("_", "__");
             HeaderName = name;
-            if (isNew == StatusItems.New)
+            if (status == StatusItems.New)
             {
                 Status = "- NEW";
             }
-            else if (isNew == StatusItems.Loaded)
+            else if (status == StatusItems.Loaded)
             {
                 Status = "";
             }
@@ -333,12 +333,11 @@ namespace SYDALIX.Core.ObjectComponent
             {
                 lblStatus = new Label();
                 lblStatus.Content = Status;
-                var brush = new BrushConverter();
-                Brush target = (Brush)brush.ConvertFromString("#F3E34C");
-                lblStatus.Foreground = target;
-                var temp = lblStatus.Padding;
-                temp.Left = 0;
-                lblStatus.Padding = temp;
+                var converter = new BrushConverter();
+                lblStatus.Foreground = (Brush)converter.ConvertFromString("#F3E34C");
+                var padding = lblStatus.Padding;
+                padding.Left = 0;
+                lblStatus.Padding = padding;
                 Stack.Children.Add(lblStatus);
             }
             Header = Stack;
@@ -441,23 +440,23 @@ namespace SYDALIX.Core.ObjectComponent
                     string path      = newItem.Directory.FullName;
                     string oldpath   = null;
                     string newpath   = null;
-                    int nooffset = -1;
+                    int fileIndex = -1;
                     StringBuilder builder = new StringBuilder();
 
 
                     // Names like "3 - Lead.prog" count as indexed, with 3. A dash after a
                     // non-numeric prefix counts as unindexed, and the whole name is kept.
-                    bool hasIndex = name.Contains('-') && int.TryParse(name.Split('-')[0].Trim(), out nooffset);
+                    bool hasIndex = name.Contains('-') && int.TryParse(name.Split('-')[0].Trim(), out fileIndex);
                     if (!hasIndex)
-                        nooffset = -1;
+                        fileIndex = -1;
                     // A file that already carries its own position is left in place.
-                    bool skipIndex = hasIndex && nooffset == ioffset;
+                    bool skipIndex = hasIndex && fileIndex == ioffset;
 
                     if (!skipIndex)
                     {
                         builder.Append(ioffset);
                         builder.Append(" - ");
-                        if (nooffset == -1)
+                        if (fileIndex == -1)
                             builder.Append(name);
                         else
                             builder.Append(name.Substring(name.IndexOf('-') + 2));
