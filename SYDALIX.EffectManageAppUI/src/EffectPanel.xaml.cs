@@ -941,7 +941,7 @@ namespace SYDALIX.EffectManageAppUI
                 if (item.id == id)
                 {
                     item.NotNew(item.color);
-                    item._isNew = false;
+                    item.IsNew = false;
                     CheckFolderTreeViewIsNew(item);
                 }
                 if (item.Child.Count > 0)
@@ -1342,7 +1342,7 @@ namespace SYDALIX.EffectManageAppUI
         {
             var item = TvEffectServer.SelectedItem as TreeViewItems;
             btAdd.IsEnabled = enable && (item != null && ! item.IsIncompatible) && _property.IsConnected &&
-                              ((item != null && item.Child.Count == 0) && (item._isNew || item.IsRemoved));
+                              ((item != null && item.Child.Count == 0) && (item.IsNew || item.IsRemoved));
         }
         public void Eject()
         {

@@ -94,7 +94,7 @@ namespace SYDALIX.Core.ObjectComponent
 
         public string color { get; set; }
 
-        public bool _isNew { get; set; }
+        public bool IsNew { get; set; }
 
         public bool IsRemoved
         {
@@ -187,22 +187,22 @@ namespace SYDALIX.Core.ObjectComponent
             {
                 case StatusItems.New:
                     Status = "- NEW";
-                    _isNew = true;
+                    IsNew = true;
                     IsRemoved = false;
                     break;
                 case StatusItems.Loaded:
                     Status = "";
-                    _isNew = false;
+                    IsNew = false;
                     IsRemoved = false;
                     break;
                 case StatusItems.Removed:
                     Status = "";
-                    _isNew = false;
+                    IsNew = false;
                     IsRemoved = true;
                     break;
                 default :
                     Status = "";
-                    _isNew = false;
+                    IsNew = false;
                     IsRemoved = false;
                     break;
             }
@@ -225,7 +225,7 @@ namespace SYDALIX.Core.ObjectComponent
         }
 
         /// <summary>
-        /// This overload leaves _isNew and IsRemoved untouched and draws no colour rectangle.
+        /// This overload leaves IsNew and IsRemoved untouched and draws no colour rectangle.
         /// </summary>
         public void SetDetail(string name, StatusItems status)
         {
@@ -286,9 +286,9 @@ namespace SYDALIX.Core.ObjectComponent
         public void NotNew(string color)
         {
             Status = "";
-            _isNew = false;
+            IsNew = false;
             Paint(color, true);
-            if (!_isNew && Child.Count == 0)
+            if (!IsNew && Child.Count == 0)
             {
                 lblContent.Foreground = this.IsRemoved ? Brushes.Yellow : (Brush)_bc.ConvertFrom("#999999");
                 lblContent.FontWeight = FontWeights.Bold;
@@ -301,7 +301,7 @@ namespace SYDALIX.Core.ObjectComponent
             Stack.Orientation = Orientation.Horizontal;
             lblContent = new Label();
             lblContent.Content = HeaderName;
-            if (_isNew && Child.Count == 0)
+            if (IsNew && Child.Count == 0)
             {
                 lblContent.Foreground = Brushes.White;
                 lblContent.FontWeight = FontWeights.Bold;
