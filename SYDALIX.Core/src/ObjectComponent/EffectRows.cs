@@ -45,12 +45,12 @@ namespace SYDALIX.Core.ObjectComponent
         /// Assigning Color.Transparent differs from the default empty Color, so the setter runs and
         /// the title, category and star strings are derived for the new row.
         /// </summary>
-        public EffectRows(string catelogy, string Effectname, string _comment)
+        public EffectRows(string category, string effectName, string comment)
         {
-            category = catelogy;
+            this.category = category;
             Use = 0;
-            EffectName = Effectname;
-            comment = _comment;
+            EffectName = effectName;
+            this.comment = comment;
             id = 1;
             Color = Color.Transparent;
         }
