@@ -3,7 +3,7 @@ namespace SYDALIX.Core.Message.Zoom.FileSystem
     /// <summary>
     /// FFS ディスクリプタリクエストメッセージ
     /// </summary>
-    public class FFSGetDiscriptor : FileSystemCommand
+    public class FFSGetDescriptor : FileSystemCommand
     {
         #region 定数
         /// <summary>
@@ -19,10 +19,10 @@ namespace SYDALIX.Core.Message.Zoom.FileSystem
 
         #region コンストラクタ
         /// <summary>
-        /// FFSGetDiscriptor クラスのインスタンスを初期化する
+        /// FFSGetDescriptor クラスのインスタンスを初期化する
         /// </summary>
         /// <param name="deviceId">デバイス ID</param>
-        public FFSGetDiscriptor(byte deviceId) : base(deviceId, functionID) { }
+        public FFSGetDescriptor(byte deviceId) : base(deviceId, functionID) { }
         #endregion
     }
 }
