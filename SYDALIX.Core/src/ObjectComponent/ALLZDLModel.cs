@@ -55,12 +55,12 @@ namespace SYDALIX.Core.ObjectComponent
         /// <summary>
         /// Parameter order is type first, then name, while the properties list name before type.
         /// </summary>
-        public EffectPool(string _type, string effectname, string _version, string _comment)
+        public EffectPool(string type, string effectname, string version, string comment)
         {
             this.Effectname = effectname;
-            this.type = _type;
-            this.version = _version;
-            this.comment = _comment;
+            this.type = type;
+            this.version = version;
+            this.comment = comment;
         }
         /// <summary>
         /// BANK
