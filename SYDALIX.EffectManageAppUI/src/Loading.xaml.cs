@@ -92,7 +92,7 @@ namespace SYDALIX.EffectManageAppUI
                     }
                     catch (Exception exception)
                     {
-                        LogProvider.Instance.WriteLog(@"Load Data: " + exception, LogLevels.LogLevelError, 2);
+                        LogProvider.Instance.WriteLog(@"Load Data: " + exception, LogLevels.Error, 2);
                         MessageDialog.Show(string.Format(dict["NoInternet"].ToString()), false);
                         LogProvider.Instance.Dispose();
                         Application.Current.Shutdown();
@@ -103,7 +103,7 @@ namespace SYDALIX.EffectManageAppUI
             }
             catch (Exception ex)
             {
-                LogProvider.Instance.WriteLog(@"Load Data: " + ex, LogLevels.LogLevelError, 2);
+                LogProvider.Instance.WriteLog(@"Load Data: " + ex, LogLevels.Error, 2);
                 // Reached if Invoke itself throws. The dialog is then shown from the worker
                 // thread.
                 MessageDialog.Show(string.Format(dict["NoInternet"].ToString()), false);

@@ -55,7 +55,7 @@ namespace SYDALIX.EffectManageAppUI
             }
             catch (Exception ex)
             {
-                LogProvider.Instance.WriteLog(ex, LogLevels.LogLevelError);
+                LogProvider.Instance.WriteLog(ex, LogLevels.Error);
             }
         }
 
@@ -169,7 +169,7 @@ namespace SYDALIX.EffectManageAppUI
             }
             catch (Exception ex)
             {
-                LogProvider.Instance.WriteLog(ex, LogLevels.LogLevelError);
+                LogProvider.Instance.WriteLog(ex, LogLevels.Error);
             }
             finally
             {

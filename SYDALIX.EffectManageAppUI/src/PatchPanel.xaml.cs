@@ -1863,7 +1863,7 @@ namespace SYDALIX.EffectManageAppUI
             finally
             {
                 LoadingList = false;
-                LogProvider.Instance.WriteLog("ReOrderPatchList end", LogLevels.logINFOR, 2);
+                LogProvider.Instance.WriteLog("ReOrderPatchList end", LogLevels.INFO, 2);
             }
         }
         /// <summary>
@@ -1935,7 +1935,7 @@ namespace SYDALIX.EffectManageAppUI
             finally
             {
                 LoadingList = false;
-                LogProvider.Instance.WriteLog("ReOrderPatchList end", LogLevels.logINFOR, 2);
+                LogProvider.Instance.WriteLog("ReOrderPatchList end", LogLevels.INFO, 2);
             }
         }
 

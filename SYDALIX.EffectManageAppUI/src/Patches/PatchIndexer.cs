@@ -193,7 +193,7 @@ namespace SYDALIX.EffectManageAppUI.Patches
             }
             catch(ArgumentOutOfRangeException e)
             {
-                FunctionCommons.LogDebugMethod(String.Format("Accessing index {0} / {1}", index,texts.Count), 1, LogLevels.logERROR);
+                FunctionCommons.LogDebugMethod(String.Format("Accessing index {0} / {1}", index,texts.Count), 1, LogLevels.Error);
                 throw e;
             }
         }

@@ -445,7 +445,7 @@ namespace SYDALIX.EffectManageAppUI.UndoRedo
             }
             catch (Exception e)
             {
-                LogProvider.Instance.WriteLog(e, LogLevels.ERROR);
+                LogProvider.Instance.WriteLog(e, LogLevels.Error);
                 throw new Exception(e.Message, e);
             }
         }

@@ -309,12 +309,12 @@ namespace SYDALIX.Framework.Common
 
         public static void LogError(Exception ex, int depth = 1)
         {
-            LogProvider.Instance.Write(LogLevels.ERROR, LogProvider.CallerName(depth), ex.ToString());
+            LogProvider.Instance.Write(LogLevels.Error, LogProvider.CallerName(depth), ex.ToString());
         }
 
         public static void LogException(Exception ex)
         {
-            LogProvider.Instance.Write(LogLevels.ERROR, LogProvider.CallerName(1), ex.ToString());
+            LogProvider.Instance.Write(LogLevels.Error, LogProvider.CallerName(1), ex.ToString());
         }
 
         #endregion

@@ -49,7 +49,7 @@ namespace SYDALIX.Framework.Common
 
         public void WriteLog(Exception ex)
         {
-            Write(LogLevels.ERROR, null, ex.ToString());
+            Write(LogLevels.Error, null, ex.ToString());
         }
 
         public void WriteLog(Exception ex, LogLevels level)

@@ -1,18 +1,14 @@
 namespace SYDALIX.Framework.Constant
 {
     /// <summary>
-    /// Severity of a log line. The spellings used across the parts are aliases of one level.
+    /// Severity of a log line.
     /// </summary>
     public enum LogLevels
     {
         DEBUG = 0,
         INFO = 1,
-        logINFOR = INFO,
         Warning = 2,
-        ERROR = 3,
-        Error = ERROR,
-        LogLevelError = ERROR,
-        logERROR = ERROR
+        Error = 3
     }
 
     public enum LogModules
