@@ -1553,8 +1553,8 @@ namespace SYDALIX.EffectManageAppUI
                     }
                     ValidationError commentError = FunctionCommons.ValidateComment(newText);
                     // Only these two results are accepted, so an empty or all-blank comment is
-                    // allowed. A patch name must come back as PatchNamesAreValid.
-                    if (commentError != ValidationError.GroupNameNotContainInvalidChar
+                    // allowed. A patch name must come back as ValidPatchName.
+                    if (commentError != ValidationError.ValidComment
                         && commentError != ValidationError.NullOrSpace)
                     {
                         ShowError(
@@ -1566,7 +1566,7 @@ namespace SYDALIX.EffectManageAppUI
                 else if (type == 1)
                 {
                     ValidationError val = FunctionCommons.ValidatePatchName(newText);
-                    isChanged = val == ValidationError.PatchNamesAreValid;
+                    isChanged = val == ValidationError.ValidPatchName;
                     if (!isChanged)
                     {
                         ShowError(dict["InvalidGroupName"].ToString());

@@ -415,7 +415,7 @@ namespace SYDALIX.EffectManageAppUI
                 comment = txtComment.Text;
                 // The comment is checked first. If it fails, the name is not checked and OK stays
                 // disabled.
-                if (FunctionCommons.ValidateComment(comment) == ValidationError.None)
+                if (FunctionCommons.ValidateComment(comment) == ValidationError.Invalid)
                 {
                     BtnOk.IsEnabled = false;
                     return;
@@ -428,7 +428,7 @@ namespace SYDALIX.EffectManageAppUI
                 // Check patch name
                 patchName = txtPatchName.Text;
                 var nameBytes = TextConst.TextEncoding.GetByteCount(patchName);
-                if (FunctionCommons.ValidatePatchName(patchName) != ValidationError.PatchNamesAreValid)
+                if (FunctionCommons.ValidatePatchName(patchName) != ValidationError.ValidPatchName)
                 {
                     BtnOk.IsEnabled = false;
                     return;

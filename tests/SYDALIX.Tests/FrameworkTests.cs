@@ -74,14 +74,14 @@ namespace SYDALIX.Tests
         public void ValidatePatchNameAndComment_Branches()
         {
             Assert.Equal(ValidationError.NullOrSpace, FunctionCommons.ValidatePatchName("  "));
-            Assert.Equal(ValidationError.PatchNamesAreValid, FunctionCommons.ValidatePatchName("クリーン Tone"));
-            Assert.Equal(ValidationError.None, FunctionCommons.ValidatePatchName(new string('A', 33)));
-            Assert.Equal(ValidationError.None, FunctionCommons.ValidatePatchName("Tone\U0001F600"));
-            Assert.Equal(ValidationError.None, FunctionCommons.ValidatePatchName("Tab\tName"));
+            Assert.Equal(ValidationError.ValidPatchName, FunctionCommons.ValidatePatchName("クリーン Tone"));
+            Assert.Equal(ValidationError.Invalid, FunctionCommons.ValidatePatchName(new string('A', 33)));
+            Assert.Equal(ValidationError.Invalid, FunctionCommons.ValidatePatchName("Tone\U0001F600"));
+            Assert.Equal(ValidationError.Invalid, FunctionCommons.ValidatePatchName("Tab\tName"));
 
             Assert.Equal(ValidationError.NullOrSpace, FunctionCommons.ValidateComment(""));
-            Assert.Equal(ValidationError.GroupNameNotContainInvalidChar, FunctionCommons.ValidateComment("歪み\r\nline 2"));
-            Assert.Equal(ValidationError.None, FunctionCommons.ValidateComment(new string('あ', Configuration.CommentMaxLength / 2 + 1)));
+            Assert.Equal(ValidationError.ValidComment, FunctionCommons.ValidateComment("歪み\r\nline 2"));
+            Assert.Equal(ValidationError.Invalid, FunctionCommons.ValidateComment(new string('あ', Configuration.CommentMaxLength / 2 + 1)));
         }
 
         [Fact]

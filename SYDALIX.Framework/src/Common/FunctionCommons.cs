@@ -212,8 +212,8 @@ namespace SYDALIX.Framework.Common
         }
 
         /// <summary>
-        /// NullOrSpace for a blank name; PatchNamesAreValid when it is storable in
-        /// TextConst.TextEncoding within PatchNameMaxLength bytes; None otherwise.
+        /// NullOrSpace for a blank name; ValidPatchName when it is storable in
+        /// TextConst.TextEncoding within PatchNameMaxLength bytes; Invalid otherwise.
         /// </summary>
         public static ValidationError ValidatePatchName(string name)
         {
@@ -222,14 +222,14 @@ namespace SYDALIX.Framework.Common
                 return ValidationError.NullOrSpace;
             }
             return IsStorable(name) && TextConst.TextEncoding.GetByteCount(name) <= PatchNameMaxLength
-                ? ValidationError.PatchNamesAreValid
-                : ValidationError.None;
+                ? ValidationError.ValidPatchName
+                : ValidationError.Invalid;
         }
 
         /// <summary>
-        /// NullOrSpace for a blank comment; GroupNameNotContainInvalidChar when it is storable in
+        /// NullOrSpace for a blank comment; ValidComment when it is storable in
         /// TextConst.TextEncoding within Configuration.CommentMaxLength bytes (line breaks allowed);
-        /// None otherwise.
+        /// Invalid otherwise.
         /// </summary>
         public static ValidationError ValidateComment(string comment)
         {
@@ -239,8 +239,8 @@ namespace SYDALIX.Framework.Common
             }
             return IsStorable(comment.Replace("\r", "").Replace("\n", ""))
                    && TextConst.TextEncoding.GetByteCount(comment) <= Configuration.CommentMaxLength
-                ? ValidationError.GroupNameNotContainInvalidChar
-                : ValidationError.None;
+                ? ValidationError.ValidComment
+                : ValidationError.Invalid;
         }
 
         #endregion

@@ -30,15 +30,15 @@ namespace SYDALIX.Framework.Constant
     }
 
     /// <summary>
-    /// Result of FunctionCommons.ValidatePatchName / ValidateComment. None: the text is rejected;
-    /// PatchNamesAreValid: a usable patch name; GroupNameNotContainInvalidChar: a usable comment;
+    /// Result of FunctionCommons.ValidatePatchName / ValidateComment. Invalid: the text is rejected;
+    /// ValidPatchName: a usable patch name; ValidComment: a usable comment;
     /// NullOrSpace: the text is empty or blank.
     /// </summary>
     public enum ValidationError
     {
-        None,
-        PatchNamesAreValid,
-        GroupNameNotContainInvalidChar,
+        Invalid,
+        ValidPatchName,
+        ValidComment,
         NullOrSpace
     }
 }
