@@ -2151,7 +2151,7 @@ namespace SYDALIX.EffectManageAppUI
                             // Highlight the bottom of the last item
                             if (tvPatchBackup.Items.OfType<TreeViewItems>().Count() > 0)
                             {
-                                tvPatchBackup.Items.OfType<TreeViewItems>().Last().Highlight = Highlight.IDEA_Drag_Bottom;
+                                tvPatchBackup.Items.OfType<TreeViewItems>().Last().Highlight = Highlight.DragBottom;
                             }
                             OnDragScroll(sender, e);
                         }
@@ -2211,17 +2211,17 @@ namespace SYDALIX.EffectManageAppUI
                                 // it, unless the last selected item is itself a folder.
                                 if (item != null && item.IsFolder && !item.IsBackup && !_poolSelectedItems.LastOrDefault().IsFolder)
                                 {
-                                    item.Highlight = Highlight.IDEA_Drag_Inner;
+                                    item.Highlight = Highlight.DragInner;
                                     if (item.Child.Count > 0)
-                                        item.Child.Last().Highlight = Highlight.IDEA_Drag_Bottom;
+                                        item.Child.Last().Highlight = Highlight.DragBottom;
                                 }
                                 else if (_firstIndexDrag > idxItem || !Equals(_dragParent, itemParent))
                                 {
-                                    item.Highlight = Highlight.IDEA_Drag_Top;
+                                    item.Highlight = Highlight.DragTop;
                                 }
                                 else if (_firstIndexDrag + filesCount - 1 < idxItem)
                                 {
-                                    item.Highlight = Highlight.IDEA_Drag_Bottom;
+                                    item.Highlight = Highlight.DragBottom;
                                 }
                                 else
                                 {
@@ -2234,16 +2234,16 @@ namespace SYDALIX.EffectManageAppUI
                                                               : itemParent.Child[lastIdx]) as
                                                          TreeViewItems;
                                     // ReSharper disable once PossibleNullReferenceException
-                                    last.Highlight = Highlight.IDEA_Drag_Bottom;
+                                    last.Highlight = Highlight.DragBottom;
                                 }
 
                             }
                             else if (item.IsFolder && !item.IsBackup && filesCount == 1 && !oneZptc)
                             {
                                 // folder-browse
-                                item.Highlight = Highlight.IDEA_Drag_Inner;
+                                item.Highlight = Highlight.DragInner;
                                 if (item.Child.Count > 0)
-                                    item.Child.Last().Highlight = Highlight.IDEA_Drag_Bottom;
+                                    item.Child.Last().Highlight = Highlight.DragBottom;
                             }
                             else
                             {
@@ -2252,12 +2252,12 @@ namespace SYDALIX.EffectManageAppUI
                                 {
                                     if (tvPatchBackup.Items.OfType<TreeViewItems>().Count() > 0)
                                     {
-                                        tvPatchBackup.Items.OfType<TreeViewItems>().Last().Highlight = Highlight.IDEA_Drag_Bottom;
+                                        tvPatchBackup.Items.OfType<TreeViewItems>().Last().Highlight = Highlight.DragBottom;
                                     }
                                 }
                                 else
                                 {
-                                    item.Highlight = Highlight.IDEA_Drag_Top;
+                                    item.Highlight = Highlight.DragTop;
                                 }
                             }
                         }
@@ -2265,7 +2265,7 @@ namespace SYDALIX.EffectManageAppUI
                         {
                             if (tvPatchBackup.Items.OfType<TreeViewItems>().Count() > 0)
                             {
-                                tvPatchBackup.Items.OfType<TreeViewItems>().Last().Highlight = Highlight.IDEA_Drag_Bottom;
+                                tvPatchBackup.Items.OfType<TreeViewItems>().Last().Highlight = Highlight.DragBottom;
                             }
                         }
                     }
@@ -3615,8 +3615,8 @@ namespace SYDALIX.EffectManageAppUI
             e.Effects = DragDropEffects.Copy;
             int index = dgPatchClient.Items.IndexOf(row);
             row.Highlight = source == DragSource.PatchList && _firstIndexDrag >= 0 && index > _firstIndexDrag
-                ? Highlight.IDEA_Drag_Bottom
-                : Highlight.IDEA_Drag_Top;
+                ? Highlight.DragBottom
+                : Highlight.DragTop;
         }
 
         private void Dg_RowDrop(object sender, DragEventArgs e)

@@ -24,9 +24,9 @@ namespace SYDALIX.Framework.Constant
         None,
         Up,
         Down,
-        IDEA_Drag_Top,
-        IDEA_Drag_Bottom,
-        IDEA_Drag_Inner
+        DragTop,
+        DragBottom,
+        DragInner
     }
 
     /// <summary>
