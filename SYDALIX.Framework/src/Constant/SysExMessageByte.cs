@@ -46,7 +46,7 @@ namespace SYDALIX.Framework.Constant
         /// <summary>Header F0 52 00 id 45 g g b b p p s s; body, CRC and F7 follow.</summary>
         public static byte[] AdvancedPatchDataDump
         {
-            get { return new byte[] { 0xF0, 0x52, 0x00, 0x00, 0x45, 0, 0, 0, 0, 0, 0, 0, 0 }; }
+            get { return new byte[] { 0xF0, 0x52, 0x00, 0x00, MidiConstants.AdvancedPatchDataDump, 0, 0, 0, 0, 0, 0, 0, 0 }; }
         }
 
         /// <summary>Header F0 52 00 id 4C; the 7-bit edit buffer and F7 follow.</summary>
@@ -67,7 +67,7 @@ namespace SYDALIX.Framework.Constant
 
         public static byte[] FfsInforead
         {
-            get { return Ffs(0x20, true); }
+            get { return Ffs(MidiConstants.FfsInforeadCommand, true); }
         }
 
         public static byte[] FfsAck
@@ -77,13 +77,13 @@ namespace SYDALIX.Framework.Constant
 
         public static byte[] FDiskfree
         {
-            get { return Ffs(0x22, true); }
+            get { return Ffs(MidiConstants.FDiskfreeCommand, true); }
         }
 
         /// <summary>Header; the 13-byte name and F7 follow.</summary>
         public static byte[] FFindfirst
         {
-            get { return Ffs(0x23, false); }
+            get { return Ffs(MidiConstants.FFileFirstCommand, false); }
         }
 
         public static byte[] FFindclose
@@ -94,7 +94,7 @@ namespace SYDALIX.Framework.Constant
         /// <summary>Header; mode (5), reserved (5), the 13-byte name and F7 follow.</summary>
         public static byte[] FOpen
         {
-            get { return Ffs(0x25, false); }
+            get { return Ffs(MidiConstants.FOpen, false); }
         }
 
         /// <summary>Header; the 5-byte file handle and F7 follow.</summary>
@@ -106,13 +106,13 @@ namespace SYDALIX.Framework.Constant
         /// <summary>Header; the file handle, the 7-bit count and F7 follow.</summary>
         public static byte[] FRead
         {
-            get { return Ffs(0x27, false); }
+            get { return Ffs(MidiConstants.FReadCommand, false); }
         }
 
         /// <summary>Header; the file handle, the 7-bit count, the 7-bit data, its CRC and F7 follow.</summary>
         public static byte[] FWrite
         {
-            get { return Ffs(0x28, false); }
+            get { return Ffs(MidiConstants.FWriteCommand, false); }
         }
 
         /// <summary>Header; the 13-byte name and F7 follow.</summary>
