@@ -368,7 +368,7 @@ namespace SYDALIX.Core
         /// </summary>
         private bool IsCorrectIdentityReplyMessage(byte[] identityReplyMsg)
         {
-            return identityReplyMsg.Length == MidiConstants.FileLengthIdentityReplyMsg
+            return identityReplyMsg.Length == MidiConstants.IdentityReplyMsgLength
                    && identityReplyMsg[0] == MidiConstants.SystemExclusiveStatus
                    && identityReplyMsg[1] == MidiConstants.UniversalSystemExclusive
                    && identityReplyMsg[5] == MidiConstants.ManufactureId

@@ -14,7 +14,7 @@ namespace SYDALIX.Framework.Constant
         public const byte UniversalSystemExclusive = 0x7E;
         public const byte ManufactureId = 0x52;
         /// <summary>Length of an identity reply: F0 7E ch 06 02 52 d6 d7 d8 d9 v0 v1 v2 v3 F7.</summary>
-        public const int FileLengthIdentityReplyMsg = 15;
+        public const int IdentityReplyMsgLength = 15;
         /// <summary>Lowest device id byte of a unit this program manages.</summary>
         public const byte MinModelId = 0x58;
         #endregion
