@@ -39,21 +39,21 @@ namespace SYDALIX.Core.EffectFile
                 startIndex += 4;
 
                 // check is align 4bytes
-                startIndex = FunctionCommons.Check4BytesAligned(startIndex, 4);
+                startIndex = FunctionCommons.AlignUp(startIndex, 4);
                 hashtable.Add("CRC", startIndex);
                 tempByteArray = FunctionCommons.SubArrayDeepClone(sourceBytes, startIndex, 4);
                 parserResult.Crc = BitConverter.ToUInt32(tempByteArray, 0);
                 startIndex += 4;
 
                 // check is align 4bytes
-                startIndex = FunctionCommons.Check4BytesAligned(startIndex, 4);
+                startIndex = FunctionCommons.AlignUp(startIndex, 4);
                 hashtable.Add("Gen", startIndex);
                 tempByteArray = FunctionCommons.SubArrayDeepClone(sourceBytes, startIndex, 4);
                 parserResult.Gen = BitConverter.ToUInt32(tempByteArray, 0);
                 startIndex += 4;
 
                 // check is align 8bytes
-                startIndex = FunctionCommons.Check4BytesAligned(startIndex, 8);
+                startIndex = FunctionCommons.AlignUp(startIndex, 8);
                 hashtable.Add("SupportRegion", startIndex);
                 tempByteArray = FunctionCommons.SubArrayDeepClone(sourceBytes, startIndex, 8);
                 parserResult.SupportRegion = BitConverter.ToUInt64(tempByteArray, 0);
@@ -81,7 +81,7 @@ namespace SYDALIX.Core.EffectFile
                 startIndex += 1;
 
                 // check is align 4bytes
-                startIndex = FunctionCommons.Check4BytesAligned(startIndex, 4);
+                startIndex = FunctionCommons.AlignUp(startIndex, 4);
                 hashtable.Add("type", startIndex);
                 tempByteArray = FunctionCommons.SubArrayDeepClone(sourceBytes, startIndex, 4);
                 parserResult.Type = BitConverter.ToUInt32(tempByteArray, 0);

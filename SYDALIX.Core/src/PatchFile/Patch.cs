@@ -70,7 +70,7 @@ namespace SYDALIX.Core.PatchFile
                         default:
                             return parserResult;
                     }
-                    startIndex = FunctionCommons.Check4BytesAligned(startIndex + dllChunkHdr.CkSize, 4);
+                    startIndex = FunctionCommons.AlignUp(startIndex + dllChunkHdr.CkSize, 4);
                 }
                 return parserResult;
             }
@@ -106,7 +106,7 @@ namespace SYDALIX.Core.PatchFile
 
         private static byte[] Chunk(string id, byte[] body)
         {
-            var bytes = new byte[8 + FunctionCommons.Check4BytesAligned(body.Length, 4)];
+            var bytes = new byte[8 + FunctionCommons.AlignUp(body.Length, 4)];
             TextConst.TextEncoding.GetBytes(id).CopyTo(bytes, 0);
             BitConverter.GetBytes(body.Length).CopyTo(bytes, 4);
             body.CopyTo(bytes, 8);

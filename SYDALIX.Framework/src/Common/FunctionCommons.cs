@@ -49,7 +49,7 @@ namespace SYDALIX.Framework.Common
         }
 
         /// <summary>Rounds index up to the next multiple of n.</summary>
-        public static int Check4BytesAligned(int index, int n)
+        public static int AlignUp(int index, int n)
         {
             return (index + n - 1) / n * n;
         }
