@@ -24,9 +24,9 @@ namespace SYDALIX.Framework.Constant
         /// <summary>Longest patch comment in TextConst.TextEncoding bytes.</summary>
         public static int CommentMaxLength = int.TryParse(ConfigurationManager.AppSettings["CommentMaxLength"], out var n) ? n : 120;
 
-        private static bool Read(string key, bool value)
+        private static bool Read(string key, bool fallback)
         {
-            return bool.TryParse(ConfigurationManager.AppSettings[key], out var v) ? v : value;
+            return bool.TryParse(ConfigurationManager.AppSettings[key], out var v) ? v : fallback;
         }
     }
 }
