@@ -156,9 +156,8 @@ namespace SYDALIX.EffectManageAppUI
                     OldPath = _items.Path,
                     NewPath = newPath
                 });
-                // 6 is the undo category passed to InsertUndo. Its meaning is defined there.
                 if (_undoRedoItems.Count > 0)
-                    _undoRedo.InsertUndo(new List<ItemBackup>(_undoRedoItems), 6);
+                    _undoRedo.InsertUndo(new List<ItemBackup>(_undoRedoItems), ActionType.PoolChangeNameGroup);
 
                 _items.SetDetail(displayName, newPath, _items.IsIncompatible);
                 // Child paths are rebuilt from the node's new path, so SetDetail must run first.

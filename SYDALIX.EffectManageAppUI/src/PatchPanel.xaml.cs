@@ -252,7 +252,7 @@ namespace SYDALIX.EffectManageAppUI
                     ParentContentBackup = tvPatchBackup
                 });
                 if (_undoRedoItems.Count > 0)
-                    _undoRedo.InsertUndo(new List<ItemBackup>(_undoRedoItems), 3);
+                    _undoRedo.InsertUndo(new List<ItemBackup>(_undoRedoItems), ActionType.PoolCreate);
                 _undoRedoItems.Clear();
                 // Refresh runs after the insert so the pool tree reflects the new item before it
                 // is reselected and the sort order is saved.
@@ -649,9 +649,9 @@ namespace SYDALIX.EffectManageAppUI
                 {
                     BackupSendBuffer(dgPatchClient.SelectedItem as PatchRows);
                 }
-                // Undo types 1 and 2 change the device list, so the list is reordered. Other types
-                // touch the pool, so its saved sort order is rewritten.
-                if (undoType != 1 && undoType != 2)
+                // ListChange and ListSort change the device list, so the list is reordered. Other
+                // types touch the pool, so its saved sort order is rewritten.
+                if (undoType != (int)ActionType.ListChange && undoType != (int)ActionType.ListSort)
                     CreateSortJson();
                 else
                     ListReOrder();
@@ -1583,7 +1583,7 @@ namespace SYDALIX.EffectManageAppUI
                     _undoRedoItems.Add(new UndoRedoItemPatchList { Index = _changeRow.Index, Row = (PatchRows)_changeRow.Clone(), IsEnglish = !FunctionCommons.IsJpLangCurrent() });
                     if (_undoRedoItems.Count > 0)
                     {
-                        _undoRedo.InsertUndo(new List<ItemBackup>(_undoRedoItems), 1);
+                        _undoRedo.InsertUndo(new List<ItemBackup>(_undoRedoItems), ActionType.ListChange);
                     }
                 }
 
