@@ -829,7 +829,7 @@ namespace SYDALIX.EffectManageAppUI
         {
             try
             {
-                TreeViewItems itemParent = (TreeViewItems)((TreeViewItem)item).Parent;
+                TreeViewItems itemParent = (TreeViewItems)item.Parent;
                 if (itemParent != null)
                 {
                     bool isNew = false;

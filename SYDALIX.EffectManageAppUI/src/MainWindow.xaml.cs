@@ -685,7 +685,7 @@ namespace SYDALIX.EffectManageAppUI
                         {
                             TextConst.FirstConnect = true;
                             _property.IsDisconnected = false;
-                            Dispatcher.BeginInvoke(new Action((Action)delegate 
+                            Dispatcher.BeginInvoke(new Action(delegate
                             {
                                 Disconnect();
                                 MessageDialog.Show(String.Format(dict["ErrorWriteFile"].ToString()), true);                              

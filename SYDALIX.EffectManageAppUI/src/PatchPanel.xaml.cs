@@ -259,8 +259,8 @@ namespace SYDALIX.EffectManageAppUI
                 StaticMethod.RefreshPatchPool(tvPatchBackup.Items.Cast<TreeViewItems>().ToList(), tvPatchBackup);
                 // Reselect new item
                 newItem.Refresh();
-                (newItem).IsSelected = true;
-                (newItem).Focus();
+                newItem.IsSelected = true;
+                newItem.Focus();
                 CreateSortJson();
                 SwitchBackupRestore();
             }
@@ -1186,7 +1186,7 @@ namespace SYDALIX.EffectManageAppUI
                 if ( _undoRedoItems.Count > 0 ) {
                     // A copy of the list is passed to InsertUndo because `_undoRedoItems` is a
                     // field that a later sort replaces.
-                    _undoRedo.InsertUndo( new List<ItemBackup>(_undoRedoItems), (int)ActionType.ListChange );
+                    _undoRedo.InsertUndo( new List<ItemBackup>(_undoRedoItems), ActionType.ListChange );
                 }
                 ListReOrder();
                 unlocked = true;
@@ -1235,7 +1235,7 @@ namespace SYDALIX.EffectManageAppUI
                     } );
                 }
                 if ( undoRedoItems.Count > 0 ) {
-                    _undoRedo.InsertUndo( undoRedoItems, (int)ActionType.ListChange );
+                    _undoRedo.InsertUndo( undoRedoItems, ActionType.ListChange );
                 }
 
                 // `Except` compares by reference and removes duplicates. It yields the remaining
@@ -1351,7 +1351,7 @@ namespace SYDALIX.EffectManageAppUI
                         } );
                     }
                     if ( undoRedoItems.Count > 0 ) {
-                        _undoRedo.InsertUndo( new List<ItemBackup>(undoRedoItems), (int)ActionType.ListChange );
+                        _undoRedo.InsertUndo( new List<ItemBackup>(undoRedoItems), ActionType.ListChange );
                     }
 
                     foreach ( var pair in pathsDic ) {
@@ -1413,7 +1413,7 @@ namespace SYDALIX.EffectManageAppUI
                 }
             }
             if(undoRedoItems.Count > 0)
-                _undoRedo.InsertUndo(new List<ItemBackup>(undoRedoItems), (int)ActionType.ListChange);
+                _undoRedo.InsertUndo(new List<ItemBackup>(undoRedoItems), ActionType.ListChange);
         }
 
         private void ChangePatchnameOrComment( object sender, int index )
@@ -2982,7 +2982,7 @@ namespace SYDALIX.EffectManageAppUI
                             // copying them to the temp folder.
                             if (item.IsFolder)
                             {
-                                var itemChildrens = ((System.Windows.Controls.ItemsControl) item).Items
+                                var itemChildrens = item.Items
                                     .Cast<TreeViewItems>().ToList();
                                 if (item.IsBackup)
                                 {
@@ -3174,7 +3174,7 @@ namespace SYDALIX.EffectManageAppUI
                     {ItemBackup = obj, ParentContentBackup = tvPatchBackup});
                 if (itemPoolBackup.Count > 0)
                 {
-                    _undoRedo.InsertUndo(itemPoolBackup, (int) ActionType.PoolCreate);
+                    _undoRedo.InsertUndo(itemPoolBackup, ActionType.PoolCreate);
                 }
 
                 // New groups always go to the top of the pool and become selected and scrolled
