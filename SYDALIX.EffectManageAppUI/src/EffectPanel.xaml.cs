@@ -360,8 +360,7 @@ namespace SYDALIX.EffectManageAppUI
                         EffectPool effectpool = null;
                         foreach (var alldzl in effecter.ALLZDLModel)
                         {
-                            var effpools = alldzl.ListEffectPools;
-                            effectpool = effpools.FirstOrDefault(eff => eff.id == effectRow.id);
+                            effectpool = alldzl.ListEffectPools.FirstOrDefault(eff => eff.id == effectRow.id);
                             if (effectpool != null) break;
                         }
                         if (effectpool == null) return;                        
@@ -500,8 +499,7 @@ namespace SYDALIX.EffectManageAppUI
 
                     i1.Content = _effectServerSelect.HeaderName + " [ " + effPool.type + " ]";
 
-                    string comment = FunctionCommons.IsJpLangCurrent() ? effPool.commentjp : effPool.comment;
-                    i2.Text = comment;
+                    i2.Text = FunctionCommons.IsJpLangCurrent() ? effPool.commentjp : effPool.comment;
                     i4.Content = "Version: " + effPool.version;
                 }
             }
@@ -890,7 +888,6 @@ namespace SYDALIX.EffectManageAppUI
                 }
 
                 uint id = _effectServerSelect.id;
-                var firstNotBlank = ListEffect.FirstOrDefault(x=>x.id==id);
                 if (ListEffect.FirstOrDefault(x => x.id == id) != null)
                 {
                     // An id already in the list is re-enabled (action 2); a new id is added
@@ -1005,8 +1002,7 @@ namespace SYDALIX.EffectManageAppUI
                         EffectPool effectpool = null;
                         foreach (var alldzl in effecter.ALLZDLModel)
                         {
-                            var effpools = alldzl.ListEffectPools;
-                            effectpool = effpools.FirstOrDefault(e => e.id == itemSelect.id);
+                            effectpool = alldzl.ListEffectPools.FirstOrDefault(e => e.id == itemSelect.id);
                             if (effectpool != null) break;
                         }
                         // Returning here leaves the file count already changed above and earlier
@@ -1018,8 +1014,7 @@ namespace SYDALIX.EffectManageAppUI
                     itemSelect.SetImageFavorites();
                     // After the toggle, a removed row sends action 0 and a restored row sends
                     // action 2.
-                    int iaction = itemSelect.IsRemove ? 0 : 2;
-                    _interactSys.UpdateFileZT2(itemSelect.id, iaction);
+                    _interactSys.UpdateFileZT2(itemSelect.id, itemSelect.IsRemove ? 0 : 2);
 
                     SetTreeViewRemoved(ListEffectServer, itemSelect.id, itemSelect.IsRemove);
                 }

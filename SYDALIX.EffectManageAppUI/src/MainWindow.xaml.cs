@@ -868,8 +868,7 @@ namespace SYDALIX.EffectManageAppUI
             {
                 string srcPath;
                 srcPath = isconect ? @"Resource\connect-zoom.png" : @"Resource\disconnect-icon.png";
-                var iconServer = LoadBitmapFromResource(srcPath);
-                Image_Zoomserver.Source = iconServer;
+                Image_Zoomserver.Source = LoadBitmapFromResource(srcPath);
                 TextConst.IsConnectedServer = isconect;
             }
             catch (Exception ex)
@@ -1015,8 +1014,7 @@ namespace SYDALIX.EffectManageAppUI
 
         public string CheckLanguagesSystem()
         {
-            string language = FunctionCommons.CheckLanguagesSystem();
-            return language;
+            return FunctionCommons.CheckLanguagesSystem();
         }
 
         private void ContextMenuOpeningUndo(object sender, ContextMenuEventArgs e)

@@ -64,10 +64,9 @@ namespace SYDALIX.EffectManageAppUI
                 txtComment.Text = rowSelect.Comment.Split('\0')[0];
                 _oldComment = txtComment.Text;
                 // list effect
-                var list = GetListEffect(rowSelect.Path);
                 // When the device is not connected, GetListEffect returns an empty array and the
                 // list stays blank.
-                lbEffect.ItemsSource = list;
+                lbEffect.ItemsSource = GetListEffect(rowSelect.Path);
 
                 _patchPanel = patchPanel;
                 txtPatchName.Focus();
@@ -117,8 +116,7 @@ namespace SYDALIX.EffectManageAppUI
                 _oldName = txtPatchName.Text;
                 txtComment.Text = comment; 
                 _oldComment = txtComment.Text;
-                var list = GetListEffect(TreeViewItems.Path);
-                lbEffect.ItemsSource = list;
+                lbEffect.ItemsSource = GetListEffect(TreeViewItems.Path);
 
                 txtPatchName.Focus();
                 txtPatchName.SelectAll();
@@ -234,15 +232,13 @@ namespace SYDALIX.EffectManageAppUI
         /// </summary>
         private EffectPool FindEffect(uint id, List<ALLZDLModel> models)
         {
-            EffectPool find;
             foreach (ALLZDLModel model in models)
             {
                 foreach (EffectPool effect in model.ListEffectPools)
                 {
                     if (id == effect.id)
                     {
-                        find = effect;
-                        return find;
+                        return effect;
                     }
                 }
             }

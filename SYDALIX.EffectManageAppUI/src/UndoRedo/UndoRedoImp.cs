@@ -514,8 +514,7 @@ namespace SYDALIX.EffectManageAppUI.UndoRedo
         /// </summary>
         public object Clone()
         {
-            object cloned = this.MemberwiseClone();
-            return cloned;
+            return this.MemberwiseClone();
         }
     }
 
