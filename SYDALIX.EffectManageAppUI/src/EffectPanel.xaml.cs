@@ -408,15 +408,15 @@ namespace SYDALIX.EffectManageAppUI
                 }
                 // With no selected row both headers fall back to the "off" and "remove" captions,
                 // and all items are disabled below.
-                string isFavoriteChange = row != null && !row.IsFavorite
+                string favoriteHeader = row != null && !row.IsFavorite
                     ? string.Format(dict["FavouriteON"].ToString())
                     : string.Format(dict["FavouriteOff"].ToString());
-                menuItemFavorit.Header = isFavoriteChange;
+                menuItemFavorit.Header = favoriteHeader;
 
-                string isRestoreEffect = row != null && row.IsRemove
+                string restoreHeader = row != null && row.IsRemove
                     ? string.Format(dict["RestoreConext"].ToString())
                     : string.Format(dict["RemoveConext"].ToString());
-                menuItemName.Header = isRestoreEffect;
+                menuItemName.Header = restoreHeader;
 
                 menuItemFavorit.IsEnabled = row != null && _property.IsConnected
                                             && !row.IsEmpty && row.id != MidiConstants.DummyEffectID;
@@ -1288,24 +1288,24 @@ namespace SYDALIX.EffectManageAppUI
             listNew = listSorted.ToList();
             EffectList.Clear();
             ListEffect.Clear();
-            int colCNT = 0;
+            int rowCount = 0;
             if (listNew.Count > 0)
             {
                 foreach (var row in listNew)
                 {
                     AddToDataGrid(row);
-                    colCNT++;
+                    rowCount++;
                 }
                 // Blank rows are added only to EffectList, never to ListEffect, so counts and key
                 // limits cover real effects only.
-                if (colCNT < emptyListEffect.Count)
+                if (rowCount < emptyListEffect.Count)
                 {
-                    for (int i = colCNT; i < emptyListEffect.Count; i++)
+                    for (int i = rowCount; i < emptyListEffect.Count; i++)
                     {
                         EffectList.Add(emptyListEffect[i]);
                     }
                 }
-                _totalFileEffect = (uint)colCNT;
+                _totalFileEffect = (uint)rowCount;
                 FunctionCommons.LogDebugFormat("Sorting {0}, direction {1}", columm, sortingDirection);
                 SortDataGrid(DgEffectClient, colIndex, sortingDirection, true);
 

@@ -222,16 +222,16 @@ namespace SYDALIX.EffectManageAppUI
         {
             // The icon is chosen from both sync flags, not from the argument. Either kind of sync
             // keeps the upload icon.
-            var Image = _property.Synchronizing || _property.NonLockSync ? UploadImage : NoneImage;
+            var icon = _property.Synchronizing || _property.NonLockSync ? UploadImage : NoneImage;
             // While true, Eject_Click defers the disconnect until sync ends.
             delayEject = isSynchronizing;
             if (!Dispatcher.CheckAccess())
             {
-                Dispatcher.BeginInvoke(new Action(() => { Synchronizing(Image); }));
+                Dispatcher.BeginInvoke(new Action(() => { Synchronizing(icon); }));
             }
             else
             {
-                Synchronizing(Image);
+                Synchronizing(icon);
             }
 
             // Raised after the UI update. Eject_Click subscribes here to learn when sync has
@@ -792,8 +792,8 @@ namespace SYDALIX.EffectManageAppUI
                     {
                         // Shows the used share of device storage. For example, total 1000 and free
                         // 250 gives (1000−250)/1000×100 = 75.
-                        var free = _property.FDiskfreeTotalSize - _property.FDiskfreeFreeSize;
-                        memory = (int)Math.Round(free*1.0f/_property.FDiskfreeTotalSize*100);
+                        var used = _property.FDiskfreeTotalSize - _property.FDiskfreeFreeSize;
+                        memory = (int)Math.Round(used*1.0f/_property.FDiskfreeTotalSize*100);
                     }
                     else
                     {
@@ -844,7 +844,7 @@ namespace SYDALIX.EffectManageAppUI
         /// The spin animation restarts on every call. With NoneImage the spinning image simply
         /// shows nothing.
         /// </summary>
-        public void Synchronizing(BitmapImage Image)
+        public void Synchronizing(BitmapImage icon)
         {
             try
             {
@@ -854,7 +854,7 @@ namespace SYDALIX.EffectManageAppUI
                 ImageLoading.RenderTransformOrigin = new Point(0.5, 0.5);
                 animation.RepeatBehavior = RepeatBehavior.Forever;
                 rt.BeginAnimation(RotateTransform.AngleProperty, animation);
-                ImageLoading.Source = Image;
+                ImageLoading.Source = icon;
             }
             catch (Exception ex)
             {

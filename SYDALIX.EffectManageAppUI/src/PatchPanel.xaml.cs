@@ -2193,11 +2193,10 @@ namespace SYDALIX.EffectManageAppUI
                     // The item's position is counted among its own siblings: top-level items or
                     // its parent's children.
                     if (item != null) idxItem = itemParent == null ? tvPatchBackup.Items.IndexOf(item) : itemParent.Child.IndexOf(item);
-                    // Despite the name, this is true when the one dropped path is a directory.
-                    bool oneZptc = filesCount == 1 && (File.GetAttributes(files[0]).HasFlag(FileAttributes.Directory));
+                    bool isFolderOneItem = filesCount == 1 && (File.GetAttributes(files[0]).HasFlag(FileAttributes.Directory));
                     bool isDropAllow = IsDropAllow(filesCount, source, itemParent,
                                                    filesCount == 1,
-                                                   oneZptc,
+                                                   isFolderOneItem,
                                                    DragIsContinuous(_poolSelectedItems));
 
                     if (isDropAllow)
@@ -2238,7 +2237,7 @@ namespace SYDALIX.EffectManageAppUI
                                 }
 
                             }
-                            else if (item.IsFolder && !item.IsBackup && filesCount == 1 && !oneZptc)
+                            else if (item.IsFolder && !item.IsBackup && filesCount == 1 && !isFolderOneItem)
                             {
                                 // folder-browse
                                 item.Highlight = Highlight.DragInner;
@@ -3168,10 +3167,10 @@ namespace SYDALIX.EffectManageAppUI
             {
                 // The undo entry records the new group together with the tree it belongs to, so
                 // undo can take it out again.
-                TreeViewItems obj = Tv_CreateGroup();
+                TreeViewItems group = Tv_CreateGroup();
                 List<ItemBackup> itemPoolBackup = new List<ItemBackup>();
                 itemPoolBackup.Add(new UndoRedoItemPatchPool()
-                    {ItemBackup = obj, ParentContentBackup = tvPatchBackup});
+                    {ItemBackup = group, ParentContentBackup = tvPatchBackup});
                 if (itemPoolBackup.Count > 0)
                 {
                     _undoRedo.InsertUndo(itemPoolBackup, ActionType.PoolCreate);
@@ -3179,9 +3178,9 @@ namespace SYDALIX.EffectManageAppUI
 
                 // New groups always go to the top of the pool and become selected and scrolled
                 // into view.
-                tvPatchBackup.Items.Insert(0, obj);
-                obj.IsSelected = true;
-                obj.BringIntoView();
+                tvPatchBackup.Items.Insert(0, group);
+                group.IsSelected = true;
+                group.BringIntoView();
                 tvPatchBackup.RefreshPatchPool();
 
                 // The sort data is rebuilt after the tree changes.

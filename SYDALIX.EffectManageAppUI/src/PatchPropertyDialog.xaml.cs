@@ -250,7 +250,7 @@ namespace SYDALIX.EffectManageAppUI
         {
             try
             {
-                bool isJp = false;
+                bool isEnglish = false;
                 string path = "";
                 string newName = "";
                 string newComment = "";
@@ -279,9 +279,9 @@ namespace SYDALIX.EffectManageAppUI
                             _undoRedo.InsertUndo(new List<ItemBackup>(_undoRedoItems), ActionType.ListChange);
                         }
 
-                        // Despite the name, isJp is true when the current language is not
-                        // Japanese. It is passed as-is to UpdatePatchComment.
-                        isJp = !FunctionCommons.IsJpLangCurrent();
+                        // isEnglish is true when the current language is not Japanese. It is passed
+                        // as-is to UpdatePatchComment.
+                        isEnglish = !FunctionCommons.IsJpLangCurrent();
 
                         FileInfo f = new FileInfo(rowSelect.Path);
                         path = Path.Combine(TextConst.FolderPatchEffect, f.Name);
@@ -328,7 +328,7 @@ namespace SYDALIX.EffectManageAppUI
                             _undoRedo.InsertUndo(new List<ItemBackup>(_undoRedoItems), ActionType.PoolChangeNamePatch);
                         }
 
-                        isJp = !FunctionCommons.IsJpLangCurrent();
+                        isEnglish = !FunctionCommons.IsJpLangCurrent();
                         path = TreeViewItems.Path;
                     }
 
@@ -341,7 +341,7 @@ namespace SYDALIX.EffectManageAppUI
 
                     if (!newComment.Equals(_oldComment))
                     {
-                        _interactSys.UpdatePatchComment(path, newComment, isJp);
+                        _interactSys.UpdatePatchComment(path, newComment, isEnglish);
                     }
 
                     if (TreeViewItems != null)

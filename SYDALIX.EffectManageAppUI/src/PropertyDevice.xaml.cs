@@ -39,11 +39,11 @@ namespace SYDALIX.EffectManageAppUI
 
 
         /// <summary>
-        /// The parameter is the firmware version text, despite being named "name".
+        /// The parameter is the firmware version text.
         /// </summary>
-        public void SetTextVersion(string name)
+        public void SetTextVersion(string version)
         {
-            DeviceVersion.Content = name;
+            DeviceVersion.Content = version;
         }
 
 

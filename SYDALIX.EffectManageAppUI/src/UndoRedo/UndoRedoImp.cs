@@ -226,7 +226,7 @@ namespace SYDALIX.EffectManageAppUI.UndoRedo
                     // Deleted items are moved back from NewPath and reinserted at their saved
                     // index; files may go to the root or a branch, folders only to the root.
                     case ActionType.PoolDelete:
-                        TreeView parentPoor = null;
+                        TreeView parentRoot = null;
                         TreeViewItems parentBranch = null;
                         for (int i = 0; i < _itemList.Count; i++)
                         {
@@ -239,8 +239,8 @@ namespace SYDALIX.EffectManageAppUI.UndoRedo
                                 item.ItemBackup.Path = item.OldPath;
                                 if (item.ParentContentBackup.GetType() == typeof (TreeView))
                                 {
-                                    parentPoor = item.ParentContentBackup as TreeView;
-                                    if (parentPoor != null) parentPoor.Items.Insert(item.Index, item.ItemBackup);
+                                    parentRoot = item.ParentContentBackup as TreeView;
+                                    if (parentRoot != null) parentRoot.Items.Insert(item.Index, item.ItemBackup);
                                 }
                                 else
                                 {
@@ -258,17 +258,17 @@ namespace SYDALIX.EffectManageAppUI.UndoRedo
                                 Directory.Move(item.NewPath, item.OldPath);
                                 item.ItemBackup.Path = item.OldPath;
 
-                                parentPoor = item.ParentContentBackup as TreeView;
+                                parentRoot = item.ParentContentBackup as TreeView;
                                 //insert TreeViewItem
-                                if (parentPoor != null)
-                                    parentPoor.Items.Insert(item.Index, item.ItemBackup);
+                                if (parentRoot != null)
+                                    parentRoot.Items.Insert(item.Index, item.ItemBackup);
                             }
                         }
                         // Only the last parent touched is refreshed, and the root wins over a
                         // branch.
-                        if (parentPoor != null)
+                        if (parentRoot != null)
                         {
-                            StaticMethod.RefreshPatchPool(parentPoor);
+                            StaticMethod.RefreshPatchPool(parentRoot);
                             _patchPanel.CreateSortJson();
                         }
 
@@ -308,14 +308,14 @@ namespace SYDALIX.EffectManageAppUI.UndoRedo
                                 // The displayed name is taken from the patch file header, so the
                                 // label follows the file content, not the file name.
                                 PatchDataHdr patchData = Patch.ParserPatchFile(newPath);
-                                parentPoor = item.ParentContentBackup as TreeView;
-                                if (parentPoor != null)
+                                parentRoot = item.ParentContentBackup as TreeView;
+                                if (parentRoot != null)
                                 {
-                                    parentPoor.Items.Remove(t);
+                                    parentRoot.Items.Remove(t);
                                     t.SetDetail(patchData.PatchNameStr,newPath,t.IsIncompatible); 
-                                    parentPoor.Items.Insert(item.Index, item.ItemBackup);
+                                    parentRoot.Items.Insert(item.Index, item.ItemBackup);
                                     t.IsSelected = true;
-                                    StaticMethod.RefreshPatchPool(parentPoor);
+                                    StaticMethod.RefreshPatchPool(parentRoot);
 
                                 }
                             }
