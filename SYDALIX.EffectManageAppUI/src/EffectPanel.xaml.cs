@@ -358,9 +358,9 @@ namespace SYDALIX.EffectManageAppUI
                     if (effectRow.IsRemove)
                     {
                         EffectPool effectpool = null;
-                        foreach (var alldzl in effecter.ALLZDLModel)
+                        foreach (var zdlModel in effecter.ALLZDLModel)
                         {
-                            effectpool = alldzl.ListEffectPools.FirstOrDefault(eff => eff.id == effectRow.id);
+                            effectpool = zdlModel.ListEffectPools.FirstOrDefault(eff => eff.id == effectRow.id);
                             if (effectpool != null) break;
                         }
                         if (effectpool == null) return;                        
@@ -912,11 +912,11 @@ namespace SYDALIX.EffectManageAppUI
                     // row to be realized; a row still without a container is left unselected.
                     DgEffectClient.UpdateLayout();
                     DgEffectClient.ScrollIntoView(DgEffectClient.Items[index]);
-                    var item1 = (DataGridRow)DgEffectClient.ItemContainerGenerator.ContainerFromIndex(index);
-                    if (item1 != null)
+                    var rowContainer = (DataGridRow)DgEffectClient.ItemContainerGenerator.ContainerFromIndex(index);
+                    if (rowContainer != null)
                     {
-                        item1.IsSelected = true;
-                        item1.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
+                        rowContainer.IsSelected = true;
+                        rowContainer.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
                     }
                 }
                 _property.CurrentNumberOfFiles += 1;
@@ -1000,9 +1000,9 @@ namespace SYDALIX.EffectManageAppUI
                     if (itemSelect.IsRemove)
                     {
                         EffectPool effectpool = null;
-                        foreach (var alldzl in effecter.ALLZDLModel)
+                        foreach (var zdlModel in effecter.ALLZDLModel)
                         {
-                            effectpool = alldzl.ListEffectPools.FirstOrDefault(e => e.id == itemSelect.id);
+                            effectpool = zdlModel.ListEffectPools.FirstOrDefault(e => e.id == itemSelect.id);
                             if (effectpool != null) break;
                         }
                         // Returning here leaves the file count already changed above and earlier
@@ -1023,8 +1023,8 @@ namespace SYDALIX.EffectManageAppUI
                 if (index >= 0)
                 {
                     DgEffectClient.ScrollIntoView(DgEffectClient.Items[index]);
-                    var item1 = (DataGridRow)DgEffectClient.ItemContainerGenerator.ContainerFromIndex(index);
-                    item1.IsSelected = true;
+                    var rowContainer = (DataGridRow)DgEffectClient.ItemContainerGenerator.ContainerFromIndex(index);
+                    rowContainer.IsSelected = true;
                 }
             }
             catch (Exception ex)
@@ -1083,13 +1083,13 @@ namespace SYDALIX.EffectManageAppUI
                 {
                     foreach (var modelEff in allZdl)
                     {
-                        var listCatElogys = effecter.GetCategoryEffectPool(modelEff.ModelId);
-                        if (listCatElogys == null || listCatElogys.Count <= 0) continue;
+                        var categories = effecter.GetCategoryEffectPool(modelEff.ModelId);
+                        if (categories == null || categories.Count <= 0) continue;
                         TreeViewItems child_FolderModel = new TreeViewItems();
                         child_FolderModel.SetDetail(modelEff.ModelName, TreeViewItems.StatusItems.Normal);
                         child_FolderModel.IsExpanded = true;
                         var listEffectPools = modelEff.ListEffectPools.OrderBy(e => e.Effectname).ToArray();
-                        foreach (var cat in listCatElogys)
+                        foreach (var cat in categories)
                         {
                             TreeViewItems child_FolderCat = new TreeViewItems();
                             child_FolderCat.SetDetail(cat, TreeViewItems.StatusItems.Normal);
@@ -1263,14 +1263,14 @@ namespace SYDALIX.EffectManageAppUI
         /// the chosen column as the primary sort, then adds Category ascending as a secondary sort
         /// when the primary is another column.
         /// </summary>
-        private void SortDataGrid(Column columm, bool ascending)
+        private void SortDataGrid(Column sortColumn, bool ascending)
         {
             listNew.Clear();
             int colIndex = 0;
             var sortingDirection = ascending ? System.ComponentModel.ListSortDirection.Ascending
                 : System.ComponentModel.ListSortDirection.Descending;
 
-            switch (columm)
+            switch (sortColumn)
             {
                 case Column.Category:
                     colIndex = 0;
@@ -1306,7 +1306,7 @@ namespace SYDALIX.EffectManageAppUI
                     }
                 }
                 _totalFileEffect = (uint)rowCount;
-                FunctionCommons.LogDebugFormat("Sorting {0}, direction {1}", columm, sortingDirection);
+                FunctionCommons.LogDebugFormat("Sorting {0}, direction {1}", sortColumn, sortingDirection);
                 SortDataGrid(DgEffectClient, colIndex, sortingDirection, true);
 
                 if (colIndex != 0)

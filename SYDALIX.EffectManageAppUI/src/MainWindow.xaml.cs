@@ -862,14 +862,14 @@ namespace SYDALIX.EffectManageAppUI
             }
         }
 
-        public void RefreshIconServer(bool isconect)
+        public void RefreshIconServer(bool isConnected)
         {
             try
             {
                 string srcPath;
-                srcPath = isconect ? @"Resource\connect-zoom.png" : @"Resource\disconnect-icon.png";
+                srcPath = isConnected ? @"Resource\connect-zoom.png" : @"Resource\disconnect-icon.png";
                 Image_Zoomserver.Source = LoadBitmapFromResource(srcPath);
-                TextConst.IsConnectedServer = isconect;
+                TextConst.IsConnectedServer = isConnected;
             }
             catch (Exception ex)
             {
@@ -922,11 +922,11 @@ namespace SYDALIX.EffectManageAppUI
                 if (appSettings.Settings.NotifyVersionUpPCAPP &&
                     _interactSys.CheckAppVersion())
                 {
-                    string strmessege = "";
-                    strmessege = string.Format(dict["StringVersionUpPcapp"].ToString(),
+                    string message = "";
+                    message = string.Format(dict["StringVersionUpPcapp"].ToString(),
                                                _interactSys.GetDeviceName());
                     var dialogupdate = new DialogUpdate();
-                    dialogupdate.SetText(strmessege);
+                    dialogupdate.SetText(message);
                     dialogupdate.Owner = this;
                     dialogupdate.ShowDialog();
                 }
@@ -1056,11 +1056,11 @@ namespace SYDALIX.EffectManageAppUI
         /// </summary>
         private void CloseAllDialog()
         {
-            foreach (Window windown in Application.Current.Windows)
+            foreach (Window window in Application.Current.Windows)
             {
-                if (!(windown is MainWindow) && windown is Window && !(windown is MessageDialog))
+                if (!(window is MainWindow) && window is Window && !(window is MessageDialog))
                 {
-                    windown.Close();
+                    window.Close();
                 }
             }
         }

@@ -322,13 +322,13 @@ namespace SYDALIX.EffectManageAppUI
             PatchDataHdr phr = null;
             // Files are handled in slot order. For example "3-Clean.x" sorts before "12-Lead.x",
             // and names without a numeric prefix go last.
-            foreach (string ite in data.OrderBy(p => GetFileIndex(p)))
+            foreach (string path in data.OrderBy(p => GetFileIndex(p)))
             {
-                if (File.Exists(ite) && Match(ite, pattern))
+                if (File.Exists(path) && Match(path, pattern))
                 {
                     try
                     {
-                        phr = Patch.ParserPatchFile(ite);
+                        phr = Patch.ParserPatchFile(path);
                     }
                     catch (Exception ex)
                     {
@@ -340,7 +340,7 @@ namespace SYDALIX.EffectManageAppUI
                     // Compatibility filtering applies only when files go onto the device list from
                     // outside the temporary list folder. Files from that folder, or dropped onto
                     // other targets, pass through unchecked.
-                    if (destination == DragDestination.PatchList && !ite.Contains(TextConst.fldTmpPtcList))
+                    if (destination == DragDestination.PatchList && !path.Contains(TextConst.fldTmpPtcList))
                     {
                         // When RestoreAll has filled _compatibilities, the i-th accepted file
                         // takes its flag by position instead of being re-checked. This only lines
@@ -348,26 +348,26 @@ namespace SYDALIX.EffectManageAppUI
                         if (_compatibilities != null && i < _compatibilities.Length)
                         {
                             if (_compatibilities[i++])
-                                output.Add(ite);
+                                output.Add(path);
                         }
                         else if (!IsIncompatible(phr))
-                            output.Add(ite);
+                            output.Add(path);
                     }
                     else
-                        output.Add(ite);
+                        output.Add(path);
                 }
-                else if (Directory.Exists(ite))
+                else if (Directory.Exists(path))
                 {
                     // Folders outside the pool and temporary locations are ignored entirely.
-                    if (ite.Contains(TextConst.folderPatchPool) || ite.Contains(TextConst.fldTmpPtcPool) || ite.Contains(TextConst.fldTmpPtcList))
+                    if (path.Contains(TextConst.folderPatchPool) || path.Contains(TextConst.fldTmpPtcPool) || path.Contains(TextConst.fldTmpPtcList))
                     {
                         // A pool folder dropped back onto the pool is kept as one folder entry,
                         // not expanded, so it can be moved as a whole. Other known folders are
                         // expanded into their matching files.
-                        if (!(destination == DragDestination.PatchPool && ite.Contains(TextConst.folderPatchPool)))
+                        if (!(destination == DragDestination.PatchPool && path.Contains(TextConst.folderPatchPool)))
                         {
-                            var listPatch = Directory.GetFiles(ite, pattern).OrderBy(p => GetFileIndex(p)).ToArray();
-                            if (destination == DragDestination.PatchList && !ite.Contains(TextConst.fldTmpPtcList))
+                            var listPatch = Directory.GetFiles(path, pattern).OrderBy(p => GetFileIndex(p)).ToArray();
+                            if (destination == DragDestination.PatchList && !path.Contains(TextConst.fldTmpPtcList))
                             {
                                 foreach (string ip in listPatch)
                                 {
@@ -396,7 +396,7 @@ namespace SYDALIX.EffectManageAppUI
                                 output.AddRange(listPatch);
                         }
                         else
-                            output.Add(ite);
+                            output.Add(path);
                     }
                 }
             }
@@ -1459,7 +1459,7 @@ namespace SYDALIX.EffectManageAppUI
             }
             try {
                 _pathChange = ( (PatchRows)dgPatchClient.CurrentItem ).Path;
-                String texBoxType = _cellIndex == 1
+                String textBoxName = _cellIndex == 1
                     ? "txtPatchName"
                     : "txtComment";
                 DataGridRow ItemRow = dgPatchClient.ItemContainerGenerator.ContainerFromItem( _patchRows ) as DataGridRow;
@@ -1473,7 +1473,7 @@ namespace SYDALIX.EffectManageAppUI
 
                 DataGridCell cell = null;
                 if ( ItemRow != null ) {
-                    _textBoxChangeText = StaticMethod.FindChild<TextBox>( ItemRow, texBoxType );
+                    _textBoxChangeText = StaticMethod.FindChild<TextBox>( ItemRow, textBoxName );
                     if(_textBoxChangeText != null)
                     {
                         System.Windows.DependencyObject parentObject = System.Windows.Media.VisualTreeHelper.GetParent(_textBoxChangeText);
