@@ -490,8 +490,8 @@ namespace SYDALIX.EffectManageAppUI
                 if (_effectServerSelect != null)
                 {
                     var effPool = effecter.GetAnEffectPool(_effectServerSelect.id);
-                    var item = _effectServerSelect.Child;
-                    if (item.Count > 0)
+                    var children = _effectServerSelect.Child;
+                    if (children.Count > 0)
                     {
                         ClearEffectComment();
                         return;
@@ -873,8 +873,8 @@ namespace SYDALIX.EffectManageAppUI
                     return;
                 }
                 _effectServerSelect = (TreeViewItems)TvEffectServer.SelectedItem;
-                var item = _effectServerSelect.Child;
-                if (item.Count > 0)
+                var children = _effectServerSelect.Child;
+                if (children.Count > 0)
                 {
                     ClearEffectComment();
                     return;
@@ -974,15 +974,15 @@ namespace SYDALIX.EffectManageAppUI
                 {
                     return;
                 }
-                var item = this.GetSelectedEffect;
-                if (item[0].IsRemove)
+                var selected = this.GetSelectedEffect;
+                if (selected[0].IsRemove)
                 {
                     if (!CheckFileLimit())
                     {
                         MessageDialog.Show(string.Format(dict[("LimitedFiles")].ToString()), false);
                         return;
                     }
-                    string fileEffect = effecter.GetAnEffectPool(item[0].id).filename;
+                    string fileEffect = effecter.GetAnEffectPool(selected[0].id).filename;
                     long file_length = new FileInfo(fileEffect).Length;
                     if (!CheckFileSizeLimit(file_length))
                     {
@@ -995,7 +995,7 @@ namespace SYDALIX.EffectManageAppUI
                 {
                     _property.CurrentNumberOfFiles--;
                 }
-                foreach (EffectRows itemSelect in item)
+                foreach (EffectRows itemSelect in selected)
                 {
                     if (itemSelect.IsRemove)
                     {
@@ -1018,7 +1018,7 @@ namespace SYDALIX.EffectManageAppUI
 
                     SetTreeViewRemoved(ListEffectServer, itemSelect.id, itemSelect.IsRemove);
                 }
-                var row = ListEffect.FirstOrDefault(x => x.id == item[0].id);
+                var row = ListEffect.FirstOrDefault(x => x.id == selected[0].id);
                 int index = DgEffectClient.Items.IndexOf(row);
                 if (index >= 0)
                 {

@@ -278,7 +278,7 @@ namespace SYDALIX.EffectManageAppUI
         /// Connects only when the device count rises, for example 0 to 1. A fall, for example 1 to
         /// 0, is left to the connection monitor in Listening.
         /// </summary>
-        private void _ValueChanged(object sender, ValueChangedEventArgs e)
+        private void OnDeviceCountChanged(object sender, ValueChangedEventArgs e)
         {
             if (!_property.IsConnected && e.LastValue < e.NewValue)
             {
@@ -337,7 +337,7 @@ namespace SYDALIX.EffectManageAppUI
         {
             deviceInputCount = 0;
             var values = new Values(deviceInputCount);
-            values.ValueChanged += _ValueChanged;
+            values.ValueChanged += OnDeviceCountChanged;
 
             while (!_isWindowClose)
             {

@@ -119,7 +119,7 @@ namespace SYDALIX.EffectManageAppUI
         /// </summary>
         public static bool IsSendBufferBackup = true;
 
-        public static bool AllowBakcupSelect = false;
+        public static bool AllowBackupSelect = false;
 
         // Time delay trước khi cuộn tự động
         private static readonly int dragToScrollTime = 3000; // in milliseconds

@@ -197,15 +197,15 @@ namespace SYDALIX.EffectManageAppUI
                         {
                             // This is a linear search over every model and pool; the first
                             // matching id wins.
-                            var find = FindEffect(listCategoryId[i], listModels);
-                            if (find == null)
+                            var effect = FindEffect(listCategoryId[i], listModels);
+                            if (effect == null)
                             {
                                 lastName = "UNKNOWN";
                                 result[i] = string.Format("{0}", "UNKNOWN");
                             }
                             else
                             {
-                                lastName = find.Effectname;
+                                lastName = effect.Effectname;
                                 result[i] = string.Format("{0}", lastName);
                             }
                         }

@@ -74,14 +74,14 @@ namespace SYDALIX.EffectManageAppUI.UndoRedo
                             {
                                 PatchRows r = item.Row;
                                 FileInfo f = new FileInfo(r.Path);
-                                string olddirtemp = Path.Combine(TextConst.folderTemp, f.Name);
-                                FunctionCommons.SafeCopyFile(f.FullName, olddirtemp, true);
-                                interactSys.UpdatePatchName(olddirtemp, r.PatchName);
-                                interactSys.UpdatePatchComment(olddirtemp, r.Comment, item.IsEnglish);
-                                FunctionCommons.SafeCopyFile(olddirtemp, Path.Combine(TextConst.FolderPatchEffect, f.Name), true);
+                                string tempPath = Path.Combine(TextConst.folderTemp, f.Name);
+                                FunctionCommons.SafeCopyFile(f.FullName, tempPath, true);
+                                interactSys.UpdatePatchName(tempPath, r.PatchName);
+                                interactSys.UpdatePatchComment(tempPath, r.Comment, item.IsEnglish);
+                                FunctionCommons.SafeCopyFile(tempPath, Path.Combine(TextConst.FolderPatchEffect, f.Name), true);
                                 try
                                 {
-                                    File.Delete(olddirtemp);
+                                    File.Delete(tempPath);
                                 }
                                 catch (Exception remove)
                                 {
@@ -95,8 +95,8 @@ namespace SYDALIX.EffectManageAppUI.UndoRedo
                                 if (!String.IsNullOrEmpty(item.Path))
                                 {
                                     FileInfo fileInfoPatch = new FileInfo(item.Path);
-                                    string oldStrNameEffec = Path.Combine(TextConst.FolderPatchEffect, fileInfoPatch.Name);
-                                    FunctionCommons.SafeCopyFile(item.PathTemp, oldStrNameEffec, false);
+                                    string effectPath = Path.Combine(TextConst.FolderPatchEffect, fileInfoPatch.Name);
+                                    FunctionCommons.SafeCopyFile(item.PathTemp, effectPath, false);
                                 }
                                 else
                                 {
@@ -110,13 +110,13 @@ namespace SYDALIX.EffectManageAppUI.UndoRedo
                     // The backed-up row takes the path currently found at IndexMoveTo and is
                     // reinserted at Index only if that path still exists on disk.
                     case ActionType.ListSort:
-                        PatchRows reval = null;
+                        PatchRows movedRow = null;
                         for (int i = 0; i < _itemList.Count; i++)
                         {
                             UndoRedoItemPatchList item = (UndoRedoItemPatchList)_itemList[i];
                             if (item.TypeSort == 1)
                             {
-                                reval = item.Row;
+                                movedRow = item.Row;
                             }
                             else if (item.TypeSort == 2)
                             {
@@ -126,15 +126,15 @@ namespace SYDALIX.EffectManageAppUI.UndoRedo
                                 {
                                     item.Index += 1;
                                 }
-                                reval = item.Row;
+                                movedRow = item.Row;
                             }
-                            if (reval == null)
+                            if (movedRow == null)
                                 return;
-                            reval.Path = list[item.IndexMoveTo].Path;
-                            if (File.Exists(reval.Path) || Directory.Exists(reval.Path))
+                            movedRow.Path = list[item.IndexMoveTo].Path;
+                            if (File.Exists(movedRow.Path) || Directory.Exists(movedRow.Path))
                             {
                                 list.RemoveAt(item.IndexMoveTo);
-                                list.Insert(item.Index, reval);
+                                list.Insert(item.Index, movedRow);
                             }
                         }
                         break;
