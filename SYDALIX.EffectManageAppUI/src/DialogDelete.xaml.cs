@@ -17,9 +17,9 @@ namespace SYDALIX.EffectManageAppUI
             InitializeComponent();
         }
 
-        public void SetText(string Text)
+        public void SetText(string text)
         {
-            tbContent.Text = Text;
+            tbContent.Text = text;
         }
 
         private void OkClick(object sender, RoutedEventArgs e)

@@ -217,10 +217,10 @@ namespace SYDALIX.EffectManageAppUI
                 if (Directory.Exists(folder))
                 {
                     string name = folder_Inside + " ({0})";
-                    int num = 1;
+                    int suffix = 1;
                     while (Directory.Exists(Path.Combine(TextConst.folderPatchBackup, folder_Inside)))
                     {
-                        folder_Inside = string.Format(name, num++);
+                        folder_Inside = string.Format(name, suffix++);
                     }
                 }
                 // create folder
@@ -1129,13 +1129,13 @@ namespace SYDALIX.EffectManageAppUI
                 // row takes the path held count places below it, so row t becomes row t+count.
                 if ( fromIndex < toIndex ) {
                     for ( int t = fromIndex; t < toIndex; t++ ) {
-                        var os1 = listPatchCopy[t];
-                        var f = new FileInfo( os1.Path );
+                        var row = listPatchCopy[t];
+                        var f = new FileInfo( row.Path );
                         _undoRedoItems.Add( new UndoRedoItemPatchList {
                             Index = t,
-                            Row = (PatchRows)os1.Clone(),
-                            PathTemp = CopyFileToTemp(os1.Path),
-                            Path = os1.Path
+                            Row = (PatchRows)row.Clone(),
+                            PathTemp = CopyFileToTemp(row.Path),
+                            Path = row.Path
                         } );
                         // Only Path is reassigned while the row objects stay in place. The undo
                         // entry above is taken first, so the old path and a temp copy of its file
@@ -1149,13 +1149,13 @@ namespace SYDALIX.EffectManageAppUI
                     // row still reads an unmodified source. Example: fromIndex 5, toIndex 2, count
                     // 2 visits t=6,5,4,3 and copies from 4,3,2,1.
                     for ( int t = fromIndex + count - 1; t > toIndex + count - 1; t-- ) {
-                        var os1 = listPatchCopy[t];
-                        var f = new FileInfo( os1.Path );
+                        var row = listPatchCopy[t];
+                        var f = new FileInfo( row.Path );
                         _undoRedoItems.Add( new UndoRedoItemPatchList {
                             Index = t,
-                            Row = (PatchRows)os1.Clone(),
-                            PathTemp = CopyFileToTemp(os1.Path),
-                            Path = os1.Path
+                            Row = (PatchRows)row.Clone(),
+                            PathTemp = CopyFileToTemp(row.Path),
+                            Path = row.Path
                         } );
                         listPatchCopy[t].Path = listPatchCopy[t - count].Path;
                         FunctionCommons.LogDebugMethod( string.Format("Path at {0}: {1}", t, listPatchCopy[t].Path ) );
@@ -1165,13 +1165,13 @@ namespace SYDALIX.EffectManageAppUI
                 // The dragged paths are written into the target block last, after the shifting
                 // loops. This is why `paths` must hold the moved rows' original paths in order.
                 for ( int t = 0; t < count; t++ ) {
-                    var os1 = listPatchCopy[toIndex + t];
-                    var f = new FileInfo( os1.Path );
+                    var row = listPatchCopy[toIndex + t];
+                    var f = new FileInfo( row.Path );
                     _undoRedoItems.Add( new UndoRedoItemPatchList {
                         Index = toIndex + t,
-                        Row = (PatchRows)os1.Clone(),
-                        PathTemp = CopyFileToTemp(os1.Path),
-                        Path = os1.Path
+                        Row = (PatchRows)row.Clone(),
+                        PathTemp = CopyFileToTemp(row.Path),
+                        Path = row.Path
                     } );
                     listPatchCopy[toIndex + t].Path = paths[t];
                 }
@@ -1226,12 +1226,12 @@ namespace SYDALIX.EffectManageAppUI
                 }
                 var undoRedoItems = new List<ItemBackup>();
                 for ( int t = minIndex; t <= maxIndex; t++ ) {
-                    var os1 = listPatchCopy[t];
+                    var row = listPatchCopy[t];
                     undoRedoItems.Add( new UndoRedoItemPatchList {
                         Index = t,
-                        Row = (PatchRows)os1.Clone(),
-                        PathTemp = CopyFileToTemp(os1.Path),
-                        Path = os1.Path
+                        Row = (PatchRows)row.Clone(),
+                        PathTemp = CopyFileToTemp(row.Path),
+                        Path = row.Path
                     } );
                 }
                 if ( undoRedoItems.Count > 0 ) {
